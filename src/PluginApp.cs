@@ -1,5 +1,7 @@
 using System.Reflection;
+#if NET
 using System.Runtime.Loader;
+#endif
 using Autodesk.AutoCAD.ApplicationServices;
 using Autodesk.AutoCAD.Runtime;
 using Autodesk.AutoCAD.Windows;
@@ -112,11 +114,13 @@ public class PluginApp : IExtensionApplication
         string pluginDir = Path.GetDirectoryName(asm.Location) ?? "";
         if (string.IsNullOrEmpty(pluginDir)) return;
 
+#if NET
         // Contexto de carga propio del plugin, si lo tiene, y el Default.
         AssemblyLoadContext? alcPlugin = AssemblyLoadContext.GetLoadContext(asm);
         if (alcPlugin is not null && !ReferenceEquals(alcPlugin, AssemblyLoadContext.Default))
             alcPlugin.Resolving += (ctx, name) => ResolverDesdeCarpeta(ctx, pluginDir, name);
         AssemblyLoadContext.Default.Resolving += (ctx, name) => ResolverDesdeCarpeta(ctx, pluginDir, name);
+#endif
 
         // Fallback vía AppDomain para lo que no resuelvan los handlers de
         // arriba.
@@ -129,6 +133,7 @@ public class PluginApp : IExtensionApplication
             return Assembly.LoadFrom(dllPath);
         };
 
+#if NET
         // Precarga en el contexto Default las dependencias de ClosedXML
         // antes de que se carguen por su cuenta.
         foreach (string s in new[] { "DocumentFormat.OpenXml", "ExcelNumberFormat", "Irony", "XLParser", "SixLabors.Fonts", "ClosedXML" })
@@ -140,8 +145,10 @@ public class PluginApp : IExtensionApplication
                 catch { }
             }
         }
+#endif
     }
 
+#if NET
     private static Assembly? ResolverDesdeCarpeta(AssemblyLoadContext ctx, string pluginDir, AssemblyName name)
     {
         if (string.IsNullOrEmpty(name.Name)) return null;
@@ -150,6 +157,7 @@ public class PluginApp : IExtensionApplication
         try { return ctx.LoadFromAssemblyPath(dllPath); }
         catch { return null; }
     }
+#endif
 
     public void Initialize()
     {

@@ -32,7 +32,7 @@ public class DisposicionVistas
         List<Point2d> posiciones = new(tamanos.Count);
         int max = System.Math.Max(1, MaximoPorLinea);
 
-        if (Sentido == SentidoApilado.Abajo)
+        if (Sentido == SentidoApilado.Horizontal)
         {
             // Líneas horizontales: la profundidad crece hacia abajo y la
             // separación se mide entre el borde inferior de una línea y el

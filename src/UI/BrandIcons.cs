@@ -45,11 +45,11 @@ namespace SelraRix.AutoCAD.UI
         public static ImageSource? Rasterizado(string recurso, int size)
         {
             var clave = (recurso, size);
-            if (_rasterCache.TryGetValue(clave, out var ya)) return ya;
+            if (Cache._rasterCache.TryGetValue(clave, out var ya)) return ya;
             try
             {
                 var bmp = Rasterizar(CargarVector(recurso), size);
-                _rasterCache[clave] = bmp;
+                Cache._rasterCache[clave] = bmp;
                 return bmp;
             }
             catch (Exception ex) { LogFallo(recurso, ex); return null; }
@@ -66,16 +66,7 @@ namespace SelraRix.AutoCAD.UI
             if (_iconoFallo) return null;
             try
             {
-                var rtb = Rasterizar(CargarVector(Logo), 32);
-                // Se pasa por PNG para que el Bitmap de System.Drawing conserve el
-                // canal alfa antes de generar el icono con GetHicon.
-                var encoder = new PngBitmapEncoder();
-                encoder.Frames.Add(BitmapFrame.Create(rtb));
-                using var ms = new MemoryStream();
-                encoder.Save(ms);
-                ms.Position = 0;
-                using var bmpTemp  = new System.Drawing.Bitmap(ms);
-                _logoIcon = System.Drawing.Icon.FromHandle(bmpTemp.GetHicon());
+                _logoIcon = CrearLogoIcon();
                 return _logoIcon;
             }
             catch (Exception ex)
@@ -84,6 +75,21 @@ namespace SelraRix.AutoCAD.UI
                 LogFallo("icono de la barra de título", ex);
                 return null;
             }
+        }
+
+        // Cuerpo WPF del icono, aparte para que un entorno sin WPF falle dentro del try de LogoIcon.
+        private static System.Drawing.Icon CrearLogoIcon()
+        {
+            var rtb = Rasterizar(CargarVector(Logo), 32);
+            // Se pasa por PNG para que el Bitmap de System.Drawing conserve el
+            // canal alfa antes de generar el icono con GetHicon.
+            var encoder = new PngBitmapEncoder();
+            encoder.Frames.Add(BitmapFrame.Create(rtb));
+            using var ms = new MemoryStream();
+            encoder.Save(ms);
+            ms.Position = 0;
+            using var bmpTemp  = new System.Drawing.Bitmap(ms);
+            return System.Drawing.Icon.FromHandle(bmpTemp.GetHicon());
         }
 
         /// <summary>
@@ -108,7 +114,7 @@ namespace SelraRix.AutoCAD.UI
 
         private static DrawingImage CargarVector(string recurso)
         {
-            if (_vectorCache.TryGetValue(recurso, out var ya)) return ya;
+            if (Cache._vectorCache.TryGetValue(recurso, out var ya)) return ya;
             if (_vectorFallo.Contains(recurso))
                 throw new InvalidOperationException($"Carga de '{recurso}' ya falló antes.");
             try
@@ -118,7 +124,7 @@ namespace SelraRix.AutoCAD.UI
                 var reader = new FileSvgReader(new WpfDrawingSettings(), false);
                 var img    = new DrawingImage(reader.Read(stream));
                 img.Freeze();
-                _vectorCache[recurso] = img;
+                Cache._vectorCache[recurso] = img;
                 return img;
             }
             catch { _vectorFallo.Add(recurso); throw; }
@@ -134,8 +140,13 @@ namespace SelraRix.AutoCAD.UI
             catch { }
         }
 
-        private static readonly Dictionary<string, DrawingImage> _vectorCache = new();
         private static readonly HashSet<string>                  _vectorFallo = new();
-        private static readonly Dictionary<(string, int), ImageSource> _rasterCache = new();
+
+        // Los cachés de tipos WPF van aparte: así BrandIcons se carga aunque no haya WPF (Mono).
+        private static class Cache
+        {
+            internal static readonly Dictionary<string, DrawingImage> _vectorCache = new();
+            internal static readonly Dictionary<(string, int), ImageSource> _rasterCache = new();
+        }
     }
 }

@@ -95,7 +95,11 @@ namespace SelraRix.AutoCAD.UI
             _sep1 = LineaDivisoria();
 
             _lblTitCambiar = Titulo("Cambiar el Excel de este dibujo");
+#if NET
             _txtRuta = new TextBox { PlaceholderText = "Ruta del archivo .xlsx" };
+#else
+            _txtRuta = new TextBox();
+#endif
             _txtRuta.TextChanged += (_, _) => ActualizarBotonConectar();
             _btnSeleccionar = new Button { Text = "...", Size = new Size(_altoBoton + 8, _altoBoton) };
             _btnSeleccionar.Click += BtnSeleccionar_Click;

@@ -1,4 +1,6 @@
 using System.ComponentModel;
+using System.Drawing;
+using System.Windows.Forms;
 using Autodesk.AutoCAD.DatabaseServices;
 using SelraRix.AutoCAD.Drawing;
 
