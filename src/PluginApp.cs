@@ -178,6 +178,7 @@ public class PluginApp : IExtensionApplication
         Application.SystemVariableChanged += OnSystemVariableChanged;
         // Grips de la línea de sección: se registran una sola vez por proceso.
         SelraRix.AutoCAD.Drawing.LineaSeccionGrips.Registrar();
+        Overrule.AddOverrule(RXObject.GetClass(typeof(Autodesk.AutoCAD.DatabaseServices.Polyline)), SelraRix.AutoCAD.Drawing.EjeSeccionOverrule.Instancia, true);
     }
 
     public void Terminate()
@@ -186,6 +187,7 @@ public class PluginApp : IExtensionApplication
         Application.DocumentManager.DocumentToBeDestroyed -= OnDocumentToBeDestroyed;
         Application.SystemVariableChanged -= OnSystemVariableChanged;
         SelraRix.AutoCAD.Drawing.LineaSeccionGrips.Desregistrar();
+        Overrule.RemoveOverrule(RXObject.GetClass(typeof(Autodesk.AutoCAD.DatabaseServices.Polyline)), SelraRix.AutoCAD.Drawing.EjeSeccionOverrule.Instancia);
     }
 
     private static void OnSystemVariableChanged(object? sender, SystemVariableChangedEventArgs e)

@@ -16,6 +16,8 @@ namespace SelraRix.AutoCAD.Drawing
     /// </summary>
     public class EjeSeccionOverrule : DrawableOverrule
     {
+        public static readonly EjeSeccionOverrule Instancia = new EjeSeccionOverrule();
+
         // ----- geometría del marcador (unidades del dibujo = ticks) -----
         private const double MedioBase = 0.6;   // mitad de la base del triángulo
         private const double Altura = 1d;       // alto del triángulo (perpendicular al eje)
