@@ -269,12 +269,6 @@ public static partial class DrawingService
         for (int i = 0; i < materiales.Count; i++)
         {
             string nombre = materiales[i];
-            if (!PluginState.Materiales.TryGetValue(nombre, out var mat) || mat == null)
-            {
-                var (r, g, b) = HatchPatterns.DefaultColorFor(nombre);
-                mat = new MaterialEstilo { Nombre = nombre, R = r, G = g, B = b, Patron = "SOLID" };
-            }
-
             double yArriba = -i * 3 * alto;
             double yAbajo = yArriba - 2 * alto;
             var borde = new Polyline();
@@ -284,16 +278,7 @@ public static partial class DrawingService
             borde.AddVertexAt(3, new Point2d(0, yArriba), 0, 0, 0);
             borde.Closed = true;
             Add(borde);
-
-            var h = new Hatch();
-            Add(h);
-            h.SetDatabaseDefaults();
-            h.Associative = false;
-            h.AppendLoop(HatchLoopTypes.Outermost, new ObjectIdCollection { borde.ObjectId });
-            h.SetHatchPattern(HatchPatternType.PreDefined, mat.Patron);
-            h.PatternScale = Math.Max(0.001, Math.Min(10.0, mat.Escala <= 0 ? 0.005 : mat.Escala));
-            h.Color = Color.FromRgb(mat.R, mat.G, mat.B);
-            h.EvaluateHatch(true);
+            SombrearMaterial(Add, borde, nombre);
 
             Add(new DBText
             {
@@ -303,6 +288,28 @@ public static partial class DrawingService
                 Position = new Point3d(5 * alto, yAbajo + alto / 2, 0),
             });
         }
+    }
+
+    /// <summary>
+    /// Sombrea un contorno ya agregado con el patrón y el color del material, como la columna de los
+    /// perfiles; un material sin estilo va sólido en su color por defecto.
+    /// </summary>
+    private static void SombrearMaterial(Action<Entity> add, Polyline borde, string material)
+    {
+        if (!PluginState.Materiales.TryGetValue(material, out var mat) || mat == null)
+        {
+            var (r, g, b) = HatchPatterns.DefaultColorFor(material);
+            mat = new MaterialEstilo { Nombre = material, R = r, G = g, B = b, Patron = "SOLID" };
+        }
+        var h = new Hatch();
+        add(h);
+        h.SetDatabaseDefaults();
+        h.Associative = false;
+        h.AppendLoop(HatchLoopTypes.Outermost, new ObjectIdCollection { borde.ObjectId });
+        h.SetHatchPattern(HatchPatternType.PreDefined, mat.Patron);
+        h.PatternScale = Math.Max(0.001, Math.Min(10.0, mat.Escala <= 0 ? 0.005 : mat.Escala));
+        h.Color = Color.FromRgb(mat.R, mat.G, mat.B);
+        h.EvaluateHatch(true);
     }
 
     // ── Comunes de planta ──────────────────────────────────────────────

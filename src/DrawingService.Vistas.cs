@@ -288,19 +288,7 @@ public static partial class DrawingService
             {
                 double yTop = Y(boca - capa.ProfInicial), yBot = Y(boca - capa.ProfFinal);
                 var borde = Add(RectanguloVista(x0, yBot, x1, yTop, blanco));
-                if (!PluginState.Materiales.TryGetValue(capa.Tipo, out var mat) || mat == null)
-                {
-                    var (r, g, b) = HatchPatterns.DefaultColorFor(capa.Tipo);
-                    mat = new MaterialEstilo { Nombre = capa.Tipo, R = r, G = g, B = b, Patron = "SOLID" };
-                }
-                var h = Add(new Hatch());
-                h.SetDatabaseDefaults();
-                h.Associative = false;
-                h.AppendLoop(HatchLoopTypes.Outermost, new ObjectIdCollection { borde.ObjectId });
-                h.SetHatchPattern(HatchPatternType.PreDefined, mat.Patron);
-                h.PatternScale = Math.Max(0.001, Math.Min(10.0, mat.Escala <= 0 ? 0.005 : mat.Escala));
-                h.Color = Color.FromRgb(mat.R, mat.G, mat.B);
-                h.EvaluateHatch(true);
+                SombrearMaterial(ent => Add(ent), borde, capa.Tipo);
                 if (e.MostrarMaterial)
                     Texto(capa.Tipo, hi, x1 + hi / 2, (yTop + yBot) / 2, TextHorizontalMode.TextLeft,
                         TextVerticalMode.TextVerticalMid, textos.Dato);

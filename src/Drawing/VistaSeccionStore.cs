@@ -24,12 +24,7 @@ namespace SelraRix.AutoCAD.Drawing
         /// <summary>La configuración guardada en la definición; null si no tiene.</summary>
         public static VistaSeccionConfig? Leer(Transaction tr, ObjectId btrId)
         {
-            if (btrId.IsNull || btrId.IsErased) return null;
-            var btr = tr.GetObject(btrId, OpenMode.ForRead);
-            if (btr.ExtensionDictionary.IsNull) return null;
-            var ext = (DBDictionary)tr.GetObject(btr.ExtensionDictionary, OpenMode.ForRead);
-            if (!ext.Contains(Key)) return null;
-            var vals = ((Xrecord)tr.GetObject(ext.GetAt(Key), OpenMode.ForRead)).Data?.AsArray();
+            var vals = SeccionStore.LeerDeExtension(tr, btrId, Key);
             if (vals == null || vals.Length == 0 || vals[0].TypeCode != 70) return null;
 
             var campos = new Dictionary<string, object>(StringComparer.Ordinal);
@@ -71,10 +66,6 @@ namespace SelraRix.AutoCAD.Drawing
         /// <summary>Guarda la configuración en la definición del bloque (reemplaza la anterior).</summary>
         public static void Guardar(Transaction tr, ObjectId btrId, VistaSeccionConfig cfg)
         {
-            var btr = tr.GetObject(btrId, OpenMode.ForWrite);
-            if (btr.ExtensionDictionary.IsNull) btr.CreateExtensionDictionary();
-            var ext = (DBDictionary)tr.GetObject(btr.ExtensionDictionary, OpenMode.ForWrite);
-
             var valores = new List<TypedValue> { new TypedValue(70, Version) };
             void Par(string clave, int codigo, object valor) { valores.Add(new TypedValue((int)DxfCode.Text, clave)); valores.Add(new TypedValue(codigo, valor)); }
             Par("N", (int)DxfCode.Text, cfg.Nombre ?? "");
@@ -98,9 +89,7 @@ namespace SelraRix.AutoCAD.Drawing
                 Par($"S{i}C", (int)DxfCode.Real, (double)((s.R << 16) | (s.G << 8) | s.B));
                 i++;
             }
-            var data = new ResultBuffer(valores.ToArray());
-            if (ext.Contains(Key)) ((Xrecord)tr.GetObject(ext.GetAt(Key), OpenMode.ForWrite)).Data = data;
-            else { var xr = new Xrecord { Data = data }; ext.SetAt(Key, xr); tr.AddNewlyCreatedDBObject(xr, true); }
+            SeccionStore.GuardarEnExtension(tr, btrId, Key, new ResultBuffer(valores.ToArray()));
         }
     }
 }
