@@ -76,7 +76,7 @@ namespace SelraRix.AutoCAD.Drawing
             Par("CI", (int)DxfCode.Real, cfg.CotaInferior);
             foreach (var p in Tamanos)
             {
-                object v = p.GetValue(cfg.Tamanos);
+                object v = p.GetValue(cfg.Tamanos)!;
                 if (v is bool b) Par("T" + p.Name, (int)DxfCode.Int16, (short)(b ? 1 : 0));
                 else Par("T" + p.Name, (int)DxfCode.Real, (double)v);
             }
