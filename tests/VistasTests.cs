@@ -229,7 +229,7 @@ public class VistasTests
     }
 
     [Fact]
-    public void MultiVista_DosDeTresLineasConSuBuffer_PorFilasYPorColumnas_YRechazaBufferCero()
+    public void MultiVista_DosDeTresLineasConSuBuffer_PorFilasYPorColumnas_YRechazaBufferBajoElMinimo()
     {
         var (doc, l1) = Preparar();
         DrawingService.CrearDefinicionSeccion(doc, new Point3d(500100, 4600100, 0), new Point3d(500200, 4600100, 0), new SeccionConfig { Nombre = "S-2" });
@@ -243,7 +243,7 @@ public class VistasTests
                 g.Rows[2].Cells[0].Value = false;
                 g.CurrentCell = g.Rows[1].Cells[2];
                 g.BeginEdit(true);
-                g.EditingControl.Text = "0";
+                g.EditingControl.Text = "0.05";
                 Clic(d, "Generar vistas");
                 rechazos.Add(d.Visible && g.Rows[1].ErrorText.Length > 0);
                 g.EditingControl.Text = "5";

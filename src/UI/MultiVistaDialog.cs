@@ -258,20 +258,20 @@ public class MultiVistaDialog : Form
         finally { _enCascada = false; }
     }
 
-    // Buffers > 0. La grilla es editable, así que valida aparte: texto de error en la fila.
+    // Buffers >= 0,1 (el mínimo de la vista). La grilla es editable, así que valida aparte: texto de error en la fila.
     private void GridCellValidating(object? sender, DataGridViewCellValidatingEventArgs e)
     {
         if (e.ColumnIndex != 2) return;
         double v;
         string txt = (e.FormattedValue?.ToString() ?? "").Trim();
         if (double.TryParse(txt, System.Globalization.NumberStyles.Any,
-                System.Globalization.CultureInfo.CurrentCulture, out v) && v > 0)
+                System.Globalization.CultureInfo.CurrentCulture, out v) && v >= 0.1)
         {
             _grid.Rows[e.RowIndex].ErrorText = "";
             return;
         }
         _grid.Rows[e.RowIndex].ErrorText =
-            "El buffer tiene que ser un número mayor que cero.";
+            "El buffer tiene que ser un número mayor o igual a 0,1.";
         e.Cancel = true;
     }
 
@@ -284,7 +284,7 @@ public class MultiVistaDialog : Form
     {
         string txt = (_grid.Rows[fila].Cells[2].Value?.ToString() ?? "").Trim();
         return double.TryParse(txt, System.Globalization.NumberStyles.Any,
-                   System.Globalization.CultureInfo.CurrentCulture, out var v) && v > 0
+                   System.Globalization.CultureInfo.CurrentCulture, out var v) && v >= 0.1
             ? v
             : VistaSeccionConfig.Default.BufferAncho;
     }
@@ -454,7 +454,7 @@ public class MultiVistaDialog : Form
             return num;
         }
 
-        Etiqueta("", 0);
+        Etiqueta("Sentido:", 0);
         cmbSentido = new DarkComboBox
         {
             Dock = DockStyle.Fill,
@@ -465,11 +465,11 @@ public class MultiVistaDialog : Form
         cmbSentido.SelectedIndex = 0;
         tlp.Controls.Add(cmbSentido, 1, 0);
 
-        lblMaximo = Etiqueta("", 1);   // el texto depende del sentido: abajo
+        lblMaximo = Etiqueta("Máximo por fila:", 1);   // el texto depende del sentido: abajo
         var numMaximo = Num(1, 0, 1, 1, DisposicionVistas.Default.MaximoPorLinea);
-        Etiqueta("", 2);
+        Etiqueta("Separación entre vistas (m):", 2);
         var numSepVistas = Num(2, 2, 0, 1, (decimal)DisposicionVistas.Default.SeparacionEnLinea);
-        var lblSepLineas = Etiqueta("", 3);
+        var lblSepLineas = Etiqueta("Separación entre filas (m):", 3);
         var numSepLineas = Num(3, 2, 0, 1, (decimal)DisposicionVistas.Default.SeparacionEntreLineas);
 
         // El cambio de sentido solo cambia los rótulos; los valores no se tocan.
