@@ -140,6 +140,7 @@ namespace Autodesk.AutoCAD.ApplicationServices
         {
             if (_entrada is null) return Respuestas.Count > 0 ? Respuestas.Dequeue() : null;
             string? linea = null;
+            WinApp.DoEvents();   // lo diferido (BeginInvoke) corre antes de la línea siguiente, como en AutoCAD
             while (!_fin && !_entrada.TryTake(out linea, 20))
             {
                 WinApp.DoEvents();
