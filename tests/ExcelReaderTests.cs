@@ -106,11 +106,7 @@ public class ExcelReaderTests : IDisposable
     [Fact]
     public void PlantillaDeEjemplo_CargaSondeosPorEstadoConDatos()
     {
-        string ruta = Path.Combine(_carpeta, "plantilla.xlsx");
-        using (var s = typeof(PluginApp).Assembly.GetManifestResourceStream("SelraRix.PlantillaExcel.xlsx"))
-        using (var f = File.Create(ruta)) s.CopyTo(f);
-
-        ExcelReader.CargarEnEstado(ruta);
+        ExcelReader.CargarEnEstado(Soporte.Plantilla());
 
         Assert.InRange(PluginState.Sondeos.Count, 4, 6);
         Assert.Contains(PluginState.Sondeos, s => s.Grupo == "Completados");

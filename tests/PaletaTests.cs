@@ -37,13 +37,7 @@ public class PaletaTests
         var c = new Circle(Point3d.Origin, Vector3d.ZAxis, 1);
         btr.AppendEntity(c);
         tr.AddNewlyCreatedDBObject(c, true);
-        if (insertado)
-        {
-            var ms = (BlockTableRecord)tr.GetObject(bt[BlockTableRecord.ModelSpace], OpenMode.ForWrite);
-            var br = new BlockReference(Point3d.Origin, btr.ObjectId);
-            ms.AppendEntity(br);
-            tr.AddNewlyCreatedDBObject(br, true);
-        }
+        if (insertado) Soporte.Agregar(tr, db, new BlockReference(Point3d.Origin, btr.ObjectId));
         tr.Commit();
     }
 
@@ -57,8 +51,7 @@ public class PaletaTests
         string ruta = Soporte.ConectarPlantilla();
 
         Anfitrion.Ejecutar("SELRARIX");
-        var arbol = PluginApp.Paleta.Control.Controls.OfType<CollapsiblePanel>()
-            .Select(p => p.Content.Controls.OfType<TreeView>().Single()).Last();
+        var arbol = Soporte.Todos<TreeView>(PluginApp.Paleta.Control).Last();
         var todos = arbol.Nodes.Cast<TreeNode>().Single();
         Assert.Equal("Todos", todos.Text);
         Assert.Equal(GruposSondeo.Agrupar(PluginState.Sondeos).Select(g => g.Nombre), Textos(todos.Nodes));
@@ -96,7 +89,7 @@ public class PaletaTests
         Soporte.Dialogo<CambioProyectoDialog>(d =>
         {
             if (accion == AccionContenidoPrevio.Cancelar) { d.CancelButton.PerformClick(); return; }
-            foreach (var r in d.Controls.OfType<Panel>().SelectMany(p => p.Controls.OfType<RadioButton>()))
+            foreach (var r in Soporte.Todos<RadioButton>(d))
                 r.Checked = Equals(r.Tag, accion);
             ((Button)d.AcceptButton).PerformClick();
         });

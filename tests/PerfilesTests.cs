@@ -24,31 +24,6 @@ public class PerfilesTests
         return doc;
     }
 
-    /// <summary>Entidades de la definición de bloque (vacío si no existe).</summary>
-    private static List<Entity> Definicion(Document doc, string nombre)
-    {
-        var db = doc.Database;
-        using var tr = db.TransactionManager.StartTransaction();
-        var bt = (BlockTable)tr.GetObject(db.BlockTableId, OpenMode.ForRead);
-        if (!bt.Has(nombre)) return new List<Entity>();
-        return ((BlockTableRecord)tr.GetObject(bt[nombre], OpenMode.ForRead)).Cast<ObjectId>()
-            .Select(id => (Entity)tr.GetObject(id, OpenMode.ForRead)).ToList();
-    }
-
-    /// <summary>Referencias del espacio modelo: nombre de su bloque y posición.</summary>
-    private static List<(string Nombre, Point3d Posicion)> Referencias(Document doc)
-    {
-        var db = doc.Database;
-        using var tr = db.TransactionManager.StartTransaction();
-        var bt = (BlockTable)tr.GetObject(db.BlockTableId, OpenMode.ForRead);
-        return ((BlockTableRecord)tr.GetObject(bt[BlockTableRecord.ModelSpace], OpenMode.ForRead)).Cast<ObjectId>()
-            .Select(id => tr.GetObject(id, OpenMode.ForRead)).OfType<BlockReference>()
-            .Select(r => (r.Name, r.Position)).ToList();
-    }
-
-    private static List<string> Textos(List<Entity> entidades) =>
-        entidades.OfType<DBText>().Select(t => t.TextString).ToList();
-
     [Fact]
     public void TlDibujar_PerfilEnElPuntoYDespuesOtraReferencia()
     {
@@ -68,11 +43,11 @@ public class PerfilesTests
         Anfitrion.Ejecutar("TLDIBUJAR");
 
         Assert.Contains("Nueva referencia", Anfitrion.Salida);
-        Assert.Equal(new[] { (PerfilS01, new Point3d(10, 20, 0)), (PerfilS01, new Point3d(40, 20, 0)) }, Referencias(doc));
-        var def = Definicion(doc, PerfilS01);
-        var textos = Textos(def);
+        Assert.Equal(new[] { (PerfilS01, new Point3d(10, 20, 0)), (PerfilS01, new Point3d(40, 20, 0)) },
+            Soporte.Referencias(doc).Select(r => (r.Name, r.Position)));
+        var textos = Soporte.Textos(doc, PerfilS01);
         // 4 capas + la franja del agua + 4 barras, todas con relleno; eje, nivel, valores y labels.
-        Assert.Equal(9, def.OfType<Hatch>().Count());
+        Assert.Equal(9, Soporte.Entidades(doc, PerfilS01).OfType<Hatch>().Count());
         Assert.Contains("12.0", textos);
         Assert.Contains("3.20", textos);
         Assert.Contains("42", textos);
@@ -92,7 +67,7 @@ public class PerfilesTests
         var doc = Conectado(opciones);
         DrawingService.DibujarPerfil(doc, PluginState.Sondeos[0], Point3d.Origin, opciones, ModoBloque.Nuevo);
 
-        var textos = Textos(Definicion(doc, PerfilS01));
+        var textos = Soporte.Textos(doc, PerfilS01);
         Assert.Contains("S-01", textos);                     // la columna, siempre
         Assert.Equal(eje, textos.Contains("12.0"));
         Assert.Equal(nf, textos.Contains("3.20"));
@@ -106,7 +81,7 @@ public class PerfilesTests
     {
         var doc = Conectado(new PerfilOpciones());
         DocumentStore.GuardarExcluidos(doc, new[] { "S-02" });
-        Soporte.Dialogo<DrawProfileScopeDialog>(d => d.Controls.OfType<Button>().First(b => b.Text == "Dibujar").PerformClick());
+        Soporte.Dialogo<DrawProfileScopeDialog>(d => Soporte.Clic(d, "Dibujar"));
         using (var dlg = new DrawProfileScopeDialog(PluginState.Sondeos))
         {
             dlg.ShowDialog();
@@ -115,13 +90,13 @@ public class PerfilesTests
         Anfitrion.Responder("0,0");
         Anfitrion.Ejecutar("TLDIBUJARGRUPO");
 
-        var refs = Referencias(doc);
+        var refs = Soporte.Referencias(doc);
         Assert.Equal(6, PluginState.SondeosADibujar.Count);                          // "Todos", en el orden del diálogo
         Assert.Equal(PluginState.SondeosADibujar.Where(s => s.Nombre != "S-02").Select(s => NombreBloque.Perfil(s.Nombre)),
-            refs.Select(r => r.Nombre));
+            refs.Select(r => r.Name));
         var pos = new LayoutPosiciones(PerfilLayout.Default, PluginState.Opciones);
         double paso = pos.XTotalDer - pos.XTotalIzq + 1.0;
-        Assert.Equal(Enumerable.Range(0, 5).Select(i => Math.Round(i * paso, 9)), refs.Select(r => Math.Round(r.Posicion.X, 9)));
+        Assert.Equal(Enumerable.Range(0, 5).Select(i => Math.Round(i * paso, 9)), refs.Select(r => Math.Round(r.Position.X, 9)));
     }
 
     [Fact]
@@ -136,14 +111,14 @@ public class PerfilesTests
             Campo<CheckBox>("_chkEje").Checked = false;
             Campo<ComboBox>("_cmbGrafica1").SelectedItem = "N SPT";
             Campo<FlatNumericUpDown>("_numColumna").Value = 2m;
-            d.Controls.OfType<Button>().First(b => b.Text == "Guardar").PerformClick();
+            Soporte.Clic(d, "Guardar");
         });
         using (var dlg = new StyleProfileDialog()) dlg.ShowDialog();
 
-        var def = Definicion(doc, PerfilS01);
-        Assert.DoesNotContain("12.0", Textos(def));
-        Assert.Contains("N SPT", Textos(def));
-        var capa = def.OfType<Polyline>().First().GeometricExtents;
+        var textos = Soporte.Textos(doc, PerfilS01);
+        Assert.DoesNotContain("12.0", textos);
+        Assert.Contains("N SPT", textos);
+        var capa = Soporte.Entidades(doc, PerfilS01).OfType<Polyline>().First().GeometricExtents;
         Assert.Equal(2.0, capa.MaxPoint.X - capa.MinPoint.X, 6);
 
         var opciones = DocumentStore.LeerOpciones(doc.Database);
@@ -171,10 +146,10 @@ public class PerfilesTests
         Anfitrion.Ejecutar("TLACTUALIZARBD");
         Anfitrion.Ejecutar("TLACTUALIZARBD");                           // el ya marcado no se vuelve a marcar
 
-        var relleno = Definicion(doc, PerfilS01).OfType<Polyline>().First().GeometricExtents;
+        var relleno = Soporte.Entidades(doc, PerfilS01).OfType<Polyline>().First().GeometricExtents;
         Assert.Equal(-2.0, relleno.MinPoint.Y, 6);
         string marcado = "SelraRix_NA01_profile_S-05";
-        Assert.Equal(new[] { PerfilS01, marcado }, Referencias(doc).Select(r => r.Nombre));
-        Assert.Contains("SIN SOPORTE", Textos(Definicion(doc, marcado)));
+        Assert.Equal(new[] { PerfilS01, marcado }, Soporte.Referencias(doc).Select(r => r.Name));
+        Assert.Contains("SIN SOPORTE", Soporte.Textos(doc, marcado));
     }
 }

@@ -12,66 +12,30 @@ namespace SelraRix.Tests;
 [Collection("AutoCAD")]
 public class PlantaTests
 {
-    /// <summary>Edit Location: el diálogo, con sus valores o los que fije <paramref name="cambiar"/>.</summary>
-    private static void Ubicar(Action<UbicacionDialog> cambiar = null)
-    {
-        Soporte.Dialogo<UbicacionDialog>(d =>
-        {
-            cambiar?.Invoke(d);
-            d.AcceptButton.PerformClick();
-        });
-        using var dlg = new UbicacionDialog();
-        dlg.ShowDialog();
-    }
-
     /// <summary>Piezas de la definición de un bloque, descritas; null si no existe.</summary>
-    private static List<string> Piezas(Document doc, string bloque)
-    {
-        using var tr = doc.Database.TransactionManager.StartTransaction();
-        var bt = (BlockTable)tr.GetObject(doc.Database.BlockTableId, OpenMode.ForRead);
-        if (!bt.Has(bloque)) return null;
-        var r = new List<string>();
-        foreach (ObjectId id in (BlockTableRecord)tr.GetObject(bt[bloque], OpenMode.ForRead))
-            r.Add(tr.GetObject(id, OpenMode.ForRead) switch
-            {
-                DBText t => "texto " + t.TextString,
-                Circle c => $"círculo {c.Radius:0.##}",
-                Hatch h => $"hatch {h.PatternName} {h.Color.Red},{h.Color.Green},{h.Color.Blue}",
-                var e => e.GetType().Name,
-            });
-        tr.Commit();
-        return r;
-    }
+    private static List<string> Piezas(Document doc, string bloque) =>
+        Soporte.Entidades(doc, bloque)?.ConvertAll(e => e switch
+        {
+            DBText t => "texto " + t.TextString,
+            Circle c => $"círculo {c.Radius:0.##}",
+            Hatch h => $"hatch {h.PatternName} {h.Color.Red},{h.Color.Green},{h.Color.Blue}",
+            _ => e.GetType().Name,
+        });
 
     /// <summary>Textos de un bloque, fila a fila de arriba abajo.</summary>
-    private static List<string[]> Filas(Document doc, string bloque)
-    {
-        using var tr = doc.Database.TransactionManager.StartTransaction();
-        var bt = (BlockTable)tr.GetObject(doc.Database.BlockTableId, OpenMode.ForRead);
-        var textos = ((BlockTableRecord)tr.GetObject(bt[bloque], OpenMode.ForRead)).Cast<ObjectId>()
-            .Select(id => tr.GetObject(id, OpenMode.ForRead)).OfType<DBText>().ToList();
-        tr.Commit();
-        return textos.GroupBy(t => Math.Round(t.Position.Y, 6)).OrderByDescending(g => g.Key)
+    private static List<string[]> Filas(Document doc, string bloque) =>
+        Soporte.Entidades(doc, bloque).OfType<DBText>().GroupBy(t => Math.Round(t.Position.Y, 6)).OrderByDescending(g => g.Key)
             .Select(g => g.OrderBy(t => t.Position.X).Select(t => t.TextString).ToArray()).ToList();
-    }
 
-    private static List<Point3d> Referencias(Document doc, string bloque)
-    {
-        using var tr = doc.Database.TransactionManager.StartTransaction();
-        var bt = (BlockTable)tr.GetObject(doc.Database.BlockTableId, OpenMode.ForRead);
-        var ms = (BlockTableRecord)tr.GetObject(bt[BlockTableRecord.ModelSpace], OpenMode.ForRead);
-        var r = ms.Cast<ObjectId>().Select(id => tr.GetObject(id, OpenMode.ForRead)).OfType<BlockReference>()
-            .Where(b => b.Name == bloque).Select(b => b.Position).ToList();
-        tr.Commit();
-        return r;
-    }
+    private static List<Point3d> Referencias(Document doc, string bloque) =>
+        Soporte.Referencias(doc).Where(b => b.Name == bloque).Select(b => b.Position).ToList();
 
     [Fact]
     public void EditLocation_PuntoPorSondeoConCoordenadas_RedibujaAlCambiar_YAvisaSinCoordenadas()
     {
         var doc = Soporte.Arrancar();
         Soporte.ConectarPlantilla();
-        Ubicar();
+        Soporte.Ubicar();
 
         Assert.Equal(new[] { new Point3d(500120, 4600080, 0) }, Referencias(doc, NombreBloque.Punto("S-01")));
         Assert.Single(Referencias(doc, NombreBloque.Punto("S-05")));
@@ -79,7 +43,7 @@ public class PlantaTests
         Assert.Contains("Sin coordenadas, no se ubican: S-06.", Anfitrion.Salida);
         Assert.Equal(new[] { "círculo 0.75", "texto S-01" }, Piezas(doc, NombreBloque.Punto("S-01")).Where(p => p.StartsWith("c") || p.StartsWith("t")));
 
-        Ubicar(d =>
+        Soporte.Ubicar(d =>
         {
             d.Controls.OfType<FlatNumericUpDown>().First().Value = 2;
             d.Controls.OfType<CheckBox>().Single().Checked = true;
@@ -97,7 +61,7 @@ public class PlantaTests
     {
         var doc = Soporte.Arrancar();
         Soporte.ConectarPlantilla();
-        Ubicar();
+        Soporte.Ubicar();
 
         Soporte.Dialogo<GrupoEstiloDialog>(d => d.AcceptButton.PerformClick());
         using (var dlg = new GrupoEstiloDialog(new EstiloGrupo { Grupo = "Completados", ColorPorDefecto = false, R = 200, G = 10, B = 5, Simbolo = SimboloPunto.Cuadrado }))
@@ -121,7 +85,7 @@ public class PlantaTests
         var doc = Soporte.Arrancar();
         Anfitrion.Ejecutar("SELRARIX");
         string ruta = Soporte.ConectarPlantilla();
-        Ubicar();
+        Soporte.Ubicar();
         Anfitrion.Responder("0,0");
         Anfitrion.Ejecutar("TLTABLACOORD");
 
@@ -143,7 +107,7 @@ public class PlantaTests
     {
         var doc = Soporte.Arrancar();
         Soporte.ConectarPlantilla();
-        Ubicar();
+        Soporte.Ubicar();
         // En otro orden en el libro: la tabla sigue la progresiva (recta del primero al último: S-01 → S-03).
         var s = PluginState.Sondeos;
         PluginState.Sondeos = new List<Sondeo> { s[0], s[3], s[1], s[4], s[2], s[5] };

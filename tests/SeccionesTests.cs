@@ -14,13 +14,6 @@ public class SeccionesTests
     private static ObjectId Linea(Document doc, string nombre) =>
         DrawingService.CrearDefinicionSeccion(doc, Point3d.Origin, new Point3d(10, 0, 0), new SeccionConfig { Nombre = nombre });
 
-    private static ObjectId Agregar(Transaction tr, Database db, Entity e)
-    {
-        ((BlockTableRecord)tr.GetObject(SymbolUtilityServices.GetBlockModelSpaceId(db), OpenMode.ForWrite)).AppendEntity(e);
-        tr.AddNewlyCreatedDBObject(e, true);
-        return e.ObjectId;
-    }
-
     private static Polyline Plana(double y, short color = 256)
     {
         var pl = new Polyline { ColorIndex = color };
@@ -28,8 +21,6 @@ public class SeccionesTests
         pl.AddVertexAt(1, new Point2d(10, y), 0, 0, 0);
         return pl;
     }
-
-    private static string H(ObjectId id) => id.Handle.ToString();
 
     private static T Abrir<T>(Document doc, ObjectId id) where T : DBObject
     {
@@ -44,8 +35,8 @@ public class SeccionesTests
         return SeccionStore.Enumerar(tr, doc.Database).ToDictionary(l => l.Id, l =>
         {
             var br = (BlockReference)tr.GetObject(l.Id, OpenMode.ForRead);
-            var piezas = ((BlockTableRecord)tr.GetObject(br.BlockTableRecord, OpenMode.ForRead)).Cast<ObjectId>()
-                .Select(p => tr.GetObject(p, OpenMode.ForRead) is DBText t ? $"{t.TextString} {t.Height:0.##}" : p.ObjectClass.Name);
+            var piezas = Soporte.Entidades(doc, br.Name)
+                .Select(e => e is DBText t ? $"{t.TextString} {t.Height:0.##}" : e.ObjectId.ObjectClass.Name);
             return (l.Config.Nombre, br.Layer, string.Join(", ", piezas));
         });
     }
@@ -88,9 +79,9 @@ public class SeccionesTests
         {
             d.Controls.OfType<TextBox>().First().Text = "Eje B";
             d.Controls.OfType<FlatNumericUpDown>().First().Value = 5;
-            d.Controls.OfType<Button>().First(b => b.Text == "Guardar").PerformClick();
+            Soporte.Clic(d, "Guardar");
         });
-        Anfitrion.Responder(H(id));
+        Anfitrion.Responder(Soporte.H(id));
         Anfitrion.Ejecutar("TLSECCIONEDITAR");
         Assert.Equal(("Eje B", "TL-Secciones", "AcDbPolyline, AcDbSolid, AcDbSolid, Eje B 5"), Lineas(doc)[id]);
 
@@ -100,7 +91,7 @@ public class SeccionesTests
             punto = PuntoReferenciaStore.Crear(tr, doc.Database, new Point3d(1, 1, 0), 0, "");
             tr.Commit();
         }
-        Anfitrion.Responder(H(punto));
+        Anfitrion.Responder(Soporte.H(punto));
         Anfitrion.Ejecutar("TLSECCIONEDITAR");
         Assert.Contains("no es una línea ni una vista de sección", Anfitrion.Salida);
     }
@@ -117,11 +108,11 @@ public class SeccionesTests
             return (new Point2d(Math.Round(a.X, 6), Math.Round(a.Y, 6)), new Point2d(Math.Round(b.X, 6), Math.Round(b.Y, 6)));
         }
 
-        Anfitrion.Responder(H(id), "2", "0,20");
+        Anfitrion.Responder(Soporte.H(id), "2", "0,20");
         Anfitrion.Ejecutar("GRIPS");
         Assert.Equal((new Point2d(0, 0), new Point2d(0, 20)), Extremos());
 
-        Anfitrion.Responder(H(id), "1", "5,10");
+        Anfitrion.Responder(Soporte.H(id), "1", "5,10");
         Anfitrion.Ejecutar("GRIPS");
         Assert.Equal((new Point2d(5, 0), new Point2d(5, 20)), Extremos());
     }
@@ -146,7 +137,7 @@ public class SeccionesTests
             var textos = d.Controls.OfType<TextBox>().ToList();
             textos[0].Text = "PR-9";
             textos[1].Text = 99.25.ToString(System.Globalization.CultureInfo.CurrentCulture);
-            d.Controls.OfType<Button>().First(b => b.Text == "Guardar").PerformClick();
+            Soporte.Clic(d, "Guardar");
         });
         using (var dlg = new PuntoReferenciaDialog(pts[1].Id, pts[1].Rotulo, pts[1].Cota)) dlg.ShowDialog();
         Assert.Equal(("PR-9", 99.25), (Puntos()[1].Rotulo, Puntos()[1].Cota));
@@ -159,13 +150,13 @@ public class SeccionesTests
         ObjectId c1, c2, c3, variable;
         using (var tr = doc.Database.TransactionManager.StartTransaction())
         {
-            c1 = Agregar(tr, doc.Database, Plana(0));
-            c2 = Agregar(tr, doc.Database, Plana(5));
-            c3 = Agregar(tr, doc.Database, Plana(10, 3));
-            variable = Agregar(tr, doc.Database, new Line(new Point3d(0, 20, 0), new Point3d(10, 20, 3)));
+            c1 = Soporte.Agregar(tr, doc.Database, Plana(0));
+            c2 = Soporte.Agregar(tr, doc.Database, Plana(5));
+            c3 = Soporte.Agregar(tr, doc.Database, Plana(10, 3));
+            variable = Soporte.Agregar(tr, doc.Database, new Line(new Point3d(0, 20, 0), new Point3d(10, 20, 3)));
             tr.Commit();
         }
-        Anfitrion.Responder("100", "Subir", "2", "Si", H(c1), "Saltar", H(c2), H(variable), H(c3), "Deshacer", "^C");
+        Anfitrion.Responder("100", "Subir", "2", "Si", Soporte.H(c1), "Saltar", Soporte.H(c2), Soporte.H(variable), Soporte.H(c3), "Deshacer", "^C");
         Anfitrion.Ejecutar("TLCOTACURVAS");
         Assert.Contains("ya tiene cotas variables", Anfitrion.Salida);
         var curvas = new[] { c1, c2, c3 }.Select(c => Abrir<Polyline>(doc, c)).Select(p => (p.Elevation, p.ColorIndex));
@@ -179,11 +170,11 @@ public class SeccionesTests
         var doc = Soporte.Arrancar();
         ObjectId borrada = Linea(doc, "B");
         using var tr = doc.Database.TransactionManager.StartTransaction();
-        ObjectId suelta = Agregar(tr, doc.Database, Plana(0));
+        ObjectId suelta = Soporte.Agregar(tr, doc.Database, Plana(0));
         SeccionStore.AsegurarCapa(tr, doc.Database);
         var vieja = Plana(3);
         vieja.Layer = "TL-Secciones";
-        Agregar(tr, doc.Database, vieja);
+        Soporte.Agregar(tr, doc.Database, vieja);
         vieja.CreateExtensionDictionary();
         ObjectId punto = PuntoReferenciaStore.Crear(tr, doc.Database, new Point3d(1, 1, 0), 0, "");
         tr.GetObject(borrada, OpenMode.ForWrite).Erase();

@@ -11,13 +11,6 @@ namespace SelraRix.Tests;
 [Collection("AutoCAD")]
 public class VistasTests
 {
-    private static string H(ObjectId id) => id.Handle.ToString();
-
-    private static IEnumerable<T> Todos<T>(Control c) where T : Control =>
-        c.Controls.Cast<Control>().SelectMany(h => (h is T t ? new[] { t } : new T[0]).Concat(Todos<T>(h)));
-
-    private static void Clic(Control c, string texto) => Todos<Button>(c).First(b => b.Text == texto).PerformClick();
-
     /// <summary>
     /// Plantilla conectada con sus sondeos ubicados en planta; curvas de nivel que cruzan la sección (dos polilíneas y
     /// una línea en "Curvas", una polilínea en "Otra"); PR-1 a 6 m de la línea y PR-2 a 72 m; la línea S-1, que pasa
@@ -27,8 +20,7 @@ public class VistasTests
     {
         var doc = Soporte.Arrancar();
         Soporte.ConectarPlantilla();
-        Soporte.Dialogo<UbicacionDialog>(d => d.AcceptButton.PerformClick());
-        using (var dlg = new UbicacionDialog()) dlg.ShowDialog();
+        Soporte.Ubicar();
         var db = doc.Database;
         using (var tr = db.TransactionManager.StartTransaction())
         {
@@ -46,16 +38,12 @@ public class VistasTests
                 pl.AddVertexAt(1, new Point2d(x, 4600400), 0, 0, 0);
                 return pl;
             }
-            var ms = (BlockTableRecord)tr.GetObject(SymbolUtilityServices.GetBlockModelSpaceId(db), OpenMode.ForWrite);
             foreach (Entity e in new Entity[]
             {
                 Curva(500150, 105, "Curvas"), Curva(500350, 102, "Curvas"), Curva(500200, 50, "Otra"),
                 new Line(new Point3d(500250, 4600000, 103.5), new Point3d(500250, 4600400, 103.5)) { Layer = "Curvas" },
             })
-            {
-                ms.AppendEntity(e);
-                tr.AddNewlyCreatedDBObject(e, true);
-            }
+                Soporte.Agregar(tr, db, e);
             PuntoReferenciaStore.Crear(tr, db, new Point3d(500230, 4600160, 0), 106, "PR-1");
             PuntoReferenciaStore.Crear(tr, db, new Point3d(500230, 4600260, 0), 99, "PR-2");
             tr.Commit();
@@ -64,19 +52,9 @@ public class VistasTests
             new Point3d(500390, 4600295, 0), new SeccionConfig { Nombre = "S-1" }));
     }
 
-    private static List<T> Piezas<T>(Document doc, string bloque) where T : Entity
-    {
-        using var tr = doc.Database.TransactionManager.StartTransaction();
-        var bt = (BlockTable)tr.GetObject(doc.Database.BlockTableId, OpenMode.ForRead);
-        return ((BlockTableRecord)tr.GetObject(bt[bloque], OpenMode.ForRead)).Cast<ObjectId>()
-            .Select(id => tr.GetObject(id, OpenMode.ForRead)).OfType<T>().ToList();
-    }
-
-    private static List<string> Textos(Document doc, string bloque) => Piezas<DBText>(doc, bloque).ConvertAll(t => t.TextString);
-
     /// <summary>Nombres de sondeo y rótulos de puntos de referencia dibujados en la vista.</summary>
     private static string Dentro(Document doc, string bloque) =>
-        string.Join(" ", Textos(doc, bloque).Where(t => t.StartsWith("S-0") || t.StartsWith("PR")));
+        string.Join(" ", Soporte.Textos(doc, bloque).Where(t => t.StartsWith("S-0") || t.StartsWith("PR")));
 
     private static VistaSeccionConfig Config(Document doc, string bloque)
     {
@@ -84,31 +62,26 @@ public class VistasTests
         return VistaSeccionStore.Leer(tr, ((BlockTable)tr.GetObject(doc.Database.BlockTableId, OpenMode.ForRead))[bloque]);
     }
 
-    private static BlockReference Vista(Document doc, string bloque)
-    {
-        using var tr = doc.Database.TransactionManager.StartTransaction();
-        var ms = (BlockTableRecord)tr.GetObject(SymbolUtilityServices.GetBlockModelSpaceId(doc.Database), OpenMode.ForRead);
-        return ms.Cast<ObjectId>().Select(id => tr.GetObject(id, OpenMode.ForRead)).OfType<BlockReference>().Single(b => b.Name == bloque);
-    }
+    private static BlockReference Vista(Document doc, string bloque) => Soporte.Referencias(doc).Single(b => b.Name == bloque);
 
     [Fact]
     public void VistaSeccion_DibujaLoQueTomaElBuffer_ElDialogoLoCambia_AvisaLaSegunda_YRechazaLoQueNoEsLinea()
     {
         var (doc, linea) = Preparar();
-        string bloque = NombreBloque.Seccion(H(linea), 1);
+        string bloque = NombreBloque.Seccion(Soporte.H(linea), 1);
         List<string> alCrear = null;
         var listas = new List<string>();
         Soporte.Dialogo<SeccionDialog>(d =>
         {
-            alCrear = Textos(doc, bloque);
+            alCrear = Soporte.Textos(doc, bloque);
             listas.Add(Dentro(doc, bloque));
-            string Listas() => string.Join(" ", Todos<ListBox>(d).SelectMany(l => l.Items.Cast<object>()).Select(o => o.ToString().Split(' ')[0]));
+            string Listas() => string.Join(" ", Soporte.Todos<ListBox>(d).SelectMany(l => l.Items.Cast<object>()).Select(o => o.ToString().Split(' ')[0]));
             listas.Add(Listas());
-            Todos<FlatNumericUpDown>(d).Single(n => n.Minimum == 0.1m).Value = 5;
+            Soporte.Todos<FlatNumericUpDown>(d).Single(n => n.Minimum == 0.1m).Value = 5;
             listas.Add(Listas());
-            Clic(d, "Guardar");
+            Soporte.Clic(d, "Guardar");
         });
-        Anfitrion.Responder(H(linea), "1000,2000");
+        Anfitrion.Responder(Soporte.H(linea), "1000,2000");
         Anfitrion.Ejecutar("TLVISTASECCION");
 
         // Grilla automática: de 83.1 (fondo de S-05) a 106 (PR-1), redondeada a 2 m y uno más a cada lado; abscisas
@@ -125,12 +98,12 @@ public class VistasTests
         Assert.Equal(new Point3d(1000, 2000, 0), Vista(doc, bloque).Position);
 
         Soporte.Dialogo<SeccionDialog>(d => d.CancelButton.PerformClick());
-        Anfitrion.Responder(H(linea), "0,0");
+        Anfitrion.Responder(Soporte.H(linea), "0,0");
         Anfitrion.Ejecutar("TLVISTASECCION");
         Assert.Contains("esta línea tiene ahora 2 vistas", Anfitrion.Salida);
 
         using (var tr = doc.Database.TransactionManager.StartTransaction())
-            Anfitrion.Responder(H(PuntoReferenciaStore.Enumerar(tr, doc.Database).First().Id));
+            Anfitrion.Responder(Soporte.H(PuntoReferenciaStore.Enumerar(tr, doc.Database).First().Id));
         Anfitrion.Ejecutar("TLVISTASECCION");
         Assert.Contains("no es una línea de sección de SelraRix", Anfitrion.Salida);
 
@@ -148,39 +121,39 @@ public class VistasTests
         ObjectId vista = Vista(doc, bloque).ObjectId;
         Soporte.Dialogo<SeccionDialog>(d =>
         {
-            Todos<TextBox>(d).First(t => t.Text == "S-1" && !t.ReadOnly).Text = "Corte A";
-            Todos<DarkComboBox>(d).Single().SelectedIndex = 1;   // Sección 1:200: grilla de 10 × 5 m
-            Todos<RadioButton>(d).First(r => r.Text.StartsWith("Manual")).Checked = true;
-            var cotas = Todos<FlatNumericUpDown>(d).Where(n => n.Minimum == -100000m).ToList();
+            Soporte.Todos<TextBox>(d).First(t => t.Text == "S-1" && !t.ReadOnly).Text = "Corte A";
+            Soporte.Todos<DarkComboBox>(d).Single().SelectedIndex = 1;   // Sección 1:200: grilla de 10 × 5 m
+            Soporte.Todos<RadioButton>(d).First(r => r.Text.StartsWith("Manual")).Checked = true;
+            var cotas = Soporte.Todos<FlatNumericUpDown>(d).Where(n => n.Minimum == -100000m).ToList();
             cotas[0].Value = 110;
             cotas[1].Value = 90;
             Soporte.Dialogo<SuperficieDialog>(s =>
             {
-                Todos<TextBox>(s).First().Text = "Terreno";
+                Soporte.Todos<TextBox>(s).First().Text = "Terreno";
                 Soporte.Dialogo<CapaPickerDialog>(c =>
                 {
-                    Todos<TextBox>(c).Single().Text = "Curv";
+                    Soporte.Todos<TextBox>(c).Single().Text = "Curv";
                     c.AcceptButton.PerformClick();
                 });
-                Clic(s, "…");
+                Soporte.Clic(s, "…");
                 s.AcceptButton.PerformClick();
             });
-            Todos<DarkTabControl>(d).Single().SelectedIndex = 2;   // Superficies
-            Clic(d, "Agregar");
-            Clic(d, "Guardar");
+            Soporte.Todos<DarkTabControl>(d).Single().SelectedIndex = 2;   // Superficies
+            Soporte.Clic(d, "Agregar");
+            Soporte.Clic(d, "Guardar");
         });
-        Anfitrion.Responder(H(vista));
+        Anfitrion.Responder(Soporte.H(vista));
         Anfitrion.Ejecutar("TLSECCIONEDITAR");
 
         var cfg = Config(doc, bloque);
         Assert.Equal(("Corte A", "Sección 1:200", true, 110.0, 90.0), (cfg.Nombre, cfg.Estilo, cfg.ElevacionManual, cfg.CotaSuperior, cfg.CotaInferior));
         Assert.Equal(("Terreno", "Curvas", null), (cfg.Superficies.Single().Nombre, cfg.Superficies.Single().CapaPrincipal, cfg.Superficies.Single().CapaSecundaria));
-        var textos = Textos(doc, bloque);
+        var textos = Soporte.Textos(doc, bloque);
         Assert.Equal(new[] { "90", "95", "100", "105", "110" }, textos.Take(5));
         Assert.Contains("Corte A", textos);
         Assert.Contains("Terreno", textos);
         // La superficie pasa por los cruces con las curvas de "Curvas" (no la de "Otra"): abscisa y cota − 90.
-        var sup = Piezas<Polyline>(doc, bloque).Last();
+        var sup = Soporte.Entidades(doc, bloque).OfType<Polyline>().Last();
         Assert.Equal(new[] { (63.816, 15.0), (191.449, 13.5), (319.082, 12.0) },
             Enumerable.Range(0, sup.NumberOfVertices).Select(i => (Math.Round(sup.GetPoint2dAt(i).X, 3), Math.Round(sup.GetPoint2dAt(i).Y, 3))));
 
@@ -190,7 +163,7 @@ public class VistasTests
             tr.Commit();
         }
         Assert.True(DrawingService.ResolverLineaDeVista(doc.Database, bloque).IsNull);
-        Anfitrion.Responder(H(vista));
+        Anfitrion.Responder(Soporte.H(vista));
         Anfitrion.Ejecutar("TLSECCIONEDITAR");
         Assert.Contains("Esta vista de sección ya no tiene su línea de sección", Anfitrion.Salida);
     }
@@ -203,18 +176,18 @@ public class VistasTests
         string v2 = DrawingService.CrearVistaSeccion(doc, linea, new Point3d(0, -100, 0));
         Soporte.Dialogo<SeccionDialog>(d =>
         {
-            Soporte.Dialogo<EstiloDialog>(e => Clic(e, "Guardar"));
-            Clic(d, "Nuevo");
-            Soporte.Dialogo<EstiloDialog>(e => Clic(e, "Guardar"));
-            Clic(d, "Copiar");
-            Todos<DarkComboBox>(d).Single().SelectedIndex = 0;
+            Soporte.Dialogo<EstiloDialog>(e => Soporte.Clic(e, "Guardar"));
+            Soporte.Clic(d, "Nuevo");
+            Soporte.Dialogo<EstiloDialog>(e => Soporte.Clic(e, "Guardar"));
+            Soporte.Clic(d, "Copiar");
+            Soporte.Todos<DarkComboBox>(d).Single().SelectedIndex = 0;
             Soporte.Dialogo<EstiloDialog>(e =>
             {
-                Todos<TextBox>(e).First(t => t.Text == "Sección 1:100").Text = "Mi estilo";
-                Todos<FlatNumericUpDown>(e).First().Value = 2;   // exageración vertical
-                Clic(e, "Guardar");
+                Soporte.Todos<TextBox>(e).First(t => t.Text == "Sección 1:100").Text = "Mi estilo";
+                Soporte.Todos<FlatNumericUpDown>(e).First().Value = 2;   // exageración vertical
+                Soporte.Clic(e, "Guardar");
             });
-            Clic(d, "Editar…");
+            Soporte.Clic(d, "Editar…");
             d.CancelButton.PerformClick();
         });
         using (var dlg = new SeccionDialog(v1)) dlg.ShowDialog();
@@ -224,7 +197,7 @@ public class VistasTests
         foreach (string v in new[] { v1, v2 })
         {
             Assert.Equal(("Mi estilo", 2.0), (Config(doc, v).Estilo, Config(doc, v).Tamanos.EscalaVertical));
-            Assert.Contains("Escala 1H:2V", Textos(doc, v));
+            Assert.Contains("Escala 1H:2V", Soporte.Textos(doc, v));
         }
     }
 
@@ -239,22 +212,22 @@ public class VistasTests
         {
             Soporte.Dialogo<MultiVistaDialog>(d =>
             {
-                var g = Todos<DataGridView>(d).Single();
+                var g = Soporte.Todos<DataGridView>(d).Single();
                 g.Rows[2].Cells[0].Value = false;
                 g.CurrentCell = g.Rows[1].Cells[2];
                 g.BeginEdit(true);
                 g.EditingControl.Text = "0.05";
-                Clic(d, "Generar vistas");
+                Soporte.Clic(d, "Generar vistas");
                 rechazos.Add(d.Visible && g.Rows[1].ErrorText.Length > 0);
                 g.EditingControl.Text = "5";
                 g.EndEdit();
                 g.Rows[3].Cells[2].Value = "30";
-                Todos<DarkComboBox>(d).Single().SelectedIndex = sentido;
-                Clic(d, "Generar vistas");
+                Soporte.Todos<DarkComboBox>(d).Single().SelectedIndex = sentido;
+                Soporte.Clic(d, "Generar vistas");
             });
             Anfitrion.Responder(origen);
             Anfitrion.Ejecutar("TLMULTIVISTA");
-            string b1 = NombreBloque.Seccion(H(l1), n), b3 = NombreBloque.Seccion(H(l3), n);
+            string b1 = NombreBloque.Seccion(Soporte.H(l1), n), b3 = NombreBloque.Seccion(Soporte.H(l3), n);
             Assert.Equal((5.0, 30.0), (Config(doc, b1).BufferAncho, Config(doc, b3).BufferAncho));
             return (Vista(doc, b1).GeometricExtents, Vista(doc, b3).GeometricExtents);
         }
