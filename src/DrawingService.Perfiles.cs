@@ -143,18 +143,8 @@ public static partial class DrawingService
     /// <summary>Vuelve a dibujar cada vista de sección con su propia configuración (issue 9).</summary>
     private static int RedibujarVistasDeSeccion(Document doc)
     {
-        var db = doc.Database;
-        var vistas = new List<(string Nombre, VistaSeccionConfig Config)>();
-        using (var tr = db.TransactionManager.StartTransaction())
-        {
-            foreach (ObjectId id in (BlockTable)tr.GetObject(db.BlockTableId, OpenMode.ForRead))
-            {
-                string nombre = ((BlockTableRecord)tr.GetObject(id, OpenMode.ForRead)).Name;
-                if (NombreBloque.Analizar(nombre) is not { Tipo: NombreBloque.TipoSeccion, SinSoporte: false }) continue;
-                if (VistaSeccionStore.Leer(tr, id) is { } cfg) vistas.Add((nombre, cfg));
-            }
-            tr.Commit();
-        }
+        var vistas = ConfigsDeVistas(doc.Database)
+            .Where(v => NombreBloque.Analizar(v.Bloque)?.SinSoporte == false).ToList();
         foreach (var (nombre, cfg) in vistas)
             GuardarConfigYRedibujarVista(doc, nombre, cfg);
         return vistas.Count;

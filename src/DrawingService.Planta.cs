@@ -25,13 +25,7 @@ public static partial class DrawingService
     /// </summary>
     public static void ActualizarPuntosSiExisten(Document doc, ref int total)
     {
-        bool hayPuntos;
-        using (var tr = doc.Database.TransactionManager.StartTransaction())
-        {
-            hayPuntos = SondeosUbicadosEnPlanta(tr, doc.Database).Count > 0;
-            tr.Commit();
-        }
-        if (hayPuntos) total += DibujarPuntosPlanta(doc, _ => true);
+        if (SondeosUbicadosEnPlanta(doc.Database).Count > 0) total += DibujarPuntosPlanta(doc, _ => true);
     }
 
     /// <summary>Nombres (tal cual en el Excel) de los sondeos con su punto insertado en planta.</summary>
@@ -48,15 +42,19 @@ public static partial class DrawingService
         return ubicados;
     }
 
+    /// <summary>Lo mismo, en una transacción propia.</summary>
+    private static HashSet<string> SondeosUbicadosEnPlanta(Database db)
+    {
+        using var tr = db.TransactionManager.StartTransaction();
+        var ubicados = SondeosUbicadosEnPlanta(tr, db);
+        tr.Commit();
+        return ubicados;
+    }
+
     /// <summary>Vuelve a trazar los puntos ya ubicados de un grupo, con su color y símbolo actuales.</summary>
     public static void RedibujarPuntosDeGrupo(Document doc, string grupo)
     {
-        HashSet<string> ubicados;
-        using (var tr = doc.Database.TransactionManager.StartTransaction())
-        {
-            ubicados = SondeosUbicadosEnPlanta(tr, doc.Database);
-            tr.Commit();
-        }
+        var ubicados = SondeosUbicadosEnPlanta(doc.Database);
         DibujarPuntosPlanta(doc, s => ubicados.Contains(s.Nombre)
             && string.Equals(s.Grupo, grupo, StringComparison.OrdinalIgnoreCase));
         doc.Editor.Regen();
@@ -89,7 +87,7 @@ public static partial class DrawingService
 
             var posicion = new Point3d(este, norte, 0);
             var refs = ReferenciasPlanta(tr, defId);
-            if (refs.Count == 0) InsertarEnPlanta(tr, db, defId, posicion);
+            if (refs.Count == 0) BloqueBuilder.InsertarEnModelo(tr, db, defId, posicion);
             foreach (var id in refs)
                 ((BlockReference)tr.GetObject(id, OpenMode.ForWrite)).Position = posicion;
             n++;
@@ -129,7 +127,7 @@ public static partial class DrawingService
             throw new InvalidOperationException("no hay sondeos ubicados en planta; ubicalos con Edit Location.");
         var defId = RehacerBloquePlanta(tr, db, NombreBloque.TablaCoordenadas(),
             btr => DibujarFilasCoordenadas(tr, db, btr, alto));
-        InsertarEnPlanta(tr, db, defId, punto.TransformBy(doc.Editor.CurrentUserCoordinateSystem));
+        BloqueBuilder.InsertarEnModelo(tr, db, defId, punto.TransformBy(doc.Editor.CurrentUserCoordinateSystem));
         tr.Commit();
     }
 
@@ -137,13 +135,8 @@ public static partial class DrawingService
     {
         var db = doc.Database;
         double alto = ConfigPlanta(db).AltoTextoCoordenadas;
-        using var tr = db.TransactionManager.StartTransaction();
-        var bt = (BlockTable)tr.GetObject(db.BlockTableId, OpenMode.ForRead);
-        if (!bt.Has(NombreBloque.TablaCoordenadas())) return;
-        RehacerBloquePlanta(tr, db, NombreBloque.TablaCoordenadas(),
-            btr => DibujarFilasCoordenadas(tr, db, btr, alto));
-        tr.Commit();
-        total++;
+        RehacerSiExiste(db, NombreBloque.TablaCoordenadas(),
+            (tr, btr) => DibujarFilasCoordenadas(tr, db, btr, alto), ref total);
     }
 
     /// <summary>
@@ -180,18 +173,12 @@ public static partial class DrawingService
         double ancho = anchos.Sum();
         var styles = TextStyleManager.Registrar(tr, db);
 
-        void Add(Entity e)
-        {
-            btr.AppendEntity(e);
-            tr.AddNewlyCreatedDBObject(e, true);
-        }
-
         for (int f = 0; f <= filas.Count; f++)
-            Add(new Line(new Point3d(0, -f * altoFila, 0), new Point3d(ancho, -f * altoFila, 0)));
+            Agregar(tr, btr, new Line(new Point3d(0, -f * altoFila, 0), new Point3d(ancho, -f * altoFila, 0)));
         double x = 0;
         for (int c = 0; c <= anchos.Length; c++)
         {
-            Add(new Line(new Point3d(x, 0, 0), new Point3d(x, -filas.Count * altoFila, 0)));
+            Agregar(tr, btr, new Line(new Point3d(x, 0, 0), new Point3d(x, -filas.Count * altoFila, 0)));
             if (c < anchos.Length) x += anchos[c];
         }
 
@@ -200,7 +187,7 @@ public static partial class DrawingService
             x = 0;
             for (int c = 0; c < anchos.Length; c++)
             {
-                Add(new DBText
+                Agregar(tr, btr, new DBText
                 {
                     TextString = filas[f][c],
                     Height = alto,
@@ -220,7 +207,7 @@ public static partial class DrawingService
         using var tr = db.TransactionManager.StartTransaction();
         var defId = RehacerBloquePlanta(tr, db, NombreBloque.Leyenda(),
             btr => DibujarMuestrasMateriales(tr, db, btr, alcance));
-        InsertarEnPlanta(tr, db, defId, punto.TransformBy(doc.Editor.CurrentUserCoordinateSystem));
+        BloqueBuilder.InsertarEnModelo(tr, db, defId, punto.TransformBy(doc.Editor.CurrentUserCoordinateSystem));
         tr.Commit();
     }
 
@@ -232,13 +219,8 @@ public static partial class DrawingService
     public static void ActualizarLeyendaSiExiste(Document doc, ref int total)
     {
         var db = doc.Database;
-        using var tr = db.TransactionManager.StartTransaction();
-        var bt = (BlockTable)tr.GetObject(db.BlockTableId, OpenMode.ForRead);
-        if (!bt.Has(NombreBloque.Leyenda())) return;
-        RehacerBloquePlanta(tr, db, NombreBloque.Leyenda(),
-            btr => DibujarMuestrasMateriales(tr, db, btr, AlcanceConvenciones.Todos));
-        tr.Commit();
-        total++;
+        RehacerSiExiste(db, NombreBloque.Leyenda(),
+            (tr, btr) => DibujarMuestrasMateriales(tr, db, btr, AlcanceConvenciones.Todos), ref total);
     }
 
     /// <summary>
@@ -260,12 +242,6 @@ public static partial class DrawingService
         double alto = PluginState.Layout.AltoTextoDato;
         var styles = TextStyleManager.Registrar(tr, db);
 
-        void Add(Entity e)
-        {
-            btr.AppendEntity(e);
-            tr.AddNewlyCreatedDBObject(e, true);
-        }
-
         for (int i = 0; i < materiales.Count; i++)
         {
             string nombre = materiales[i];
@@ -277,10 +253,10 @@ public static partial class DrawingService
             borde.AddVertexAt(2, new Point2d(4 * alto, yArriba), 0, 0, 0);
             borde.AddVertexAt(3, new Point2d(0, yArriba), 0, 0, 0);
             borde.Closed = true;
-            Add(borde);
-            SombrearMaterial(Add, borde, nombre);
+            Agregar(tr, btr, borde);
+            SombrearMaterial(tr, btr, borde, nombre);
 
-            Add(new DBText
+            Agregar(tr, btr, new DBText
             {
                 TextString = nombre,
                 Height = alto,
@@ -294,15 +270,14 @@ public static partial class DrawingService
     /// Sombrea un contorno ya agregado con el patrón y el color del material, como la columna de los
     /// perfiles; un material sin estilo va sólido en su color por defecto.
     /// </summary>
-    private static void SombrearMaterial(Action<Entity> add, Polyline borde, string material)
+    private static void SombrearMaterial(Transaction tr, BlockTableRecord btr, Polyline borde, string material)
     {
         if (!PluginState.Materiales.TryGetValue(material, out var mat) || mat == null)
         {
             var (r, g, b) = HatchPatterns.DefaultColorFor(material);
             mat = new MaterialEstilo { Nombre = material, R = r, G = g, B = b, Patron = "SOLID" };
         }
-        var h = new Hatch();
-        add(h);
+        var h = Agregar(tr, btr, new Hatch());
         h.SetDatabaseDefaults();
         h.Associative = false;
         h.AppendLoop(HatchLoopTypes.Outermost, new ObjectIdCollection { borde.ObjectId });
@@ -346,19 +321,32 @@ public static partial class DrawingService
         return btr.ObjectId;
     }
 
+    /// <summary>
+    /// Si el dibujo tiene la definición <paramref name="nombre"/>, la rehace con
+    /// <paramref name="dibujar"/> y la suma a <paramref name="total"/>.
+    /// </summary>
+    private static void RehacerSiExiste(Database db, string nombre, Action<Transaction, BlockTableRecord> dibujar,
+        ref int total)
+    {
+        using var tr = db.TransactionManager.StartTransaction();
+        if (!((BlockTable)tr.GetObject(db.BlockTableId, OpenMode.ForRead)).Has(nombre)) return;
+        RehacerBloquePlanta(tr, db, nombre, btr => dibujar(tr, btr));
+        tr.Commit();
+        total++;
+    }
+
+    /// <summary>Agrega la entidad a la definición y a la transacción.</summary>
+    private static T Agregar<T>(Transaction tr, BlockTableRecord btr, T entidad) where T : Entity
+    {
+        btr.AppendEntity(entidad);
+        tr.AddNewlyCreatedDBObject(entidad, true);
+        return entidad;
+    }
+
     /// <summary>Referencias vigentes (no borradas) de una definición.</summary>
     private static List<ObjectId> ReferenciasPlanta(Transaction tr, ObjectId defId)
     {
         var btr = (BlockTableRecord)tr.GetObject(defId, OpenMode.ForRead);
         return btr.GetBlockReferenceIds(true, false).Cast<ObjectId>().Where(id => !id.IsErased).ToList();
-    }
-
-    private static void InsertarEnPlanta(Transaction tr, Database db, ObjectId defId, Point3d punto)
-    {
-        var bt = (BlockTable)tr.GetObject(db.BlockTableId, OpenMode.ForRead);
-        var ms = (BlockTableRecord)tr.GetObject(bt[BlockTableRecord.ModelSpace], OpenMode.ForWrite);
-        var br = new BlockReference(punto, defId);
-        ms.AppendEntity(br);
-        tr.AddNewlyCreatedDBObject(br, true);
     }
 }

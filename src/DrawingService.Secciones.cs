@@ -72,19 +72,10 @@ public static partial class DrawingService
     /// <summary>Nombres de las líneas de sección y de las vistas de sección del dibujo.</summary>
     private static HashSet<string> NombresDeSecciones(Database db)
     {
-        var nombres = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+        var nombres = new HashSet<string>(ConfigsDeVistas(db).Select(v => v.Cfg.Nombre),
+            StringComparer.OrdinalIgnoreCase);
         using Transaction tr = db.TransactionManager.StartTransaction();
         foreach (var par in SeccionStore.Enumerar(tr, db)) nombres.Add(par.Config.Nombre);
-        foreach (ObjectId id in (BlockTable)tr.GetObject(db.BlockTableId, OpenMode.ForRead))
-        {
-            var btr = (BlockTableRecord)tr.GetObject(id, OpenMode.ForRead);
-            if (NombreBloque.Analizar(btr.Name)?.Tipo == NombreBloque.TipoSeccion
-                && VistaSeccionStore.Leer(tr, id) is { } vista)
-            {
-                nombres.Add(vista.Nombre);
-            }
-        }
-
         tr.Commit();
         return nombres;
     }

@@ -28,7 +28,7 @@ public static partial class DrawingService
             new List<SuperficieConfig>(), estilos);
         if (cfg == null) return "";
         var (nombre, defId) = CrearDefinicionVista(tr, db, linea, cfg, estilos);
-        InsertarEnPlanta(tr, db, defId, punto);
+        BloqueBuilder.InsertarEnModelo(tr, db, defId, punto);
         tr.Commit();
         return nombre;
     }
@@ -45,7 +45,7 @@ public static partial class DrawingService
             var btr = (BlockTableRecord)tr.GetObject(id, OpenMode.ForRead);
             if (NombreBloque.Analizar(btr.Name) is { Tipo: NombreBloque.TipoSeccion } p
                 && p.Resto.StartsWith(prefijo, StringComparison.OrdinalIgnoreCase)
-                && btr.GetBlockReferenceIds(true, false).Cast<ObjectId>().Any(r => !r.IsErased))
+                && ReferenciasPlanta(tr, id).Count > 0)
                 vistas.Add(btr.Name);
         }
         tr.Commit();
@@ -154,7 +154,7 @@ public static partial class DrawingService
         for (int i = 0; i < creadas.Count; i++)
         {
             Point3d min = creadas[i].Caja.MinPoint;
-            InsertarEnPlanta(tr, db, creadas[i].Def,
+            BloqueBuilder.InsertarEnModelo(tr, db, creadas[i].Def,
                 new Point3d(origen.X + posiciones[i].X - min.X, origen.Y + posiciones[i].Y - min.Y, origen.Z));
         }
         tr.Commit();
@@ -237,12 +237,7 @@ public static partial class DrawingService
         var gris = Color.FromColorIndex(ColorMethod.ByAci, 8);
         var azul = Color.FromColorIndex(ColorMethod.ByAci, 5);
         var blanco = Color.FromColorIndex(ColorMethod.ByAci, 7);
-        T Add<T>(T ent) where T : Entity
-        {
-            btr.AppendEntity(ent);
-            tr.AddNewlyCreatedDBObject(ent, true);
-            return ent;
-        }
+        T Add<T>(T ent) where T : Entity => Agregar(tr, btr, ent);
         void Texto(string s, double h, double x, double y, TextHorizontalMode hm, TextVerticalMode vm, ObjectId estilo, Color? color = null)
         {
             if (string.IsNullOrWhiteSpace(s)) return;
@@ -288,7 +283,7 @@ public static partial class DrawingService
             {
                 double yTop = Y(boca - capa.ProfInicial), yBot = Y(boca - capa.ProfFinal);
                 var borde = Add(RectanguloVista(x0, yBot, x1, yTop, blanco));
-                SombrearMaterial(ent => Add(ent), borde, capa.Tipo);
+                SombrearMaterial(tr, btr, borde, capa.Tipo);
                 if (e.MostrarMaterial)
                     Texto(capa.Tipo, hi, x1 + hi / 2, (yTop + yBot) / 2, TextHorizontalMode.TextLeft,
                         TextVerticalMode.TextVerticalMid, textos.Dato);

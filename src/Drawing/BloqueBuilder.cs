@@ -27,11 +27,7 @@ public class BloqueBuilder
         var bt = (BlockTable)_tr.GetObject(_db.BlockTableId, OpenMode.ForRead);
         var def = (BlockTableRecord)_tr.GetObject(bt[_nombreBloque], OpenMode.ForRead);
         var scp = Application.DocumentManager.MdiActiveDocument?.Editor.CurrentUserCoordinateSystem ?? Matrix3d.Identity;
-
-        var modelo = (BlockTableRecord)_tr.GetObject(bt[BlockTableRecord.ModelSpace], OpenMode.ForWrite);
-        var referencia = new BlockReference(punto.TransformBy(scp), def.ObjectId);
-        modelo.AppendEntity(referencia);
-        _tr.AddNewlyCreatedDBObject(referencia, true);
+        var referencia = InsertarEnModelo(_tr, _db, def.ObjectId, punto.TransformBy(scp));
 
         foreach (ObjectId id in def)
         {
@@ -41,6 +37,16 @@ public class BloqueBuilder
             referencia.AttributeCollection.AppendAttribute(atributo);
             _tr.AddNewlyCreatedDBObject(atributo, true);
         }
+    }
+
+    /// <summary>Agrega al espacio modelo una referencia de <paramref name="defId"/> en <paramref name="punto"/> (WCS).</summary>
+    internal static BlockReference InsertarEnModelo(Transaction tr, Database db, ObjectId defId, Point3d punto)
+    {
+        var modelo = (BlockTableRecord)tr.GetObject(SymbolUtilityServices.GetBlockModelSpaceId(db), OpenMode.ForWrite);
+        var referencia = new BlockReference(punto, defId);
+        modelo.AppendEntity(referencia);
+        tr.AddNewlyCreatedDBObject(referencia, true);
+        return referencia;
     }
 
     /// <summary>Hace que cada referencia de la definición se redibuje tras cambiarla o renombrarla.</summary>

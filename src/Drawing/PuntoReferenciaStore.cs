@@ -16,10 +16,7 @@ public static class PuntoReferenciaStore
     /// <summary>Inserta un punto en (X, Y) de <paramref name="punto"/> (WCS) con su cota y rótulo.</summary>
     public static ObjectId Crear(Transaction tr, Database db, Point3d punto, double cota, string rotulo)
     {
-        var br = new BlockReference(new Point3d(punto.X, punto.Y, 0.0), Definicion(tr, db));
-        var ms = (BlockTableRecord)tr.GetObject(SymbolUtilityServices.GetBlockModelSpaceId(db), OpenMode.ForWrite);
-        ms.AppendEntity(br);
-        tr.AddNewlyCreatedDBObject(br, true);
+        var br = BloqueBuilder.InsertarEnModelo(tr, db, Definicion(tr, db), new Point3d(punto.X, punto.Y, 0.0));
         SeccionStore.GuardarEnExtension(tr, br.ObjectId, Clave, Datos(rotulo, cota));
         return br.ObjectId;
     }

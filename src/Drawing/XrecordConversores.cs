@@ -17,7 +17,7 @@ namespace SelraRix.AutoCAD.Drawing
                     : Convert.ToDouble(valor, CultureInfo.InvariantCulture);
             }
             catch { return porDefecto; }
-            return valor == null || double.IsNaN(d) || double.IsInfinity(d) || d <= 0 ? porDefecto : d;
+            return double.IsNaN(d) || double.IsInfinity(d) || d <= 0 ? porDefecto : d;
         }
 
         /// <summary>El valor si es un texto no vacío; si no, null.</summary>
