@@ -53,9 +53,8 @@ public static class ExcelReader
             var numericos = new List<string>();
             var textos = new List<string>();
 
-            List<Sondeo> sondeos = LeerSondeos(libro, unidades);
             var porNombre = new Dictionary<string, Sondeo>(StringComparer.OrdinalIgnoreCase);
-            foreach (Sondeo s in sondeos) porNombre[s.Nombre] = s;
+            List<Sondeo> sondeos = LeerSondeos(libro, unidades, porNombre);
 
             LeerCapas(libro, porNombre, unidades);
             LeerMuestras(libro, porNombre, unidades, numericos, textos);
@@ -77,7 +76,9 @@ public static class ExcelReader
         }
     }
 
-    private static List<Sondeo> LeerSondeos(XLWorkbook libro, Dictionary<string, string> unidades)
+    /// <summary>Los sondeos en el orden de la hoja; también los deja en <paramref name="porNombre"/>.</summary>
+    private static List<Sondeo> LeerSondeos(
+        XLWorkbook libro, Dictionary<string, string> unidades, Dictionary<string, Sondeo> porNombre)
     {
         IXLWorksheet ws = Hoja(libro, "boreholes")
             ?? throw new InvalidOperationException("El Excel no tiene la hoja 'boreholes'.");
@@ -92,10 +93,8 @@ public static class ExcelReader
         {
             string nombre = Texto(fila, cols["name"]);
             // Sin nombre no hay sondeo; un nombre repetido vale la primera vez.
-            if (nombre.Length == 0
-                || sondeos.Any(s => string.Equals(s.Nombre, nombre, StringComparison.OrdinalIgnoreCase)))
-                continue;
-            sondeos.Add(new Sondeo
+            if (nombre.Length == 0 || porNombre.ContainsKey(nombre)) continue;
+            var sondeo = new Sondeo
             {
                 Nombre = nombre,
                 Easting = Numero(fila.Cell(cols["easting"])),
@@ -103,7 +102,9 @@ public static class ExcelReader
                 Elevacion = Numero(fila.Cell(cols["elevation"])),
                 ProfundidadMax = cProf > 0 ? Numero(fila.Cell(cProf)) ?? 0 : 0,
                 Grupo = GruposSondeo.Resolver(hayGrupo, Texto(fila, cGrupo), Texto(fila, cEstado)),
-            });
+            };
+            sondeos.Add(sondeo);
+            porNombre[nombre] = sondeo;
         }
         return sondeos;
     }

@@ -17,10 +17,8 @@ namespace SelraRix.AutoCAD.UI;
 /// </summary>
 public class SondeosPaletteControl : UserControl
 {
-    private readonly CollapsiblePanel _panelSondeos;
     private readonly CollapsiblePanel _panelSecciones;
     private readonly TreeView _arbolSondeos;
-    private readonly TreeView _arbolSecciones;
     private readonly TreeNode _ramaLineas;
     private readonly TreeNode _ramaPuntosRef;
     private readonly TreeNode _ramaEstilos;
@@ -40,23 +38,22 @@ public class SondeosPaletteControl : UserControl
         _arbolSondeos.NodeMouseDoubleClick += ArbolSondeos_DobleClic;
         _arbolSondeos.NodeMouseClick += ArbolSondeos_Clic;
 
-        _arbolSecciones = Arbol();
-        _ramaLineas = _arbolSecciones.Nodes.Add("Ir a la sección");
-        _ramaPuntosRef = _arbolSecciones.Nodes.Add("Puntos de referencia");
-        _ramaEstilos = _arbolSecciones.Nodes.Add("Estilos de vista");
-        _arbolSecciones.NodeMouseDoubleClick += ArbolSecciones_DobleClic;
-        _arbolSecciones.NodeMouseClick += ArbolSecciones_Clic;
+        var arbolSecciones = Arbol();
+        _ramaLineas = arbolSecciones.Nodes.Add("Ir a la sección");
+        _ramaPuntosRef = arbolSecciones.Nodes.Add("Puntos de referencia");
+        _ramaEstilos = arbolSecciones.Nodes.Add("Estilos de vista");
+        arbolSecciones.NodeMouseDoubleClick += ArbolSecciones_DobleClic;
+        arbolSecciones.NodeMouseClick += ArbolSecciones_Clic;
 
-        _panelSondeos = Seccion("Sondeos", 300, _arbolSondeos, tema);
-        _panelSecciones = Seccion("Secciones", 240, _arbolSecciones, tema);
+        _panelSecciones = Seccion("Secciones", 240, arbolSecciones, tema);
         // Con Dock = Top el último agregado queda arriba.
         Controls.Add(_panelSecciones);
-        Controls.Add(_panelSondeos);
+        Controls.Add(Seccion("Sondeos", 300, _arbolSondeos, tema));
 
         // Con el handle creado, PluginApp le puede pasar el cambio de documento aunque la
         // paleta esté oculta.
         CreateHandle();
-        RecargarDesdeDocumento(Application.DocumentManager.MdiActiveDocument?.Database);
+        RecargarDesdeDocumento(Doc()?.Database);
     }
 
     private static TreeView Arbol() =>
