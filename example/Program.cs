@@ -11,6 +11,6 @@ internal static class Program
     {
         Anfitrion.Iniciar();
         Anfitrion.CargarPlugin(typeof(SelraRix.AutoCAD.PluginApp).Assembly);
-        Anfitrion.Correr(Console.In);
+        Anfitrion.Correr();
     }
 }

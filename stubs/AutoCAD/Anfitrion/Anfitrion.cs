@@ -4,7 +4,6 @@
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Text;
@@ -23,7 +22,6 @@ namespace Autodesk.AutoCAD.ApplicationServices
         private static readonly Queue<string> Respuestas = new Queue<string>();
         private static readonly Queue<string> Pendientes = new Queue<string>();
         private static readonly StringBuilder _salida = new StringBuilder();
-        private static int _dibujos;
         // Mientras corre Correr: las líneas que lee el hilo de la entrada (null = fin de la entrada).
         private static BlockingCollection<string?>? _entrada;
         private static bool _fin, _eco;
@@ -44,9 +42,8 @@ namespace Autodesk.AutoCAD.ApplicationServices
             Respuestas.Clear();
             Pendientes.Clear();
             _salida.Clear();
-            _dibujos = 0;
             AcApp.Reiniciar();
-            return NuevoDibujo();
+            return AcApp.DocumentManager.Abrir();
         }
 
         public static void CargarPlugin(Assembly asm)
@@ -88,33 +85,27 @@ namespace Autodesk.AutoCAD.ApplicationServices
             while (Pendientes.Count > 0) EjecutarUno(Pendientes.Dequeue());
         }
 
-        // Línea de comandos interactiva: lee la entrada en otro hilo y la atiende en este (STA) sin dejar
+        // Línea de comandos interactiva: lee la entrada estándar en otro hilo y la atiende en este (STA) sin dejar
         // de procesar los mensajes de WinForms, para que la paleta no modal siga viva.
-        public static void Correr(TextReader entrada)
+        public static void Correr()
         {
             var cola = new BlockingCollection<string?>();
             var hilo = new Thread(() =>
             {
                 string? l;
-                while ((l = entrada.ReadLine()) != null) cola.Add(l);
+                while ((l = Console.In.ReadLine()) != null) cola.Add(l);
                 cola.Add(null);
             }) { IsBackground = true };
             _entrada = cola;
             _fin = false;
-            _eco = entrada != Console.In || Console.IsInputRedirected;
+            _eco = Console.IsInputRedirected;
             hilo.Start();
             try
             {
                 Escribir("\nComando: ");
                 while (true)
                 {
-                    if (Pendientes.Count > 0)
-                    {
-                        Ejecutar(Pendientes.Dequeue());
-                        Escribir("\nComando: ");
-                        continue;
-                    }
-                    string? linea = Leer(true);
+                    string? linea = Pendientes.Count > 0 ? Pendientes.Dequeue() : Leer(true);
                     if (linea is null) { if (_fin) break; continue; }
                     Ejecutar(linea);
                     Escribir("\nComando: ");
@@ -153,8 +144,6 @@ namespace Autodesk.AutoCAD.ApplicationServices
 
         internal static void Encolar(string texto) => Pendientes.Enqueue(texto.TrimStart('\u0003').TrimEnd(' ', '\n', '\r'));
 
-        private static Document NuevoDibujo() => AcApp.DocumentManager.Abrir($"Drawing{++_dibujos}.dwg");
-
         // Una excepción que escapa del comando se informa y la línea de comandos sigue.
         private static void EjecutarUno(string linea)
         {
@@ -166,7 +155,7 @@ namespace Autodesk.AutoCAD.ApplicationServices
                 switch (nombre.ToUpperInvariant())
                 {
                     case "LIST": if (doc is not null) Escribir("\n" + Listado.Describir(doc.Database)); return;
-                    case "NEW": NuevoDibujo(); return;
+                    case "NEW": AcApp.DocumentManager.Abrir(); return;
                     case "CLOSE": AcApp.DocumentManager.CerrarActivo(); return;
                     case "GRIPS": if (doc is not null) Pinzamientos.Editar(doc); return;
                 }

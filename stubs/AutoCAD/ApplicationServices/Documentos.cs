@@ -17,9 +17,8 @@ namespace Autodesk.AutoCAD.ApplicationServices
 
     public class SystemVariableChangedEventArgs : EventArgs
     {
-        public SystemVariableChangedEventArgs(string name, bool changed) { Name = name; Changed = changed; }
+        public SystemVariableChangedEventArgs(string name) { Name = name; }
         public string Name { get; }
-        public bool Changed { get; }
     }
 
     public delegate void SystemVariableChangedEventHandler(object sender, SystemVariableChangedEventArgs e);
@@ -42,9 +41,9 @@ namespace Autodesk.AutoCAD.ApplicationServices
             DocumentToBeDestroyed = null;
         }
 
-        internal Document Abrir(string nombre)
+        internal Document Abrir()
         {
-            var doc = new Document(nombre);
+            var doc = new Document();
             _documentos.Add(doc);
             MdiActiveDocument = doc;
             DocumentActivated?.Invoke(this, new DocumentCollectionEventArgs(doc));
@@ -66,14 +65,12 @@ namespace Autodesk.AutoCAD.ApplicationServices
 
     public class Document
     {
-        internal Document(string nombre)
+        internal Document()
         {
-            Name = nombre;
-            Database = new Database(true, true);
+            Database = new Database();
             Editor = new Editor(this);
         }
 
-        public string Name { get; }
         public Database Database { get; }
         public Editor Editor { get; }
 

@@ -3,7 +3,7 @@ using System.Globalization;
 
 namespace Autodesk.AutoCAD.Colors
 {
-    public enum ColorMethod { ByLayer = 192, ByBlock = 193, ByColor = 194, ByAci = 195, None = 200 }
+    public enum ColorMethod { ByLayer = 192, ByBlock = 193, ByColor = 194, ByAci = 195 }
 
     public sealed class Color
     {
@@ -19,7 +19,6 @@ namespace Autodesk.AutoCAD.Colors
         public byte Green { get; }
         public byte Blue { get; }
         public bool IsByLayer => ColorMethod == ColorMethod.ByLayer;
-        public bool IsByBlock => ColorMethod == ColorMethod.ByBlock;
 
         public static Color FromColorIndex(ColorMethod method, short index) =>
             method == ColorMethod.ByLayer || index == 256 ? new(ColorMethod.ByLayer, 256, 0, 0, 0)

@@ -15,10 +15,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         private readonly List<ObjectId> _entidades = new();
 
         public Point3d Origin { get; set; }
-        public bool IsAnonymous => Name.StartsWith("*U", StringComparison.OrdinalIgnoreCase);
-        public bool IsLayout => Name.StartsWith("*Model_Space", StringComparison.OrdinalIgnoreCase)
-                                || Name.StartsWith("*Paper_Space", StringComparison.OrdinalIgnoreCase);
-        public bool HasAttributeDefinitions => this.Any(id => De<AttributeDefinition>(id) != null);
 
         public ObjectId AppendEntity(Entity entity)
         {
@@ -53,13 +49,12 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public Point3d Position { get; set; }
         public double Rotation { get; set; }
         public Scale3d ScaleFactors { get; set; } = new(1, 1, 1);
-        public Vector3d Normal { get; set; } = Vector3d.ZAxis;
         public ObjectId BlockTableRecord { get; set; }
         public string Name => De<BlockTableRecord>(BlockTableRecord)?.Name ?? "";
         public AttributeCollection AttributeCollection => new(this, _atributos);
         public void RecordGraphicsModified(bool setModified) { }
 
-        /// <summary>Desplazamiento(Position) × Giro(Rotation sobre Normal) × Escala(ScaleFactors) × (−Origin del bloque).</summary>
+        /// <summary>Desplazamiento(Position) × Giro(Rotation sobre Z) × Escala(ScaleFactors) × (−Origin del bloque).</summary>
         public Matrix3d BlockTransform
         {
             get
@@ -67,13 +62,13 @@ namespace Autodesk.AutoCAD.DatabaseServices
                 var s = ScaleFactors;
                 var origen = De<BlockTableRecord>(BlockTableRecord)?.Origin ?? Point3d.Origin;
                 return Matrix3d.Displacement(Position - Point3d.Origin)
-                       * Matrix3d.Rotation(Rotation, Normal, Point3d.Origin)
+                       * Matrix3d.Rotation(Rotation, Vector3d.ZAxis, Point3d.Origin)
                        * new Matrix3d(new double[] { s.X, 0, 0, 0, 0, s.Y, 0, 0, 0, 0, s.Z, 0, 0, 0, 0, 1 })
                        * Matrix3d.Displacement(Point3d.Origin - origen);
             }
         }
 
-        /// <summary>Caja de las entidades de la definición (sin definiciones de atributo) transformadas, más los atributos visibles.</summary>
+        /// <summary>Caja de las entidades de la definición (sin definiciones de atributo) transformadas, más los atributos.</summary>
         public override Extents3d GeometricExtents
         {
             get
@@ -84,7 +79,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
                     if (e != null && e is not AttributeDefinition)
                         try { pts.AddRange(e.GeometricExtents.Esquinas().Select(p => p.TransformBy(m))); } catch (InvalidOperationException) { }
                 foreach (var a in AttributeCollection.Select(De<AttributeReference>))
-                    if (a != null && !a.Invisible) pts.AddRange(a.GeometricExtents.Esquinas());
+                    if (a != null) pts.AddRange(a.GeometricExtents.Esquinas());
                 return Caja(pts);
             }
         }
@@ -110,9 +105,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         private readonly List<ObjectId> _ids;
         internal AttributeCollection(BlockReference br, List<ObjectId> ids) { _br = br; _ids = ids; }
 
-        public int Count => this.Count();
-        public ObjectId this[int index] => this.ElementAt(index);
-
         public ObjectId AppendAttribute(AttributeReference attributeToAdd)
         {
             if (_br.ObjectId.IsNull) throw new InvalidOperationException("eNotInDatabase");
@@ -128,28 +120,20 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
     public class AttributeDefinition : DBText
     {
-        public AttributeDefinition() { }
-        public AttributeDefinition(Point3d position, string text, string tag, string prompt, ObjectId style)
-        {
-            Position = position; TextString = text; Tag = tag; Prompt = prompt; TextStyleId = style;
-        }
         public string Tag { get; set; } = "";
-        public string Prompt { get; set; } = "";
         public bool Constant { get; set; }
-        public bool Invisible { get; set; }
     }
 
     public class AttributeReference : DBText
     {
         public string Tag { get; set; } = "";
-        public bool Invisible { get; set; }
 
         /// <summary>Copia etiqueta, valor por defecto, estilo y texto de la definición, llevado al mundo por <paramref name="blockTransform"/>.</summary>
         public void SetAttributeFromBlock(AttributeDefinition attributeDefinition, Matrix3d blockTransform)
         {
             var d = attributeDefinition;
-            Tag = d.Tag; TextString = d.TextString; Invisible = d.Invisible; TextStyleId = d.TextStyleId;
-            Layer = d.Layer; Color = d.Color; WidthFactor = d.WidthFactor;
+            Tag = d.Tag; TextString = d.TextString; TextStyleId = d.TextStyleId;
+            Layer = d.Layer; Color = d.Color;
             HorizontalMode = d.HorizontalMode; VerticalMode = d.VerticalMode;
             Position = d.Position; AlignmentPoint = d.AlignmentPoint; Height = d.Height; Rotation = d.Rotation;
             TransformBy(blockTransform);

@@ -6,7 +6,7 @@ using System.Linq;
 
 namespace Autodesk.AutoCAD.DatabaseServices
 {
-    public enum OpenMode { ForRead = 0, ForWrite = 1, ForNotify = 2 }
+    public enum OpenMode { ForRead = 0, ForWrite = 1 }
 
     public struct Handle
     {
@@ -28,7 +28,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public Database Database => _db!;
         public Handle Handle => new(_h);
         public bool IsErased => _db != null && (Objeto == null || Objeto.IsErased);
-        public bool IsValid => _db != null && Objeto != null;
         public Runtime.RXClass ObjectClass => Runtime.RXObject.GetClass(Objeto?.GetType() ?? typeof(DBObject));
         internal DBObject? Objeto => _db?.Buscar(_h);
 
@@ -45,7 +44,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         private readonly Dictionary<long, DBObject> _objetos = new();
         private long _siguiente;
 
-        public Database(bool buildDefaultDrawing, bool noDocument)
+        internal Database()
         {
             TransactionManager = new TransactionManager();
             BlockTableId = Asignar(new BlockTable(), ObjectId.Null);
@@ -64,7 +63,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public ObjectId LayerTableId { get; }
         public ObjectId TextStyleTableId { get; }
         public ObjectId NamedObjectsDictionaryId { get; }
-        public ObjectId CurrentSpaceId => SymbolUtilityServices.GetBlockModelSpaceId(this);
 
         public bool TryGetObjectId(Handle handle, out ObjectId id)
         {
@@ -92,9 +90,8 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
     public static class SymbolUtilityServices
     {
-        public static ObjectId GetBlockModelSpaceId(Database db) => Tabla(db)[BlockTableRecord.ModelSpace];
-        public static ObjectId GetBlockPaperSpaceId(Database db) => Tabla(db)[BlockTableRecord.PaperSpace];
-        private static BlockTable Tabla(Database db) => (BlockTable)db.Buscar(db.BlockTableId.Handle.Value)!;
+        public static ObjectId GetBlockModelSpaceId(Database db) =>
+            ((BlockTable)db.Buscar(db.BlockTableId.Handle.Value)!)[BlockTableRecord.ModelSpace];
     }
 
     public class TransactionManager
@@ -106,8 +103,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
             Pila.Add(t);
             return t;
         }
-        public Transaction? TopTransaction => Pila.Count == 0 ? null : Pila[Pila.Count - 1];
-        public int NumberOfActiveTransactions => Pila.Count;
+        internal Transaction? TopTransaction => Pila.Count == 0 ? null : Pila[Pila.Count - 1];
     }
 
     /// <summary>
@@ -123,14 +119,10 @@ namespace Autodesk.AutoCAD.DatabaseServices
         internal readonly Dictionary<DBObject, DBObject> Copias = new();
         internal Transaction(TransactionManager tm) { _tm = tm; }
 
-        public TransactionManager TransactionManager => _tm;
-
-        public DBObject GetObject(ObjectId id, OpenMode mode) => GetObject(id, mode, false);
-
-        public DBObject GetObject(ObjectId id, OpenMode mode, bool openErased)
+        public DBObject GetObject(ObjectId id, OpenMode mode)
         {
             var o = id.Objeto ?? throw new InvalidOperationException(id.IsNull ? "eNullObjectId" : "eWasErased");
-            if (o.IsErased && !openErased) throw new InvalidOperationException("eWasErased");
+            if (o.IsErased) throw new InvalidOperationException("eWasErased");
             if (mode == OpenMode.ForWrite) o.UpgradeOpen();
             else o.IsWriteEnabled = false;
             return o;

@@ -6,26 +6,19 @@ using Autodesk.AutoCAD.Geometry;
 
 namespace Autodesk.AutoCAD.DatabaseServices
 {
-    public enum TextHorizontalMode { TextLeft = 0, TextCenter = 1, TextRight = 2, TextAlign = 3, TextMid = 4, TextFit = 5 }
+    public enum TextHorizontalMode { TextLeft = 0, TextCenter = 1, TextRight = 2 }
     public enum TextVerticalMode { TextBase = 0, TextBottom = 1, TextVerticalMid = 2, TextTop = 3 }
-    public enum AttachmentPoint { TopLeft = 1, TopCenter, TopRight, MiddleLeft, MiddleCenter, MiddleRight, BottomLeft, BottomCenter, BottomRight }
-    [Flags] public enum HatchLoopTypes { Default = 0, External = 1, Polyline = 2, Derived = 4, Textbox = 8, Outermost = 16 }
-    public enum HatchPatternType { UserDefined = 0, PreDefined = 1, CustomDefined = 2 }
+    [Flags] public enum HatchLoopTypes { Outermost = 16 }
+    public enum HatchPatternType { PreDefined = 1 }
 
-    public abstract class Curve : Entity
-    {
-        public virtual Point3d StartPoint { get => throw new NotSupportedException(); set => throw new NotSupportedException(); }
-        public virtual Point3d EndPoint { get => throw new NotSupportedException(); set => throw new NotSupportedException(); }
-    }
+    public abstract class Curve : Entity { }
 
     public class Line : Curve
     {
         private Point3d _a, _b;
-        public Line() { }
         public Line(Point3d pointer1, Point3d pointer2) { _a = pointer1; _b = pointer2; }
-        public override Point3d StartPoint { get => _a; set => _a = value; }
-        public override Point3d EndPoint { get => _b; set => _b = value; }
-        public double Length => _a.DistanceTo(_b);
+        public Point3d StartPoint => _a;
+        public Point3d EndPoint => _b;
         public override Extents3d GeometricExtents => Caja(new[] { _a, _b });
         public override void TransformBy(Matrix3d m) { _a = _a.TransformBy(m); _b = _b.TransformBy(m); }
         internal override Point3d[] PuntosGrip() => new[] { _a, _b };
@@ -40,25 +33,14 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
         public bool Closed { get; set; }
         public double Elevation { get; set; }
-        public Vector3d Normal => Vector3d.ZAxis;
         public int NumberOfVertices => _v.Count;
 
         public void AddVertexAt(int index, Point2d pt, double bulge, double startWidth, double endWidth) =>
             _v.Insert(index, new Vertice { P = pt, Bulge = bulge, Ancho0 = startWidth, Ancho1 = endWidth });
-        public void RemoveVertexAt(int index) => _v.RemoveAt(index);
         public Point2d GetPoint2dAt(int index) => _v[index].P;
         public Point3d GetPoint3dAt(int index) => new(_v[index].P.X, _v[index].P.Y, Elevation);
         public void SetPointAt(int index, Point2d pt) { var v = _v[index]; v.P = pt; _v[index] = v; }
         public double GetBulgeAt(int index) => _v[index].Bulge;
-        public void SetBulgeAt(int index, double bulge) { var v = _v[index]; v.Bulge = bulge; _v[index] = v; }
-        public override Point3d StartPoint { get => GetPoint3dAt(0); }
-        public override Point3d EndPoint { get => GetPoint3dAt(Closed ? 0 : _v.Count - 1); }
-
-        public double Length => Tramos().Sum(t =>
-        {
-            double c = t.a.GetDistanceTo(t.b), ang = 4 * Math.Atan(t.bulge);
-            return Math.Abs(t.bulge) < 1e-12 ? c : Math.Abs(c / 2 / Math.Sin(ang / 2) * ang);
-        });
 
         private IEnumerable<(Point2d a, Point2d b, double bulge)> Tramos()
         {
@@ -106,10 +88,8 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
     public class Circle : Curve
     {
-        public Circle() { }
-        public Circle(Point3d center, Vector3d normal, double radius) { Center = center; Normal = normal; Radius = radius; }
+        public Circle(Point3d center, Vector3d normal, double radius) { Center = center; Radius = radius; }
         public Point3d Center { get; set; }
-        public Vector3d Normal { get; set; } = Vector3d.ZAxis;
         public double Radius { get; set; }
         public override Extents3d GeometricExtents =>
             new(Center - new Vector3d(Radius, Radius, 0), Center + new Vector3d(Radius, Radius, 0));
@@ -123,7 +103,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public string TextString { get; set; } = "";
         public double Height { get; set; } = 0.2;
         public double Rotation { get; set; }
-        public double WidthFactor { get; set; } = 1.0;
         public Point3d Position { get; set; }
         public Point3d AlignmentPoint { get; set; }
         public TextHorizontalMode HorizontalMode { get; set; }
@@ -138,15 +117,15 @@ namespace Autodesk.AutoCAD.DatabaseServices
         {
             get
             {
-                double w = Height * TextString.Length * WidthFactor, h = Height;
+                double w = Height * TextString.Length, h = Height;
                 var ancla = Justificado ? AlignmentPoint : Position;
                 double x0 = HorizontalMode switch
                 {
-                    TextHorizontalMode.TextCenter or TextHorizontalMode.TextMid => -w / 2,
+                    TextHorizontalMode.TextCenter => -w / 2,
                     TextHorizontalMode.TextRight => -w,
                     _ => 0
                 };
-                double y0 = HorizontalMode == TextHorizontalMode.TextMid || VerticalMode == TextVerticalMode.TextVerticalMid ? -h / 2
+                double y0 = VerticalMode == TextVerticalMode.TextVerticalMid ? -h / 2
                           : VerticalMode == TextVerticalMode.TextTop ? -h : 0;
                 var giro = Matrix3d.Rotation(Rotation, Vector3d.ZAxis, Point3d.Origin);
                 return Caja(new[] { (x0, y0), (x0 + w, y0), (x0, y0 + h), (x0 + w, y0 + h) }
@@ -166,39 +145,17 @@ namespace Autodesk.AutoCAD.DatabaseServices
         internal override void MoverPunto(int i, Vector3d d) { Position += d; AlignmentPoint += d; }
     }
 
+    /// <summary>El plug-in solo lee su altura; no crea ninguno.</summary>
     public class MText : Entity
     {
-        public string Contents { get; set; } = "";
-        public string Text => Contents.Replace("\\P", "\n");
-        public double TextHeight { get; set; } = 0.2;
-        public double Width { get; set; }
-        public double Rotation { get; set; }
-        public Point3d Location { get; set; }
-        public AttachmentPoint Attachment { get; set; } = AttachmentPoint.TopLeft;
-        public ObjectId TextStyleId { get; set; }
-
-        public override Extents3d GeometricExtents
-        {
-            get
-            {
-                var lineas = Text.Split('\n');
-                double w = Math.Max(Width, lineas.Max(l => l.Length) * TextHeight), h = lineas.Length * TextHeight;
-                int col = ((int)Attachment - 1) % 3, fila = ((int)Attachment - 1) / 3;
-                double x = Location.X - w * col / 2, y = Location.Y - h + h * fila / 2;
-                return new(new Point3d(x, y, Location.Z), new Point3d(x + w, y + h, Location.Z));
-            }
-        }
-
-        public override void TransformBy(Matrix3d m) { Location = Location.TransformBy(m); TextHeight *= Escala(m); Rotation += Giro(m); }
+        public double TextHeight { get; set; }
     }
 
     /// <summary>Sólido 2D de cuatro esquinas; con tres, la cuarta repite la tercera.</summary>
     public class Solid : Entity
     {
         private readonly Point3d[] _p = new Point3d[4];
-        public Solid() { }
-        public Solid(Point3d pointer1, Point3d pointer2, Point3d pointer3) : this(pointer1, pointer2, pointer3, pointer3) { }
-        public Solid(Point3d pointer1, Point3d pointer2, Point3d pointer3, Point3d pointer4) { _p[0] = pointer1; _p[1] = pointer2; _p[2] = pointer3; _p[3] = pointer4; }
+        public Solid(Point3d pointer1, Point3d pointer2, Point3d pointer3) { _p[0] = pointer1; _p[1] = pointer2; _p[2] = _p[3] = pointer3; }
         public Point3d GetPointAt(short index) => _p[index];
         public void SetPointAt(short index, Point3d value) => _p[index] = value;
         public override Extents3d GeometricExtents => Caja(_p);
@@ -213,13 +170,12 @@ namespace Autodesk.AutoCAD.DatabaseServices
         private readonly List<(HatchLoopTypes Tipo, ObjectId[] Ids)> _lazos = new();
         public bool Associative { get; set; }
         public string PatternName { get; private set; } = "";
-        public HatchPatternType PatternType { get; private set; }
         public double PatternScale { get; set; } = 1.0;
         public double PatternAngle { get; set; }
         public int NumberOfLoops => _lazos.Count;
 
         public void AppendLoop(HatchLoopTypes loopType, ObjectIdCollection dbObjIds) => _lazos.Add((loopType, dbObjIds.ToArray()));
-        public void SetHatchPattern(HatchPatternType patType, string patName) { PatternType = patType; PatternName = patName; }
+        public void SetHatchPattern(HatchPatternType patType, string patName) => PatternName = patName;
         public void EvaluateHatch(bool underEstimateNumLines) { }
         internal IEnumerable<ObjectId> Contornos => _lazos.SelectMany(l => l.Ids);
 

@@ -6,12 +6,12 @@ using Autodesk.AutoCAD.Runtime;
 
 namespace Autodesk.AutoCAD.DatabaseServices
 {
-    [System.Flags] public enum GetGripPointsFlags { GripPointsOnly = 1, CyclableGrips = 2, DynamicDimMode = 4 }
-    [System.Flags] public enum MoveGripPointsFlags { Polar = 1, Osnapped = 2, Dimension = 4 }
+    [System.Flags] public enum GetGripPointsFlags { GripPointsOnly = 1 }
+    [System.Flags] public enum MoveGripPointsFlags { }
 
     public class GripData
     {
-        public enum Status { GripStart = 0, GripEnd = 1, GripAbort = 2, Stretch = 3, Move = 4, Rotate = 5, Scale = 6, Mirror = 7 }
+        public enum Status { GripStart = 0, GripEnd = 1, GripAbort = 2 }
         public Point3d GripPoint { get; set; }
         public virtual void OnGripStatusChanged(ObjectId entityId, Status newStatus) { }
     }

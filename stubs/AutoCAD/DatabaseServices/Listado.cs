@@ -29,7 +29,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
             if (e == null) return;
             string tipo = e switch
             {
-                AttributeDefinition => "ATTDEF", AttributeReference => "ATTRIB", DBText => "TEXT", MText => "MTEXT",
+                AttributeDefinition => "ATTDEF", AttributeReference => "ATTRIB", DBText => "TEXT",
                 Line => "LINE", Polyline => "LWPOLYLINE", Circle => "CIRCLE", Solid => "SOLID", Hatch => "HATCH",
                 BlockReference => "INSERT", _ => e.GetType().Name.ToUpperInvariant()
             };
@@ -57,16 +57,13 @@ namespace Autodesk.AutoCAD.DatabaseServices
                     sb.AppendLine($"{s}center {P(c.Center)}  radius {N(c.Radius)}");
                     break;
                 case DBText t:
-                    if (t is AttributeDefinition ad) sb.Append($"{s}tag \"{ad.Tag}\"  prompt \"{ad.Prompt}\"{(ad.Constant ? "  constant" : "")}{(ad.Invisible ? "  invisible" : "")}  default ");
-                    else if (t is AttributeReference ar) sb.Append($"{s}tag \"{ar.Tag}\"{(ar.Invisible ? "  invisible" : "")}  value ");
+                    if (t is AttributeDefinition ad) sb.Append($"{s}tag \"{ad.Tag}\"{(ad.Constant ? "  constant" : "")}  default ");
+                    else if (t is AttributeReference ar) sb.Append($"{s}tag \"{ar.Tag}\"  value ");
                     else sb.Append(s).Append("text ");
                     sb.Append($"\"{t.TextString}\"  height {N(t.Height)}  at {P(t.Justificado ? t.AlignmentPoint : t.Position)}");
                     if (t.Justificado) sb.Append($"  justify {t.HorizontalMode}/{t.VerticalMode}");
                     if (t.Rotation != 0) sb.Append("  rotation ").Append(G(t.Rotation));
                     sb.AppendLine();
-                    break;
-                case MText mt:
-                    sb.AppendLine($"{s}text \"{mt.Contents}\"  height {N(mt.TextHeight)}  at {P(mt.Location)}");
                     break;
                 case Solid so:
                     sb.AppendLine($"{s}corners {string.Join(" ", Enumerable.Range(0, 4).Select(i => P(so.GetPointAt((short)i))))}");

@@ -54,13 +54,10 @@ namespace Autodesk.AutoCAD.DatabaseServices
     public class LayerTableRecord : SymbolTableRecord
     {
         public Color Color { get; set; } = Color.FromColorIndex(ColorMethod.ByAci, 7);
-        public bool IsFrozen { get; set; }
-        public bool IsOff { get; set; }
     }
 
     public class TextStyleTableRecord : SymbolTableRecord
     {
-        public double TextSize { get; set; }
         public string FileName { get; set; } = "txt";
     }
 
@@ -79,7 +76,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         private int Indice(string key) => _entradas.FindIndex(e => string.Equals(e.Key, key, StringComparison.OrdinalIgnoreCase));
         private IEnumerable<DBDictionaryEntry> Vivas => _entradas.Where(e => !e.Value.IsErased);
 
-        public int Count => Vivas.Count();
         public bool Contains(string key) { int i = Indice(key); return i >= 0 && !_entradas[i].Value.IsErased; }
         public ObjectId GetAt(string key) => Contains(key) ? _entradas[Indice(key)].Value : throw new ArgumentException("eKeyNotFound: " + key);
 
@@ -98,14 +94,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
             return id;
         }
 
-        public void Remove(string key)
-        {
-            Anotar();
-            int i = Indice(key);
-            if (i < 0) throw new ArgumentException("eKeyNotFound: " + key);
-            _entradas.RemoveAt(i);
-        }
-
         public IEnumerator<DBDictionaryEntry> GetEnumerator() => Vivas.ToList().GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
@@ -118,9 +106,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
     public sealed class ResultBuffer : IEnumerable<TypedValue>, IDisposable
     {
         private readonly List<TypedValue> _valores;
-        public ResultBuffer() { _valores = new(); }
         public ResultBuffer(params TypedValue[] values) { _valores = new(values); }
-        public void Add(TypedValue value) => _valores.Add(value);
         public TypedValue[] AsArray() => _valores.ToArray();
         public IEnumerator<TypedValue> GetEnumerator() => _valores.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
@@ -131,7 +117,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
     public struct TypedValue
     {
         public TypedValue(int typeCode, object value) { TypeCode = (short)typeCode; Value = value; }
-        public TypedValue(int typeCode) : this(typeCode, null!) { }
         public short TypeCode { get; }
         public object Value { get; }
         public override string ToString() => "(" + TypeCode + "," + Value + ")";
@@ -145,5 +130,5 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public double Height { get; set; }
     }
 
-    public enum DxfCode { Text = 1, Real = 40, Int16 = 70, Int32 = 90 }
+    public enum DxfCode { Text = 1, Real = 40, Int16 = 70 }
 }

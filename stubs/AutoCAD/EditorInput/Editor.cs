@@ -28,13 +28,13 @@ namespace Autodesk.AutoCAD.EditorInput
 
         // La vista actual del dibujo: GetCurrentView da una copia; SetCurrentView la fija.
         private ViewTableRecord _vista = new ViewTableRecord { Width = 100, Height = 100 };
-        public ViewTableRecord GetCurrentView() =>
-            new ViewTableRecord { CenterPoint = _vista.CenterPoint, Width = _vista.Width, Height = _vista.Height };
-        public void SetCurrentView(ViewTableRecord value) =>
-            _vista = new ViewTableRecord { CenterPoint = value.CenterPoint, Width = value.Width, Height = value.Height };
+        public ViewTableRecord GetCurrentView() => Copia(_vista);
+        public void SetCurrentView(ViewTableRecord value) => _vista = Copia(value);
+        private static ViewTableRecord Copia(ViewTableRecord v) =>
+            new ViewTableRecord { CenterPoint = v.CenterPoint, Width = v.Width, Height = v.Height };
 
         public PromptPointResult GetPoint(PromptPointOptions options) =>
-            Pedir(options, (s, t) => new PromptPointResult(s, t), options.AllowNone ? PromptStatus.None : null, linea =>
+            Pedir(options, (s, t) => new PromptPointResult(s, t), null, linea =>
             {
                 var partes = linea.Split(',');
                 var v = new double[3];
@@ -71,7 +71,7 @@ namespace Autodesk.AutoCAD.EditorInput
                   });
 
         public PromptEntityResult GetEntity(PromptEntityOptions options) =>
-            Pedir(options, (s, t) => new PromptEntityResult(s, t), options.AllowNone ? PromptStatus.None : PromptStatus.Error, linea =>
+            Pedir(options, (s, t) => new PromptEntityResult(s, t), PromptStatus.Error, linea =>
             {
                 var db = Document.Database;
                 if (!long.TryParse(linea, NumberStyles.HexNumber, Inv, out long h)

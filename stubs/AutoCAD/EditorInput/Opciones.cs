@@ -29,15 +29,13 @@ namespace Autodesk.AutoCAD.EditorInput
     public abstract class PromptOptions
     {
         protected PromptOptions(string message) { Message = message; }
-        public string Message { get; set; }
+        public string Message { get; }
         public KeywordCollection Keywords { get; } = new KeywordCollection();
-        internal bool Nada;
     }
 
     public class PromptPointOptions : PromptOptions
     {
         public PromptPointOptions(string message) : base(message) { }
-        public bool AllowNone { get => Nada; set => Nada = value; }
         public bool UseBasePoint { get; set; }
         public Point3d BasePoint { get; set; }
     }
@@ -51,7 +49,7 @@ namespace Autodesk.AutoCAD.EditorInput
     public class PromptDoubleOptions : PromptOptions
     {
         public PromptDoubleOptions(string message) : base(message) { }
-        public bool AllowNone { get => Nada; set => Nada = value; }
+        public bool AllowNone { get; set; }
         public bool AllowNegative { get; set; } = true;
         public bool AllowZero { get; set; } = true;
     }
@@ -59,7 +57,7 @@ namespace Autodesk.AutoCAD.EditorInput
     public class PromptKeywordOptions : PromptOptions
     {
         public PromptKeywordOptions(string message) : base(message) { }
-        public bool AllowNone { get => Nada; set => Nada = value; }
+        public bool AllowNone { get; set; }
     }
 
     public class PromptEntityOptions : PromptOptions
@@ -68,7 +66,6 @@ namespace Autodesk.AutoCAD.EditorInput
         internal string Rechazo = "\nObjeto no válido.";
 
         public PromptEntityOptions(string message) : base(message) { }
-        public bool AllowNone { get => Nada; set => Nada = value; }
         public void SetRejectMessage(string message) => Rechazo = message;
         public void AddAllowedClass(Type type, bool exactMatch) => Clases.Add((type, exactMatch));
 

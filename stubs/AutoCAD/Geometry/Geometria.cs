@@ -12,10 +12,8 @@ namespace Autodesk.AutoCAD.Geometry
         public double Y { get; }
         public static Point2d Origin => new(0, 0);
         public double GetDistanceTo(Point2d p) => (this - p).Length;
-        public Vector2d GetVectorTo(Point2d p) => p - this;
         public static Vector2d operator -(Point2d a, Point2d b) => new(a.X - b.X, a.Y - b.Y);
         public static Point2d operator +(Point2d a, Vector2d v) => new(a.X + v.X, a.Y + v.Y);
-        public static Point2d operator -(Point2d a, Vector2d v) => new(a.X - v.X, a.Y - v.Y);
         public override string ToString() => string.Format(CultureInfo.InvariantCulture, "({0},{1})", X, Y);
     }
 
@@ -24,17 +22,10 @@ namespace Autodesk.AutoCAD.Geometry
         public Vector2d(double x, double y) { X = x; Y = y; }
         public double X { get; }
         public double Y { get; }
-        public static Vector2d XAxis => new(1, 0);
-        public static Vector2d YAxis => new(0, 1);
         public double Length => Math.Sqrt(X * X + Y * Y);
-        public double Angle { get { double a = Math.Atan2(Y, X); return a < 0 ? a + 2 * Math.PI : a; } }
         public Vector2d GetNormal() { double l = Length; return l == 0 ? this : new(X / l, Y / l); }
         public double DotProduct(Vector2d v) => X * v.X + Y * v.Y;
-        public static Vector2d operator +(Vector2d a, Vector2d b) => new(a.X + b.X, a.Y + b.Y);
-        public static Vector2d operator -(Vector2d a, Vector2d b) => new(a.X - b.X, a.Y - b.Y);
-        public static Vector2d operator -(Vector2d a) => new(-a.X, -a.Y);
         public static Vector2d operator *(Vector2d a, double k) => new(a.X * k, a.Y * k);
-        public static Vector2d operator *(double k, Vector2d a) => a * k;
         public override string ToString() => string.Format(CultureInfo.InvariantCulture, "({0},{1})", X, Y);
     }
 
@@ -46,11 +37,7 @@ namespace Autodesk.AutoCAD.Geometry
         public double Z { get; }
         public static Point3d Origin => new(0, 0, 0);
         public double DistanceTo(Point3d p) => (this - p).Length;
-        public Vector3d GetVectorTo(Point3d p) => p - this;
         public Point3d TransformBy(Matrix3d m) => m.Aplicar(X, Y, Z, 1);
-        public Point3d Add(Vector3d v) => this + v;
-        public Point3d Subtract(Vector3d v) => this - v;
-        public bool IsEqualTo(Point3d p) => DistanceTo(p) < 1e-10;
         public static Vector3d operator -(Point3d a, Point3d b) => new(a.X - b.X, a.Y - b.Y, a.Z - b.Z);
         public static Point3d operator +(Point3d a, Vector3d v) => new(a.X + v.X, a.Y + v.Y, a.Z + v.Z);
         public static Point3d operator -(Point3d a, Vector3d v) => new(a.X - v.X, a.Y - v.Y, a.Z - v.Z);
@@ -68,15 +55,9 @@ namespace Autodesk.AutoCAD.Geometry
         public static Vector3d ZAxis => new(0, 0, 1);
         public double Length => Math.Sqrt(X * X + Y * Y + Z * Z);
         public Vector3d GetNormal() { double l = Length; return l == 0 ? this : this * (1 / l); }
-        public double DotProduct(Vector3d v) => X * v.X + Y * v.Y + Z * v.Z;
-        public Vector3d CrossProduct(Vector3d v) => new(Y * v.Z - Z * v.Y, Z * v.X - X * v.Z, X * v.Y - Y * v.X);
         public Vector3d TransformBy(Matrix3d m) { var p = m.Aplicar(X, Y, Z, 0); return new(p.X, p.Y, p.Z); }
-        public static Vector3d operator +(Vector3d a, Vector3d b) => new(a.X + b.X, a.Y + b.Y, a.Z + b.Z);
-        public static Vector3d operator -(Vector3d a, Vector3d b) => new(a.X - b.X, a.Y - b.Y, a.Z - b.Z);
         public static Vector3d operator -(Vector3d a) => new(-a.X, -a.Y, -a.Z);
         public static Vector3d operator *(Vector3d a, double k) => new(a.X * k, a.Y * k, a.Z * k);
-        public static Vector3d operator *(double k, Vector3d a) => a * k;
-        public static Vector3d operator /(Vector3d a, double k) => new(a.X / k, a.Y / k, a.Z / k);
         public override string ToString() => string.Format(CultureInfo.InvariantCulture, "({0},{1},{2})", X, Y, Z);
     }
 
@@ -86,14 +67,9 @@ namespace Autodesk.AutoCAD.Geometry
         private readonly double[]? _m;
         public Matrix3d(double[] data) { _m = (double[])data.Clone(); }
         private double[] M => _m ?? new double[] { 1, 0, 0, 0, 0, 1, 0, 0, 0, 0, 1, 0, 0, 0, 0, 1 };
-        public double this[int fila, int col] => M[fila * 4 + col];
-        public static Matrix3d Identity => new(new double[] { 1, 0, 0, 0, 0, 1, 0, 0, 0, 0, 1, 0, 0, 0, 0, 1 });
-        public Vector3d Translation => new(M[3], M[7], M[11]);
+        public static Matrix3d Identity => default;
 
         public static Matrix3d Displacement(Vector3d v) => new(new double[] { 1, 0, 0, v.X, 0, 1, 0, v.Y, 0, 0, 1, v.Z, 0, 0, 0, 1 });
-
-        public static Matrix3d Scaling(double k, Point3d c) =>
-            new(new double[] { k, 0, 0, c.X * (1 - k), 0, k, 0, c.Y * (1 - k), 0, 0, k, c.Z * (1 - k), 0, 0, 0, 1 });
 
         public static Matrix3d Rotation(double angulo, Vector3d eje, Point3d centro)
         {
@@ -119,27 +95,6 @@ namespace Autodesk.AutoCAD.Geometry
             return new(r);
         }
 
-        public Matrix3d PreMultiplyBy(Matrix3d m) => m * this;
-        public Matrix3d PostMultiplyBy(Matrix3d m) => this * m;
-
-        public Matrix3d Inverse()
-        {
-            double[] m = M;
-            double a = m[0], b = m[1], c = m[2], d = m[4], e = m[5], f = m[6], g = m[8], h = m[9], i = m[10];
-            double det = a * (e * i - f * h) - b * (d * i - f * g) + c * (d * h - e * g);
-            double[] r =
-            {
-                (e * i - f * h) / det, (c * h - b * i) / det, (b * f - c * e) / det, 0,
-                (f * g - d * i) / det, (a * i - c * g) / det, (c * d - a * f) / det, 0,
-                (d * h - e * g) / det, (b * g - a * h) / det, (a * e - b * d) / det, 0,
-                0, 0, 0, 1
-            };
-            var inv = new Matrix3d(r);
-            var t = new Vector3d(m[3], m[7], m[11]).TransformBy(inv);
-            r[3] = -t.X; r[7] = -t.Y; r[11] = -t.Z;
-            return new(r);
-        }
-
         internal Point3d Aplicar(double x, double y, double z, double w)
         {
             double[] m = M;
@@ -151,7 +106,6 @@ namespace Autodesk.AutoCAD.Geometry
 
     public struct Scale3d
     {
-        public Scale3d(double k) : this(k, k, k) { }
         public Scale3d(double x, double y, double z) { X = x; Y = y; Z = z; }
         public double X { get; }
         public double Y { get; }
@@ -159,9 +113,5 @@ namespace Autodesk.AutoCAD.Geometry
         public override string ToString() => string.Format(CultureInfo.InvariantCulture, "({0},{1},{2})", X, Y, Z);
     }
 
-    public class Point3dCollection : List<Point3d>
-    {
-        public Point3dCollection() { }
-        public Point3dCollection(Point3d[] puntos) : base(puntos) { }
-    }
+    public class Point3dCollection : List<Point3d> { }
 }

@@ -24,7 +24,6 @@ namespace Autodesk.AutoCAD.Runtime
         private RXClass(Type tipo) { Tipo = tipo; }
         internal Type Tipo { get; }
         public string Name => "AcDb" + Tipo.Name;
-        public bool IsDerivedFrom(RXClass otra) => otra.Tipo.IsAssignableFrom(Tipo);
         internal static RXClass De(Type tipo)
         {
             lock (Clases)
@@ -35,7 +34,6 @@ namespace Autodesk.AutoCAD.Runtime
     public abstract class RXObject : IDisposable
     {
         public static RXClass GetClass(Type type) => RXClass.De(type);
-        public RXClass GetRXClass() => RXClass.De(GetType());
         public virtual void Dispose() { }
     }
 }

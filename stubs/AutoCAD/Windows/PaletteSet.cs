@@ -8,9 +8,6 @@ namespace Autodesk.AutoCAD.Windows
 {
     public enum StateEventIndex { Show, Hide }
 
-    [Flags]
-    public enum DockSides { None = 0, Left = 1, Right = 2, Top = 4, Bottom = 8 }
-
     public class PaletteSetStateEventArgs : EventArgs
     {
         public PaletteSetStateEventArgs(StateEventIndex estado) { NewState = estado; }
@@ -23,11 +20,8 @@ namespace Autodesk.AutoCAD.Windows
     {
         private readonly Form _ventana;
 
-        public PaletteSet(string name) : this(name, Guid.Empty) { }
-
         public PaletteSet(string name, Guid toolId)
         {
-            Name = name;
             _ventana = new Form
             {
                 Text = name, ShowInTaskbar = false, Size = new Size(300, 600),
@@ -44,10 +38,6 @@ namespace Autodesk.AutoCAD.Windows
 
         public event PaletteSetStateEventHandler? StateChanged;
 
-        public string Name { get; set; }
-        public DockSides Dock { get; set; }
-        public bool KeepFocus { get; set; }
-        public Size Size { get => _ventana.Size; set => _ventana.Size = value; }
         public Size MinimumSize { get => _ventana.MinimumSize; set => _ventana.MinimumSize = value; }
 
         public void Add(string name, Control control)
