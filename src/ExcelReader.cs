@@ -67,9 +67,11 @@ public static class ExcelReader
                 s.NivelesFreaticos.Sort();
             }
 
+            Proyecto proyecto = LeerProyecto(libro);
+            Dictionary<string, MaterialEstilo> materiales = LeerMateriales(libro);
             PluginState.Sondeos = sondeos;
-            PluginState.Proyecto = LeerProyecto(libro);
-            PluginState.Materiales = LeerMateriales(libro);
+            PluginState.Proyecto = proyecto;
+            PluginState.Materiales = materiales;
             PluginState.Unidades = unidades;
             PluginState.CamposNumericos = numericos;
             PluginState.CamposTexto = textos;

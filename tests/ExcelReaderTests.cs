@@ -150,6 +150,18 @@ public class ExcelReaderTests : IDisposable
     }
 
     [Fact]
+    public void MaterialesSinColumnaNecesaria_NoCambiaNadaDelEstado()
+    {
+        string ruta = Libro(("boreholes", new[] { F("name", "easting", "northing", "elevation"), F(), F("A", 1, 2, 3) }),
+            ("info", new[] { F("project_name", "Nuevo") }), ("materials", new[] { F("color") }));
+        var previos = (PluginState.Sondeos, PluginState.Proyecto, PluginState.Materiales);
+
+        Assert.Throws<InvalidOperationException>(() => ExcelReader.CargarEnEstado(ruta));
+
+        Assert.Equal(previos, (PluginState.Sondeos, PluginState.Proyecto, PluginState.Materiales));
+    }
+
+    [Fact]
     public void ArchivoQueNoEsExcel_ErrorClaro()
     {
         string ruta = Path.Combine(_carpeta, "notas.xlsx");

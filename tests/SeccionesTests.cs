@@ -115,6 +115,18 @@ public class SeccionesTests
         Anfitrion.Responder(Soporte.H(id), "1", "5,10");
         Anfitrion.Ejecutar("GRIPS");
         Assert.Equal((new Point2d(5, 0), new Point2d(5, 20)), Extremos());
+
+        // Un bloque de otra forma (le falta un triángulo) se rehace entero, sin dejar lo viejo debajo.
+        using (var tr = doc.Database.TransactionManager.StartTransaction())
+        {
+            ObjectId btr = ((BlockReference)tr.GetObject(id, OpenMode.ForRead)).BlockTableRecord;
+            ((BlockTableRecord)tr.GetObject(btr, OpenMode.ForRead)).Cast<ObjectId>()
+                .Select(e => tr.GetObject(e, OpenMode.ForWrite)).OfType<Solid>().First().Erase();
+            tr.Commit();
+        }
+        Anfitrion.Responder(Soporte.H(id), "2", "5,30");
+        Anfitrion.Ejecutar("GRIPS");
+        Assert.Equal("AcDbPolyline, AcDbSolid, AcDbSolid, A 2.5", Lineas(doc)[id].Piezas);
     }
 
     [Fact]

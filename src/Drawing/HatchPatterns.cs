@@ -33,7 +33,7 @@ public static class HatchPatterns
         int S(int baseStep) => Math.Max(2, (int)Math.Round(baseStep * f));
         float Sf(float baseSz) => Math.Max(0.8f, (float)(baseSz * f));
         f = Math.Max(0.25, Math.Min(6.0, f));
-        var clipPrev = g.Clip;
+        using var clipPrev = g.Clip;
         g.SetClip(r);
         try
         {
@@ -43,7 +43,7 @@ public static class HatchPatterns
                 case "LINE": Diagonal(g, pen, r, S(6), 1); break;
                 case "NET": Diagonal(g, pen, r, S(6), 1); Diagonal(g, pen, r, S(6), -1); break;
                 case "EARTH": Dots(g, c, r, S(4), Sf(2)); break;
-                case "SAND": Dots(g, c, r, S(3), Sf(1.4f)); break;
+                case "AR-SAND": Dots(g, c, r, S(3), Sf(1.4f)); break;
                 case "DOTS": Dots(g, c, r, S(5), Sf(1.6f)); break;
                 case "GRAVEL": Circles(g, pen, r, S(6), Sf(2)); break;
                 case "CLAY": Horizontal(g, pen, r, S(4)); break;

@@ -236,13 +236,18 @@ public static class LineaSeccion
     }
 
     /// <summary>
-    /// Rellena una definicion VACIA: horizontal + triangulo a cada extremo + rotulo.
-    /// El rotulo va debajo de la linea.
+    /// Rellena la definicion, quitando antes lo que tuviera: horizontal + triangulo a cada
+    /// extremo + rotulo. El rotulo va debajo de la linea.
     /// </summary>
     private static void Llenar(Transaction tr, Database db, ObjectId btrId, double largo,
         string nombre, Medidas m)
     {
         BlockTableRecord btr = (BlockTableRecord)tr.GetObject(btrId, OpenMode.ForWrite);
+        foreach (ObjectId id in btr)
+        {
+            tr.GetObject(id, OpenMode.ForWrite).Erase();
+        }
+
         Polyline pl = new();
         pl.AddVertexAt(0, Point2d.Origin, 0, 0, 0);
         pl.AddVertexAt(1, new Point2d(largo, 0.0), 0, 0, 0);

@@ -321,6 +321,7 @@ namespace SelraRix.AutoCAD.UI
             int indice = _enLista == null ? -1 : _estilos.IndexOf(_enLista);
             if (indice >= 0) _estilos[indice] = Resultado;
             else _estilos.Add(Resultado);
+            _enLista = Resultado;
 
             // Nombre viejo → nuevo, para que las vistas que usaban el anterior sigan al estilo.
             var renombres = new Dictionary<string, string>(
@@ -347,7 +348,6 @@ namespace SelraRix.AutoCAD.UI
             }
             catch (Exception ex) { Log("Error al guardar el estilo: " + ex.Message); return false; }
 
-            _enLista = Resultado;
             _nombrePersistido = nombre;
             Text = "Estilo de vista";
             return true;
