@@ -42,7 +42,7 @@ namespace SelraRix.AutoCAD.Drawing
             if (poly.NumberOfVertices != 2) return false;
             // Sin diccionario de extensión → no es nuestro.
             if (poly.ExtensionDictionary.IsNull) return false;
-            return string.Equals(poly.Layer, "TL-Secciones", StringComparison.OrdinalIgnoreCase);
+            return string.Equals(poly.Layer, SeccionStore.Capa, StringComparison.OrdinalIgnoreCase);
         }
 
         public override bool WorldDraw(Drawable drawable, WorldDraw wd)

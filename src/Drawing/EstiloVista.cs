@@ -21,7 +21,7 @@ namespace SelraRix.AutoCAD.Drawing
         /// <summary>Estilo nuevo a partir de una altura de texto única: las alturas inferior y lateral la toman tal cual, el título es 10/7 de ella y las separaciones se derivan de ella.</summary>
         public static EstiloVista Derivar(string nombre, double alturaTexto, double separacionY, double separacionX, double alturaInterno, double anchoColumna)
         {
-            var sep = alturaTexto * 4.285714285714286 * 0.5;
+            var sep = alturaTexto * MedidasPapel.FactorSeparacionValores * MedidasPapel.AjusteSeparacion;
             return new EstiloVista
             {
                 Nombre = nombre,
@@ -31,8 +31,8 @@ namespace SelraRix.AutoCAD.Drawing
                 SeparacionInferior = sep,
                 AlturaTextoLateral = alturaTexto,
                 SeparacionLateral = sep,
-                AlturaTextoTitulo = alturaTexto * 1.4285714285714286,
-                SeparacionTitulo = alturaTexto * 7.142857142857143 * 0.5,
+                AlturaTextoTitulo = alturaTexto * MedidasPapel.FactorTitulo,
+                SeparacionTitulo = alturaTexto * MedidasPapel.FactorSeparacionTitulo * MedidasPapel.AjusteSeparacion,
                 SeparacionSubtitulo = sep,
                 AlturaTextoInterno = alturaInterno,
                 AnchoColumna = anchoColumna,

@@ -57,7 +57,7 @@ namespace SelraRix.AutoCAD.Drawing
         /// <summary>Lee los estilos del dibujo (lista vacía si no hay ninguno / esquema no reconocido).</summary>
         public static List<EstiloVista> Leer(Database db)
         {
-            using var tr = (Transaction)db.TransactionManager.StartTransaction();
+            using var tr = db.TransactionManager.StartTransaction();
             var res = Leer(tr, db);
             tr.Commit();
             return res;
@@ -83,7 +83,7 @@ namespace SelraRix.AutoCAD.Drawing
             }
 
             // Lee un campo double; si la clave no aparece, devuelve el valor por defecto pasado.
-            double Leer(string suf, double porDefecto, int i) => campos.TryGetValue(Clave(i, suf), out var v)
+            double Num(string suf, double porDefecto, int i) => campos.TryGetValue(Clave(i, suf), out var v)
                 ? XrecordConversores.ADoublePositivo(v, porDefecto) : porDefecto;
             // Bool guardado como entero (1/0); si falta la clave o es nula, el valor por defecto.
             bool Ver(string suf, bool porDefecto, int i) => campos.TryGetValue(Clave(i, suf), out var v) && v is not null
@@ -96,26 +96,26 @@ namespace SelraRix.AutoCAD.Drawing
                 EstiloVista v;
                 if (campos.ContainsKey(Clave(i, SufAltGrillaLegado)))
                 {
-                    v = EstiloVista.Derivar(nombre, Leer(SufAltGrillaLegado, 0.25, i), Leer(SufDeltaLegado, 5d, i),
-                        Leer(SufDeltaLegado, 5d, i) * 2d, Leer(SufAltInterno, 0.25, i), Leer(SufAnchoCol, 1.5, i));
+                    v = EstiloVista.Derivar(nombre, Num(SufAltGrillaLegado, 0.25, i), Num(SufDeltaLegado, 5d, i),
+                        Num(SufDeltaLegado, 5d, i) * 2d, Num(SufAltInterno, 0.25, i), Num(SufAnchoCol, 1.5, i));
                 }
                 else
                 {
                     v = new EstiloVista();
                     v.Nombre = nombre;
                 }
-                v.SeparacionX = Leer(SufSepX, v.SeparacionX, i);
-                v.SeparacionY = Leer(SufSepY, v.SeparacionY, i);
-                v.SeparacionInferior = Leer(SufSepInferior, v.SeparacionInferior, i);
-                v.SeparacionLateral = Leer(SufSepLateral, v.SeparacionLateral, i);
-                v.SeparacionTitulo = Leer(SufSepTitulo, v.SeparacionTitulo, i);
-                v.SeparacionSubtitulo = Leer(SufSepSubtitulo, v.SeparacionSubtitulo, i);
-                v.AlturaTextoInferior = Leer(SufAltInferior, v.AlturaTextoInferior, i);
-                v.AlturaTextoLateral = Leer(SufAltLateral, v.AlturaTextoLateral, i);
-                v.AlturaTextoTitulo = Leer(SufAltTitulo, v.AlturaTextoTitulo, i);
-                v.AlturaTextoInterno = Leer(SufAltInterno, v.AlturaTextoInterno, i);
-                v.AnchoColumna = Leer(SufAnchoCol, v.AnchoColumna, i);
-                v.EscalaVertical = Leer(SufEscalaV, v.EscalaVertical, i);
+                v.SeparacionX = Num(SufSepX, v.SeparacionX, i);
+                v.SeparacionY = Num(SufSepY, v.SeparacionY, i);
+                v.SeparacionInferior = Num(SufSepInferior, v.SeparacionInferior, i);
+                v.SeparacionLateral = Num(SufSepLateral, v.SeparacionLateral, i);
+                v.SeparacionTitulo = Num(SufSepTitulo, v.SeparacionTitulo, i);
+                v.SeparacionSubtitulo = Num(SufSepSubtitulo, v.SeparacionSubtitulo, i);
+                v.AlturaTextoInferior = Num(SufAltInferior, v.AlturaTextoInferior, i);
+                v.AlturaTextoLateral = Num(SufAltLateral, v.AlturaTextoLateral, i);
+                v.AlturaTextoTitulo = Num(SufAltTitulo, v.AlturaTextoTitulo, i);
+                v.AlturaTextoInterno = Num(SufAltInterno, v.AlturaTextoInterno, i);
+                v.AnchoColumna = Num(SufAnchoCol, v.AnchoColumna, i);
+                v.EscalaVertical = Num(SufEscalaV, v.EscalaVertical, i);
                 v.MostrarNombreSondeo = Ver(SufVerNombre, v.MostrarNombreSondeo, i);
                 v.MostrarMaterial = Ver(SufVerMaterial, v.MostrarMaterial, i);
                 v.MostrarSuperficie = Ver(SufVerSuperficie, v.MostrarSuperficie, i);
@@ -137,7 +137,7 @@ namespace SelraRix.AutoCAD.Drawing
 
         public static List<EstiloVista> LeerConPredeterminados(Database db)
         {
-            using var tr = (Transaction)db.TransactionManager.StartTransaction();
+            using var tr = db.TransactionManager.StartTransaction();
             var res = LeerConPredeterminados(tr, db);
             tr.Commit();
             return res;
@@ -148,7 +148,7 @@ namespace SelraRix.AutoCAD.Drawing
         {
             using var _ = doc.LockDocument();
             Database db = doc.Database;
-            using var tr = (Transaction)db.TransactionManager.StartTransaction();
+            using var tr = db.TransactionManager.StartTransaction();
             var nod = (DBDictionary)tr.GetObject(db.NamedObjectsDictionaryId, OpenMode.ForWrite);
             DBDictionary dictTl;
             if (nod.Contains(DictName)) dictTl = (DBDictionary)tr.GetObject(nod.GetAt(DictName), OpenMode.ForWrite);

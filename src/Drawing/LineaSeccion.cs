@@ -30,7 +30,7 @@ public static class LineaSeccion
         BlockReference br = new(p1, btrId)
         {
             Rotation = Math.Atan2(p2.Y - p1.Y, p2.X - p1.X),
-            Layer = "TL-Secciones",
+            Layer = SeccionStore.Capa,
         };
         BlockTableRecord space = (BlockTableRecord)tr.GetObject(
             SymbolUtilityServices.GetBlockModelSpaceId(db), OpenMode.ForWrite);
@@ -49,7 +49,7 @@ public static class LineaSeccion
     {
         return e is BlockReference
                && !e.ExtensionDictionary.IsNull
-               && string.Equals(e.Layer, "TL-Secciones", StringComparison.OrdinalIgnoreCase);
+               && string.Equals(e.Layer, SeccionStore.Capa, StringComparison.OrdinalIgnoreCase);
     }
 
     /// <summary>Extremos en coordenadas del dibujo, a partir del largo del bloque y su BlockTransform.</summary>
@@ -127,8 +127,7 @@ public static class LineaSeccion
         {
             if (tr.GetObject(id, OpenMode.ForRead) is Polyline pl && pl.NumberOfVertices == 2)
             {
-                Point3d p = pl.GetPoint3dAt(1);
-                return p.X;
+                return pl.GetPoint3dAt(1).X;
             }
         }
 
@@ -391,7 +390,7 @@ public static class LineaSeccion
                 continue;
             }
 
-            if (!string.Equals(pl.Layer, "TL-Secciones", StringComparison.OrdinalIgnoreCase))
+            if (!string.Equals(pl.Layer, SeccionStore.Capa, StringComparison.OrdinalIgnoreCase))
             {
                 continue;
             }
@@ -414,9 +413,9 @@ public static class LineaSeccion
         foreach ((ObjectId id, Point3d a, Point3d b, SeccionConfig cfg, string handle) in viejas)
         {
             ObjectId nuevoId = Crear(tr, db, a, b, cfg);
-            string nuevoHandle = ((Entity)tr.GetObject(nuevoId, OpenMode.ForRead)).Handle.ToString();
+            string nuevoHandle = tr.GetObject(nuevoId, OpenMode.ForRead).Handle.ToString();
             ReapuntarVistas(tr, db, handle, nuevoHandle);
-            ((Entity)tr.GetObject(id, OpenMode.ForWrite)).Erase();
+            tr.GetObject(id, OpenMode.ForWrite).Erase();
         }
 
         tr.Commit();
@@ -435,7 +434,7 @@ public static class LineaSeccion
         foreach (ObjectId id in bt)
         {
             NombreBloque.Partes? p = NombreBloque.Analizar(((BlockTableRecord)tr.GetObject(id, OpenMode.ForRead)).Name);
-            if (p?.Tipo != "section")
+            if (p?.Tipo != NombreBloque.TipoSeccion)
             {
                 continue;
             }

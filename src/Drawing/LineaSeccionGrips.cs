@@ -18,28 +18,28 @@ public static class LineaSeccionGrips
     public static void Registrar()
     {
         if (_grips != null) return;
-        var baseGrip = RXObject.GetClass(typeof(BlockReference));
+        var claseReferencia = RXObject.GetClass(typeof(BlockReference));
         _grips = new Grips();
-        _dibujo = new Arrastre();
-        Overrule.AddOverrule(baseGrip, _grips, true);
-        Overrule.AddOverrule(baseGrip, _dibujo, true);
+        _arrastre = new Arrastre();
+        Overrule.AddOverrule(claseReferencia, _grips, true);
+        Overrule.AddOverrule(claseReferencia, _arrastre, true);
         Overrule.Overruling = true;
     }
 
     public static void Desregistrar()
     {
         if (_grips == null) return;
-        var baseGrip = RXObject.GetClass(typeof(BlockReference));
-        Overrule.RemoveOverrule(baseGrip, _grips);
-        if (_dibujo != null) Overrule.RemoveOverrule(baseGrip, _dibujo);
-        _grips  = null;
-        _dibujo = null;
+        var claseReferencia = RXObject.GetClass(typeof(BlockReference));
+        Overrule.RemoveOverrule(claseReferencia, _grips);
+        if (_arrastre != null) Overrule.RemoveOverrule(claseReferencia, _arrastre);
+        _grips    = null;
+        _arrastre = null;
     }
 
     // Estado del arrastre en curso de una pieza que aun no esta en la base de
     // datos: lo que Arrastre dibuja en lugar de la imagen del bloque.
     private static Grips    _grips;
-    private static Arrastre _dibujo;
+    private static Arrastre _arrastre;
     private static bool _arrastrando;
     private static Point3d _p1, _p2;
     private static string _nombre = "";
@@ -133,12 +133,12 @@ public static class LineaSeccionGrips
                 return;
             }
 
-            GripEje    sondeo   = null;
+            GripEje grip = null;
             bool conInicio = false, conFin = false;
             foreach (GripData gd in grips)
             {
                 if (gd is not GripEje g) continue;
-                sondeo = sondeo ?? g;
+                grip = grip ?? g;
                 switch (g.Rol)
                 {
                     case Rol.Inicio: conInicio = true; break;
@@ -147,12 +147,12 @@ public static class LineaSeccionGrips
                 }
             }
 
-            if (sondeo == null) { base.MoveGripPointsAt(entity, grips, offset, bitFlags); return; }
-            if (sondeo.LargoLocal < 1e-9) return;
+            if (grip == null) { base.MoveGripPointsAt(entity, grips, offset, bitFlags); return; }
+            if (grip.LargoLocal < 1e-9) return;
 
             var delta = new Vector3d(offset.X, offset.Y, 0.0);
-            var p1    = sondeo.A;
-            var p2    = sondeo.B;
+            var p1    = grip.A;
+            var p2    = grip.B;
             if (conInicio) p1 += delta;
             if (conFin)    p2 += delta;
             if (p1.DistanceTo(p2) < 1e-6) return;
@@ -168,9 +168,9 @@ public static class LineaSeccionGrips
                 // Pieza aun fuera de la base de datos: no se reconstruye; se guarda
                 // lo arrastrado para que Arrastre lo dibuje y se escala la imagen.
                 _p1 = p1; _p2 = p2;
-                _nombre = sondeo.Nombre; _medidas = sondeo.Medidas;
+                _nombre = grip.Nombre; _medidas = grip.Medidas;
                 _arrastrando = true;
-                EscalarRespaldo(br, p1.DistanceTo(p2), sondeo.LargoLocal);
+                EscalarRespaldo(br, p1.DistanceTo(p2), grip.LargoLocal);
                 return;
             }
 
@@ -230,12 +230,11 @@ public static class LineaSeccionGrips
 
         void Marca(double x)
         {
-            var g = wd.Geometry;
             var triangulo = new Point3dCollection();
             triangulo.Add(Local(x - m.MedioBase, m.Hueco));
             triangulo.Add(Local(x + m.MedioBase, m.Hueco));
             triangulo.Add(Local(x, m.Hueco + m.Altura));
-            g.Polygon(triangulo);
+            wd.Geometry.Polygon(triangulo);
         }
 
         double largo = delta.Length;

@@ -106,7 +106,7 @@ public static class MarcadoSinSoporte
                 case Circle c:    radioCirculo = Math.Max(radioCirculo, c.Radius); break;
                 case Polyline p when p.Closed && p.NumberOfVertices == 4:
                     // Un cuadrilatero cerrado cuenta como el icono: su medio ancho hace de radio.
-                    try { var ep = ((Entity)p).GeometricExtents; radioCirculo = Math.Max(radioCirculo, (ep.MaxPoint.X - ep.MinPoint.X) / 2); } catch { }
+                    try { var ep = p.GeometricExtents; radioCirculo = Math.Max(radioCirculo, (ep.MaxPoint.X - ep.MinPoint.X) / 2); } catch { }
                     break;
             }
 
@@ -147,13 +147,13 @@ public static class MarcadoSinSoporte
         double xIcono = altoBloque * 0.55;
         Triangulo(Add, xMin, baseY, xIcono * 2, altoBloque);
         double xT = xMin + xIcono * 2 + m.AltoTitulo * 0.6;
-        double yT2 = baseY + altoBloque;
+        double yTexto = baseY + altoBloque;
         foreach (var (texto, alto) in lineas)
         {
-            yT2 -= alto;
+            yTexto -= alto;
             // Con alineacion Left la posicion es donde arranca la linea base.
-            Add(new DBText { TextString = texto, Height = alto, Position = new Point3d(xT, yT2, 0) });
-            yT2 -= interlinea;
+            Add(new DBText { TextString = texto, Height = alto, Position = new Point3d(xT, yTexto, 0) });
+            yTexto -= interlinea;
         }
     }
 
@@ -163,7 +163,7 @@ public static class MarcadoSinSoporte
                          double ancho, double alto)
     {
         // Punto: la placa se mide por el circulo del bloque y se apila encima.
-        if (string.Equals(tipo, "point", StringComparison.OrdinalIgnoreCase) && radioCirculo > 0)
+        if (string.Equals(tipo, NombreBloque.TipoPunto, StringComparison.OrdinalIgnoreCase) && radioCirculo > 0)
         {
             double d = radioCirculo * 2;
             return new Metrica { Icono = radioCirculo, AltoTitulo = d / 3, AltoMotivo = d / 4,
@@ -172,13 +172,12 @@ public static class MarcadoSinSoporte
 
         // Perfil: la placa se mide por el ancho de la columna estratigrafica del
         // layout, si lo hay, y se apila encima.
-        if (string.Equals(tipo, "profile", StringComparison.OrdinalIgnoreCase))
+        if (string.Equals(tipo, NombreBloque.TipoPerfil, StringComparison.OrdinalIgnoreCase))
         {
-            double ancho5 = PluginState.Layout?.AnchoColumnaEstratigrafica ?? 0;
-            if (ancho5 > 0)
+            double anchoColumna = PluginState.Layout?.AnchoColumnaEstratigrafica ?? 0;
+            if (anchoColumna > 0)
             {
-                double icoProf = ancho5 / 2;
-                return new Metrica { Icono = icoProf, AltoTitulo = ancho5 / 3, AltoMotivo = ancho5 / 4,
+                return new Metrica { Icono = anchoColumna / 2, AltoTitulo = anchoColumna / 3, AltoMotivo = anchoColumna / 4,
                                    XCentro = 0, Apilado = true };
             }
         }

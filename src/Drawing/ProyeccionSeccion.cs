@@ -44,7 +44,7 @@ public static class ProyeccionSeccion
             return resultado;
 
         Vector2d uni = dir.GetNormal();
-        Vector2d normLd = new Vector2d(-uni.Y, uni.X);
+        Vector2d normal = new Vector2d(-uni.Y, uni.X);
         double semiancho = bufferAncho / 2.0;
 
         foreach (var sondeo in sondeos)
@@ -54,12 +54,12 @@ public static class ProyeccionSeccion
 
             var v = new Point2d(x, y) - p1;
 
-            double dentroDt = v.DotProduct(uni);
-            double fueraDt = v.DotProduct(normLd);
+            double dt = v.DotProduct(uni);
+            double dn = v.DotProduct(normal);
 
-            bool dentro = dentroDt >= 0.0 && dentroDt <= longitud && Math.Abs(fueraDt) <= semiancho;
+            bool dentro = dt >= 0.0 && dt <= longitud && Math.Abs(dn) <= semiancho;
 
-            resultado.Add(new ProyeccionSondeo(sondeo, dentroDt, fueraDt, dentro));
+            resultado.Add(new ProyeccionSondeo(sondeo, dt, dn, dentro));
         }
 
         return resultado;
@@ -83,12 +83,12 @@ public static class ProyeccionSeccion
             return (0.0, 0.0, false);
 
         Vector2d uni = dir.GetNormal();
-        Vector2d normLd = new Vector2d(-uni.Y, uni.X);
+        Vector2d normal = new Vector2d(-uni.Y, uni.X);
 
         var v = punto - p1;
 
         double dt = v.DotProduct(uni);
-        double dn = v.DotProduct(normLd);
+        double dn = v.DotProduct(normal);
         bool dentro = dt >= 0.0 && dt <= longitud && Math.Abs(dn) <= bufferAncho / 2.0;
 
         return (dt, dn, dentro);

@@ -9,7 +9,7 @@ namespace SelraRix.AutoCAD.Drawing;
 /// </summary>
 public static class SeccionStore
 {
-    private const string Capa = "TL-Secciones";
+    internal const string Capa = "TL-Secciones";
     private const string Clave = "SelraRix_Seccion";
 
     /// <summary>Crea la capa de las secciones si falta.</summary>

@@ -84,7 +84,7 @@ namespace SelraRix.AutoCAD.Drawing.Components
             }
 
             // Barras por muestra
-            double tOut = layout.AnchoBarra * 0.2;
+            double radioEsquina = layout.AnchoBarra * 0.2;
             var colorEtiqueta = Color.FromColorIndex(ColorMethod.ByAci, 7);
             foreach (var muestra in sondeo.Muestras)
             {
@@ -97,7 +97,7 @@ namespace SelraRix.AutoCAD.Drawing.Components
                 double cy = ctx.YProf((muestra.ProfInicial + muestra.ProfFinal) / 2);
                 double yBarTop = cy - layout.AnchoBarra / 2;
                 double yBarBot = cy + layout.AnchoBarra / 2;
-                var barra = ctx.MakeRoundedRect(_xIni, yBarTop, _xIni + barLen, yBarBot, tOut);
+                var barra = ctx.MakeRoundedRect(_xIni, yBarTop, _xIni + barLen, yBarBot, radioEsquina);
                 barra.Color = _colorBarra;
                 ctx.Add(barra);
 
