@@ -12,8 +12,8 @@ namespace SelraRix.AutoCAD.UI
         public AboutDialog()
         {
             Text            = "Acerca de";
-            var iconoPanel = BrandIcons.LogoIcon();
-            if (iconoPanel != null) Icon = iconoPanel;
+            var iconoVentana = BrandIcons.LogoIcon();
+            if (iconoVentana != null) Icon = iconoVentana;
             FormBorderStyle = FormBorderStyle.FixedDialog;
             StartPosition   = FormStartPosition.CenterParent;
             MinimizeBox     = false;
@@ -47,7 +47,7 @@ namespace SelraRix.AutoCAD.UI
                 Padding       = new System.Windows.Forms.Padding(16, 16, 16, 0)
             };
 
-            var logo = BrandIcons.Rasterizado("SelraRix.Logo.svg", 56);
+            var logo = BrandIcons.Rasterizado(BrandIcons.Logo, 56);
             if (logo != null)
             {
                 var pic = new PictureBox

@@ -23,11 +23,11 @@ namespace SelraRix.AutoCAD.UI
         public const string SectionLine         = "SelraRix.SectionLine.svg";
         public const string SectionView         = "SelraRix.SectionView.svg";
         public const string SectionEdit         = "SelraRix.SectionEdit.svg";
-        // Icono del botón "Todas las secciones" (RF-13): líneas de sección varias con
+        // Icono del botón "Todas las secciones": líneas de sección varias con
         // perfiles alrededor, indicando que dibuja todas las secciones en una sola pasada.
         public const string SectionMultiView    = "SelraRix.SectionMultiView.svg";
         public const string BoreholeLoc         = "SelraRix.BoreholeLoc.svg";
-        // Icono del comando BH_NUEVO (inserción guiada de sondeo nuevo, RF-12): misma
+        // Icono del comando BH_NUEVO (inserción guiada de sondeo nuevo): misma
         // grilla de sondeo con un "+" verde superpuesto para diferenciarlo visualmente
         // de BH_UBICAR (inserción de ubicación en un bloque ya existente).
         public const string BoreholeNew         = "SelraRix.BoreholeNew.svg";

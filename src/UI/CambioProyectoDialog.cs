@@ -42,12 +42,12 @@ namespace SelraRix.AutoCAD.UI
             DrawingService.InventarioDibujo inv,
             IReadOnlyList<Sondeo> nuevos)
         {
-            var nombresDibujados = new HashSet<string>(
+            var nombresNuevos = new HashSet<string>(
                 nuevos.Select(s => NombreBloque.Sanear(s.Nombre)),
                 StringComparer.OrdinalIgnoreCase);
 
             int dibujados = inv.Sondeos.Count();
-            int coinciden = inv.Sondeos.Count(nombresDibujados.Contains);
+            int coinciden = inv.Sondeos.Count(nombresNuevos.Contains);
             int sinExcel = dibujados - coinciden;
 
             Text = "Este dibujo ya tiene contenido";
@@ -136,20 +136,20 @@ namespace SelraRix.AutoCAD.UI
             var card = Tarjeta(y, 0, () => false);
             card.BackColor = _t.GridBg;
 
-            const int x2 = Ancho / 2;  // divisor entre las dos columnas
-            int f1 = Columna(card, 14, "En el dibujo", $"{dibujados} sondeo(s)",
+            const int xDivisor = Ancho / 2;  // divisor entre las dos columnas
+            int bordeInferior = Columna(card, 14, "En el dibujo", $"{dibujados} sondeo(s)",
                 $"{inv.Puntos.Count} punto(s) · {inv.Perfiles.Count} perfil(es)", false);
             bool todosNuevos = coinciden == 0 && dibujados > 0;
-            Columna(card, x2 + Margen, "En el Excel nuevo", $"{enExcel} sondeo(s)",
+            Columna(card, xDivisor + Margen, "En el Excel nuevo", $"{enExcel} sondeo(s)",
                 coinciden == 0
                     ? "ninguno coincide por nombre"
                     : $"{coinciden} coincide(n) por nombre",
                 todosNuevos);
-            card.Height = f1 + 10;
+            card.Height = bordeInferior + 10;
 
             card.Controls.Add(new Panel
             {
-                Location = new Point(x2, 12), Size = new Size(1, card.Height - 24),
+                Location = new Point(xDivisor, 12), Size = new Size(1, card.Height - 24),
                 BackColor = _t.Border,
             });
 

@@ -104,14 +104,13 @@ namespace SelraRix.AutoCAD.UI
 
         private static Button Boton(string texto, DialogResult dr, Tema t)
         {
-            var b = new Button
+            return new Button
             {
                 Text = texto, Size = new Size(90, 28),
                 FlatStyle = FlatStyle.Flat, DialogResult = dr,
                 BackColor = t.BtnBg, ForeColor = t.Fg,
                 Margin = new Padding(4, 0, 0, 0),
             };
-            return b;
         }
     }
 }

@@ -61,7 +61,7 @@ namespace SelraRix.AutoCAD.UI
 
             _altoRenglon = TextRenderer.MeasureText("Xgjq", Font).Height + 2;
             _pasoRenglon = _altoRenglon + 4;
-            _altoFicha = 20 + _pasoRenglon * 4 - 4;
+            _altoFicha = PadFicha * 2 + _pasoRenglon * 4 - 4;
             _altoBoton = Math.Max(28, _altoRenglon + PadFicha);
 
             _lblTitEstado = Titulo("Proyecto conectado");
@@ -235,12 +235,12 @@ namespace SelraRix.AutoCAD.UI
         /// </summary>
         private void Reposicionar(bool hayAnomalias, bool hayContenido)
         {
-            _btnConectar.Left    = 528 - _btnConectar.Width;
+            _btnConectar.Left    = AnchoModal - Margen - _btnConectar.Width;
             _btnSeleccionar.Left = _btnConectar.Left - 6 - _btnSeleccionar.Width;
             _txtRuta.Left        = Margen;
             _txtRuta.Width       = _btnSeleccionar.Left - 6 - Margen;
-            _btnDesconectar.Left = 528 - _btnDesconectar.Width;
-            _btnCerrar.Left      = 528 - _btnCerrar.Width;
+            _btnDesconectar.Left = AnchoModal - Margen - _btnDesconectar.Width;
+            _btnCerrar.Left      = AnchoModal - Margen - _btnCerrar.Width;
             _btnNuevo.Left       = Margen;
             _btnPlantilla.Left   = _btnNuevo.Right + 8;
             foreach (var tit in _titulos) tit.Left = Margen;

@@ -164,35 +164,35 @@ namespace SelraRix.AutoCAD.UI
         private void PintarFranja(object sender, PaintEventArgs e)
         {
             Graphics g = e.Graphics;
-            using (var solapa = new SolidBrush(_franjaBg))
-                g.FillRectangle(solapa, _franja.ClientRectangle);
+            using (var fondoFranja = new SolidBrush(_franjaBg))
+                g.FillRectangle(fondoFranja, _franja.ClientRectangle);
 
             for (int i = 0; i < _paginas.Count; i++)
             {
                 Pagina p = _paginas[i];
-                var solareza = new Rectangle(p.X, 0, p.Ancho, _franja.Height);
+                var rectSolapa = new Rectangle(p.X, 0, p.Ancho, _franja.Height);
                 bool activa = i == _indice;
 
                 if (activa)
                 {
                     using (var fondo = new SolidBrush(_bg))
-                        g.FillRectangle(fondo, solareza);
+                        g.FillRectangle(fondo, rectSolapa);
                     using (var marca = new SolidBrush(_acento))
-                        g.FillRectangle(marca, new Rectangle(solareza.X, 0, solareza.Width, AltoAcento));
+                        g.FillRectangle(marca, new Rectangle(rectSolapa.X, 0, rectSolapa.Width, AltoAcento));
                 }
                 else if (i == _hover)
                 {
                     using (var fondo = new SolidBrush(Mezclar(_franjaBg, _bg, 0.5f)))
-                        g.FillRectangle(fondo, solareza);
+                        g.FillRectangle(fondo, rectSolapa);
                 }
 
-                TextRenderer.DrawText(g, p.Titulo, Font, solareza,
+                TextRenderer.DrawText(g, p.Titulo, Font, rectSolapa,
                     activa ? _fgActivo : _fg,
                     TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter | TextFormatFlags.NoPrefix);
 
                 // Separador entre solapas.
                 using (var l = new Pen(_borde))
-                    g.DrawLine(l, solareza.Right - 1, 4, solareza.Right - 1, _franja.Height - 5);
+                    g.DrawLine(l, rectSolapa.Right - 1, 4, rectSolapa.Right - 1, _franja.Height - 5);
             }
 
             // Línea base bajo las solapas, sobre la que asoman.

@@ -138,7 +138,7 @@ namespace SelraRix.AutoCAD.UI
             };
             foreach (var (nombreCampo, marcada, aplicar) in etiquetas)
             {
-                var texto = new CheckBox
+                var casilla = new CheckBox
                 {
                     Text = nombreCampo,
                     Checked = marcada,
@@ -148,13 +148,13 @@ namespace SelraRix.AutoCAD.UI
                     ForeColor = tema.Fg,
                     BackColor = tema.Bg,
                 };
-                flujoEtiquetas.Controls.Add(texto);
-                _casillas.Add((texto, aplicar));
+                flujoEtiquetas.Controls.Add(casilla);
+                _casillas.Add((casilla, aplicar));
             }
             contenido.Controls.Add(flujoEtiquetas);
             contenido.ApplyColors(tema.Bg, tema.Border, tema.HeaderFg);
 
-            // --- Aba "General" ---
+            // --- Pestaña "General" ---
 
             var filaNombre = new Panel { Dock = DockStyle.Top, Height = 34 };
             var lblNombre = new Label
@@ -343,8 +343,7 @@ namespace SelraRix.AutoCAD.UI
                         Log($"{cambiadas} vista(s) se actualizaron con el estilo '{nombre}'.");
                     }
                 }
-                var paleta = PluginApp.Paleta;
-                paleta?.Control.RefrescarRamaEstilos();
+                PluginApp.Paleta?.Control.RefrescarRamaEstilos();
             }
             catch (Exception ex) { Log("Error al guardar el estilo: " + ex.Message); return false; }
 

@@ -39,8 +39,7 @@ namespace SelraRix.AutoCAD.UI
             var changed = v != _value;
             _value = v;
 
-            var format = "F" + DecimalPlaces;
-            var text = v.ToString(format, CultureInfo.InvariantCulture);
+            var text = v.ToString("F" + DecimalPlaces, CultureInfo.InvariantCulture);
             if (Text != text)
                 Text = text;
 

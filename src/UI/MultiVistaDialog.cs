@@ -82,14 +82,8 @@ public class MultiVistaDialog : Form
 
         _lstSuperficies = ConstruirPaginaSuperficies(pgSup);
 
-        var (cmbSentido, numMaximo, numSepVistas, numSepLineas, lblMaximo, lblSepLineas) =
+        (_cmbSentido, _numMaximo, _numSepVistas, _numSepLineas, _lblMaximo, _lblSepLineas) =
             ConstruirPaginaDisposicion(pgDisp);
-        _cmbSentido = cmbSentido;
-        _numMaximo = numMaximo;
-        _numSepVistas = numSepVistas;
-        _numSepLineas = numSepLineas;
-        _lblMaximo = lblMaximo;
-        _lblSepLineas = lblSepLineas;
 
         var pnlBotones = new Panel { Dock = DockStyle.Fill, Padding = new Padding(12, 8, 12, 8) };
         var botones = new FlowLayoutPanel
@@ -214,20 +208,20 @@ public class MultiVistaDialog : Form
     private void PoblarGrilla()
     {
         _grid.Rows.Add();
-        var fila0 = _grid.Rows[0];
-        fila0.Cells[0].Value = true;  // aplica a todas las marcadas
-        fila0.Cells[ColLinea].Value = "(Todas)";
-        fila0.Cells[ColBuffer].Value = Formatear(VistaSeccionConfig.Default.BufferAncho);
-        fila0.Cells[ColEstilo].Value = _estilos.Count > 0 ? _estilos[0].Nombre : null;
+        var maestra = _grid.Rows[FilaMaestra];
+        maestra.Cells[ColCheck].Value = true;  // aplica a todas las marcadas
+        maestra.Cells[ColLinea].Value = "(Todas)";
+        maestra.Cells[ColBuffer].Value = Formatear(VistaSeccionConfig.Default.BufferAncho);
+        maestra.Cells[ColEstilo].Value = _estilos.Count > 0 ? _estilos[0].Nombre : null;
 
         foreach (var (_, nombre) in _lineas)
         {
             int idx = _grid.Rows.Add();
             var fila = _grid.Rows[idx];
-            fila.Cells[0].Value = true;
-            fila.Cells[1].Value = nombre;
-            fila.Cells[2].Value = Formatear(VistaSeccionConfig.Default.BufferAncho);
-            fila.Cells[3].Value = _estilos.Count > 0 ? _estilos[0].Nombre : null;
+            fila.Cells[ColCheck].Value = true;
+            fila.Cells[ColLinea].Value = nombre;
+            fila.Cells[ColBuffer].Value = Formatear(VistaSeccionConfig.Default.BufferAncho);
+            fila.Cells[ColEstilo].Value = _estilos.Count > 0 ? _estilos[0].Nombre : null;
         }
     }
 
@@ -243,9 +237,9 @@ public class MultiVistaDialog : Form
             var master = _grid.Rows[FilaMaestra];
             if (e.ColumnIndex == ColCheck)
             {
-                bool estado = master.Cells[0].Value is true;
+                bool estado = master.Cells[ColCheck].Value is true;
                 for (int i = 1; i < _grid.Rows.Count; i++)
-                    _grid.Rows[i].Cells[0].Value = estado;
+                    _grid.Rows[i].Cells[ColCheck].Value = estado;
             }
             else if (e.ColumnIndex == ColBuffer || e.ColumnIndex == ColEstilo)
             {
@@ -261,7 +255,7 @@ public class MultiVistaDialog : Form
     // Buffers >= 0,1 (el mínimo de la vista). La grilla es editable, así que valida aparte: texto de error en la fila.
     private void GridCellValidating(object? sender, DataGridViewCellValidatingEventArgs e)
     {
-        if (e.ColumnIndex != 2) return;
+        if (e.ColumnIndex != ColBuffer) return;
         double v;
         string txt = (e.FormattedValue?.ToString() ?? "").Trim();
         if (double.TryParse(txt, System.Globalization.NumberStyles.Any,
@@ -275,14 +269,14 @@ public class MultiVistaDialog : Form
         e.Cancel = true;
     }
 
-    private bool Marcada(int fila) => _grid.Rows[fila].Cells[0].Value is true;
+    private bool Marcada(int fila) => _grid.Rows[fila].Cells[ColCheck].Value is true;
 
     private static string Formatear(double v)
         => v.ToString("0.##", System.Globalization.CultureInfo.CurrentCulture);
 
     private double LeerBuffer(int fila)
     {
-        string txt = (_grid.Rows[fila].Cells[2].Value?.ToString() ?? "").Trim();
+        string txt = (_grid.Rows[fila].Cells[ColBuffer].Value?.ToString() ?? "").Trim();
         return double.TryParse(txt, System.Globalization.NumberStyles.Any,
                    System.Globalization.CultureInfo.CurrentCulture, out var v) && v >= 0.1
             ? v
@@ -418,9 +412,6 @@ public class MultiVistaDialog : Form
         tlp.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100f));
         for (int i = 0; i < 4; i++) tlp.RowStyles.Add(new RowStyle(SizeType.Absolute, 30f));
 
-        DarkComboBox cmbSentido;
-        Label lblMaximo;
-
         // Fila de la página 2: etiqueta | control
         Label Etiqueta(string texto, int fila)
         {
@@ -455,7 +446,7 @@ public class MultiVistaDialog : Form
         }
 
         Etiqueta("Sentido:", 0);
-        cmbSentido = new DarkComboBox
+        var cmbSentido = new DarkComboBox
         {
             Dock = DockStyle.Fill,
             Margin = new Padding(0, 3, 0, 3),
@@ -465,7 +456,7 @@ public class MultiVistaDialog : Form
         cmbSentido.SelectedIndex = 0;
         tlp.Controls.Add(cmbSentido, 1, 0);
 
-        lblMaximo = Etiqueta("Máximo por fila:", 1);   // el texto depende del sentido: abajo
+        var lblMaximo = Etiqueta("Máximo por fila:", 1);   // el texto depende del sentido: abajo
         var numMaximo = Num(1, 0, 1, 1, DisposicionVistas.Default.MaximoPorLinea);
         Etiqueta("Separación entre vistas (m):", 2);
         var numSepVistas = Num(2, 2, 0, 1, (decimal)DisposicionVistas.Default.SeparacionEnLinea);
@@ -475,9 +466,9 @@ public class MultiVistaDialog : Form
         // El cambio de sentido solo cambia los rótulos; los valores no se tocan.
         cmbSentido.SelectedIndexChanged += (_, _) =>
         {
-            bool col = cmbSentido.SelectedIndex == 1;
-            lblMaximo.Text = col ? "Máximo por columna:" : "Máximo por fila:";
-            lblSepLineas.Text = col ? "Separación entre columnas (m):" : "Separación entre filas (m):";
+            bool porColumnas = cmbSentido.SelectedIndex == 1;
+            lblMaximo.Text = porColumnas ? "Máximo por columna:" : "Máximo por fila:";
+            lblSepLineas.Text = porColumnas ? "Separación entre columnas (m):" : "Separación entre filas (m):";
         };
 
         grp.Controls.Add(tlp);
@@ -511,7 +502,7 @@ public class MultiVistaDialog : Form
             Seleccion.Add(new LineaElegida(
                 _lineas[i - 1].id,
                 LeerBuffer(i),
-                _grid.Rows[i].Cells[3].Value?.ToString() ?? ""));
+                _grid.Rows[i].Cells[ColEstilo].Value?.ToString() ?? ""));
         }
         if (Seleccion.Count == 0)
         {
@@ -582,7 +573,7 @@ public class MultiVistaDialog : Form
     private void TematizarGrilla(DataGridView grid, Tema t)
     {
         grid.BackgroundColor = t.GridBg;
-        grid.GridColor = t.GridGrid;
+        grid.GridColor = t.GridLine;
         grid.ForeColor = t.Fg;
         grid.DefaultCellStyle.BackColor = t.GridBg;
         grid.DefaultCellStyle.ForeColor = t.Fg;

@@ -31,43 +31,39 @@ public class PuntoReferenciaDialog : Form
         ClientSize = new Size(340, 176);
         Font = new Font("Segoe UI", 9f);
 
-        var lbl1 = new Label
+        var lblRotulo = new Label
         {
             Text = "Rótulo:",
             Location = new Point(12, 14),
             Size = new Size(100, 20),
             TextAlign = ContentAlignment.MiddleLeft
         };
-        var txt1 = new TextBox { Text = rotulo, Location = new Point(12, 36), Size = new Size(316, 24), BorderStyle = BorderStyle.FixedSingle };
-        _txtRotulo = txt1;
+        _txtRotulo = new TextBox { Text = rotulo, Location = new Point(12, 36), Size = new Size(316, 24), BorderStyle = BorderStyle.FixedSingle };
 
-        var lbl2 = new Label
+        var lblCota = new Label
         {
             Text = "Cota:",
             Location = new Point(12, 70),
             Size = new Size(100, 20),
             TextAlign = ContentAlignment.MiddleLeft
         };
-        var txt2 = new TextBox
+        _txtCota = new TextBox
         {
             Text = cota.ToString("0.###", CultureInfo.CurrentCulture),
             Location = new Point(12, 92),
             Size = new Size(316, 24),
             BorderStyle = BorderStyle.FixedSingle
         };
-        _txtCota = txt2;
 
-        var btn1 = new Button { Text = "Guardar", Size = new Size(90, 30), Location = new Point(140, 130), FlatStyle = FlatStyle.Flat };
-        _btnGuardar = btn1;
+        _btnGuardar = new Button { Text = "Guardar", Size = new Size(90, 30), Location = new Point(140, 130), FlatStyle = FlatStyle.Flat };
         _btnGuardar.Click += BtnGuardar_Click;
 
-        var btn2 = new Button { Text = "Cancelar", Size = new Size(90, 30), Location = new Point(238, 130), FlatStyle = FlatStyle.Flat, DialogResult = DialogResult.Cancel };
-        _btnCancelar = btn2;
+        _btnCancelar = new Button { Text = "Cancelar", Size = new Size(90, 30), Location = new Point(238, 130), FlatStyle = FlatStyle.Flat, DialogResult = DialogResult.Cancel };
 
-        Controls.Add(lbl1);
-        Controls.Add(txt1);
-        Controls.Add(lbl2);
-        Controls.Add(txt2);
+        Controls.Add(lblRotulo);
+        Controls.Add(_txtRotulo);
+        Controls.Add(lblCota);
+        Controls.Add(_txtCota);
         Controls.Add(_btnGuardar);
         Controls.Add(_btnCancelar);
         AcceptButton = _btnGuardar;
@@ -76,7 +72,7 @@ public class PuntoReferenciaDialog : Form
         var t = Tema.Actual();
         BackColor = t.Bg;
         ForeColor = t.Fg;
-        foreach (var l in new[] { lbl1, lbl2 }) { l.BackColor = t.Bg; l.ForeColor = t.Fg; }
+        foreach (var l in new[] { lblRotulo, lblCota }) { l.BackColor = t.Bg; l.ForeColor = t.Fg; }
         foreach (var box in new[] { _txtRotulo, _txtCota }) { box.BackColor = t.GridBg; box.ForeColor = t.Fg; }
         _btnGuardar.BackColor = t.Accent;
         _btnGuardar.ForeColor = Color.White;

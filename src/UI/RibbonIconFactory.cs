@@ -74,8 +74,8 @@ internal static class RibbonIconFactory
     /// <summary>Flecha circular de recarga.</summary>
     public static ImageSource Refresh(int size) => Render(size, dc =>
     {
-        var teal = new SolidColorBrush(Color.FromRgb(0x5A, 0xAA, 0xFF));
-        var pen = new Pen(teal, size * 0.1)
+        var blue = new SolidColorBrush(Color.FromRgb(0x5A, 0xAA, 0xFF));
+        var pen = new Pen(blue, size * 0.1)
         {
             StartLineCap = PenLineCap.Round,
             EndLineCap = PenLineCap.Round
@@ -91,8 +91,8 @@ internal static class RibbonIconFactory
         geo.Freeze();
         dc.DrawGeometry(null, pen, geo);
         double head = size * 0.11;
-        var pt = new StreamGeometry();
-        using (StreamGeometryContext ctx = pt.Open())
+        var arrow = new StreamGeometry();
+        using (StreamGeometryContext ctx = arrow.Open())
         {
             ctx.BeginFigure(new Point(end.X - head, end.Y - head * 0.3), true, true);
             ctx.PolyLineTo(new[]
@@ -101,8 +101,8 @@ internal static class RibbonIconFactory
                 new Point(end.X + head * 0.3, end.Y + head * 0.4)
             }, true, false);
         }
-        pt.Freeze();
-        dc.DrawGeometry(teal, null, pt);
+        arrow.Freeze();
+        dc.DrawGeometry(blue, null, arrow);
     });
 
     /// <summary>Estilo visual: disco con cuatro puntos de color.</summary>
@@ -129,11 +129,11 @@ internal static class RibbonIconFactory
     /// <summary>Icono de ribbon para la primera vista: carpeta.</summary>
     public static ImageSource Carpeta(int size) => Render(size, dc =>
     {
-        var teal = new SolidColorBrush(Color.FromRgb(0x96, 0x96, 0x96));
+        var gray = new SolidColorBrush(Color.FromRgb(0x96, 0x96, 0x96));
         double x = size * 0.1, y = size * 0.28;
         double w = size * 0.8, h = size * 0.52;
-        dc.DrawRectangle(teal, null, new Rect(x, y - size * 0.1, w * 0.45, size * 0.12));
-        dc.DrawRectangle(teal, null, new Rect(x, y, w, h));
+        dc.DrawRectangle(gray, null, new Rect(x, y - size * 0.1, w * 0.45, size * 0.12));
+        dc.DrawRectangle(gray, null, new Rect(x, y, w, h));
     });
 
     /// <summary>Icono de ribbon para la segunda vista: tabla (informe).</summary>
@@ -151,11 +151,11 @@ internal static class RibbonIconFactory
     /// <summary>Icono de ribbon para Info: círculo azul con "i" blanco.</summary>
     public static ImageSource Info(int size) => Render(size, dc =>
     {
-        var teal = new SolidColorBrush(Color.FromRgb(0x34, 0x98, 0xDB));
+        var blue = new SolidColorBrush(Color.FromRgb(0x34, 0x98, 0xDB));
         var white = new SolidColorBrush(Colors.White);
         double cx = size / 2.0, cy = size / 2.0;
         double r = size * 0.42;
-        dc.DrawEllipse(teal, null, new Point(cx, cy), r, r);
+        dc.DrawEllipse(blue, null, new Point(cx, cy), r, r);
         double dotR = size * 0.07;
         dc.DrawEllipse(white, null, new Point(cx, cy - size * 0.2), dotR, dotR);
         double barW = size * 0.13, barH = size * 0.3;

@@ -52,20 +52,20 @@ namespace SelraRix.AutoCAD.UI
         {
             _nombreBloque = nombreBloque;
             var db = AcApp.DocumentManager.MdiActiveDocument.Database;
-            var ppr = DrawingService.ResolverLineaDeVista(db, nombreBloque);
+            var lineaId = DrawingService.ResolverLineaDeVista(db, nombreBloque);
             VistaSeccionConfig cfg;
             string nombreLinea;
             List<string> capas;
             using (var tr = db.TransactionManager.StartTransaction())
             {
-                LineaSeccion.Extremos(tr, ppr, out _p1, out _p2);
-                nombreLinea = (SeccionStore.Leer(tr, ppr) ?? SeccionConfig.Default).Nombre;
+                LineaSeccion.Extremos(tr, lineaId, out _p1, out _p2);
+                nombreLinea = (SeccionStore.Leer(tr, lineaId) ?? SeccionConfig.Default).Nombre;
 
                 var bt = (BlockTable)tr.GetObject(db.BlockTableId, OpenMode.ForRead);
-                var vistaPadre = bt.Has(nombreBloque)
+                var cfgGuardada = bt.Has(nombreBloque)
                     ? VistaSeccionStore.Leer(tr, bt[nombreBloque])
                     : null;
-                cfg = vistaPadre ?? VistaSeccionConfig.Default;
+                cfg = cfgGuardada ?? VistaSeccionConfig.Default;
                 _ubicadosEnPlanta = DrawingService.SondeosUbicadosEnPlanta(tr, db);
 
                 foreach (var pr in PuntoReferenciaStore.Enumerar(tr, db))
@@ -313,7 +313,7 @@ namespace SelraRix.AutoCAD.UI
 
             // Una grilla de ancho fijo para lo numérico: las dos cotas quedan una
             // sobre la otra y alineadas.
-            int anchoEtiqTravesias = new[] { "Cota superior (m):", "Cota inferior (m):" }.Max(AnchoTextoUI) + 12;
+            int anchoEtiqCotas = new[] { "Cota superior (m):", "Cota inferior (m):" }.Max(AnchoTextoUI) + 12;
 
             var grillaManual = new TableLayoutPanel
             {
@@ -321,7 +321,7 @@ namespace SelraRix.AutoCAD.UI
                 Height = AltoRenglon * 2, Margin = new Padding(0),
                 Padding = new Padding(22, 0, 0, 0)
             };
-            grillaManual.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, anchoEtiqTravesias));
+            grillaManual.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, anchoEtiqCotas));
             grillaManual.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 120));
             grillaManual.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100f));
             grillaManual.RowStyles.Add(new RowStyle(SizeType.Absolute, AltoRenglon));
@@ -423,8 +423,7 @@ namespace SelraRix.AutoCAD.UI
 
         private void NuevoEstilo()
         {
-            var nuevo = new EstiloVista { Nombre = EstilosStore.PrimerNombreLibre(_estilos, "Estilo") };
-            AgregarEstilo(nuevo);
+            AgregarEstilo(new EstiloVista { Nombre = EstilosStore.PrimerNombreLibre(_estilos, "Estilo") });
         }
 
         // Abre el editor sobre un estilo propuesto, sin original con que comparar.

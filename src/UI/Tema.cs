@@ -32,7 +32,7 @@ public sealed class Tema
     /// <summary>Fondo de las listas.</summary>
     public Color GridBg { get; }
     /// <summary>Color de las líneas de la rejilla de las listas.</summary>
-    public Color GridGrid { get; }
+    public Color GridLine { get; }
     /// <summary>Borde del "papel" de la vista previa.</summary>
     public Color PropBorder { get; }
     /// <summary>Color de las pestañas laterales de la vista previa (en reposo).</summary>
@@ -52,7 +52,7 @@ public sealed class Tema
         BtnBg = dark ? Color.FromArgb(75, 85, 100) : SystemColors.ButtonFace;
         Accent = dark ? Color.FromArgb(0, 122, 204) : Color.FromArgb(0, 100, 180);
         GridBg = dark ? Color.FromArgb(48, 56, 70) : SystemColors.Window;
-        GridGrid = dark ? Color.FromArgb(35, 42, 53) : Color.FromArgb(210, 210, 215);
+        GridLine = dark ? Color.FromArgb(35, 42, 53) : Color.FromArgb(210, 210, 215);
         PropBorder = dark ? Color.FromArgb(28, 34, 44) : Color.FromArgb(85, 85, 90);
         ThumbColor = dark ? Color.FromArgb(95, 105, 120) : Color.FromArgb(160, 160, 165);
         ThumbHover = dark ? Color.FromArgb(140, 150, 165) : Color.FromArgb(120, 120, 125);
