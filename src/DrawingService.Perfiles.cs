@@ -28,7 +28,7 @@ public static partial class DrawingService
         using var tr = db.TransactionManager.StartTransaction();
         var bt = (BlockTable)tr.GetObject(db.BlockTableId, OpenMode.ForRead);
         if (modo == ModoBloque.Actualizar || !bt.Has(nombre))
-            RehacerBloquePlanta(tr, db, nombre, btr => DibujarComponentesPerfil(tr, db, btr, sondeo, opciones));
+            RehacerBloque(tr, db, nombre, btr => DibujarComponentesPerfil(tr, db, btr, sondeo, opciones));
 
         if (modo == ModoBloque.Nuevo)
             new BloqueBuilder(tr, db, nombre).InsertarReferenciaExistente(punto);
@@ -140,7 +140,7 @@ public static partial class DrawingService
         return resultado.Marcados;
     }
 
-    /// <summary>Vuelve a dibujar cada vista de sección con su propia configuración (issue 9).</summary>
+    /// <summary>Vuelve a dibujar cada vista de sección con su propia configuración.</summary>
     private static int RedibujarVistasDeSeccion(Document doc)
     {
         var vistas = ConfigsDeVistas(doc.Database)

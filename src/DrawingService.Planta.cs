@@ -36,7 +36,7 @@ public static partial class DrawingService
         foreach (var s in PluginState.Sondeos)
         {
             string nombre = NombreBloque.Punto(s.Nombre);
-            if (bt.Has(nombre) && ReferenciasPlanta(tr, bt[nombre]).Count > 0)
+            if (bt.Has(nombre) && ReferenciasVigentes(tr, bt[nombre]).Count > 0)
                 ubicados.Add(s.Nombre);
         }
         return ubicados;
@@ -80,13 +80,13 @@ public static partial class DrawingService
             if (s.Easting is not { } este || s.Northing is not { } norte
                 || excluidos.Contains(s.Nombre) || !incluir(s)) continue;
 
-            var defId = RehacerBloquePlanta(tr, db, NombreBloque.Punto(s.Nombre), btr =>
+            var defId = RehacerBloque(tr, db, NombreBloque.Punto(s.Nombre), btr =>
                 PuntoUbicacionComponent.Dibujar(tr, btr, styles, s, GruposSondeo.Estilo(estilos, s.Grupo),
                     cfg.RadioPunto, cfg.AltoTextoPrincipal, cfg.MostrarCoordenadasEnEtiqueta,
                     cfg.AltoTextoCoordenadas));
 
             var posicion = new Point3d(este, norte, 0);
-            var refs = ReferenciasPlanta(tr, defId);
+            var refs = ReferenciasVigentes(tr, defId);
             if (refs.Count == 0) BloqueBuilder.InsertarEnModelo(tr, db, defId, posicion);
             foreach (var id in refs)
                 ((BlockReference)tr.GetObject(id, OpenMode.ForWrite)).Position = posicion;
@@ -125,7 +125,7 @@ public static partial class DrawingService
         using var tr = db.TransactionManager.StartTransaction();
         if (SondeosUbicadosEnPlanta(tr, db).Count == 0)
             throw new InvalidOperationException("no hay sondeos ubicados en planta; ubicalos con Edit Location.");
-        var defId = RehacerBloquePlanta(tr, db, NombreBloque.TablaCoordenadas(),
+        var defId = RehacerBloque(tr, db, NombreBloque.TablaCoordenadas(),
             btr => DibujarFilasCoordenadas(tr, db, btr, alto));
         BloqueBuilder.InsertarEnModelo(tr, db, defId, punto.TransformBy(doc.Editor.CurrentUserCoordinateSystem));
         tr.Commit();
@@ -205,7 +205,7 @@ public static partial class DrawingService
     {
         var db = doc.Database;
         using var tr = db.TransactionManager.StartTransaction();
-        var defId = RehacerBloquePlanta(tr, db, NombreBloque.Leyenda(),
+        var defId = RehacerBloque(tr, db, NombreBloque.Leyenda(),
             btr => DibujarMuestrasMateriales(tr, db, btr, alcance));
         BloqueBuilder.InsertarEnModelo(tr, db, defId, punto.TransformBy(doc.Editor.CurrentUserCoordinateSystem));
         tr.Commit();
@@ -297,7 +297,7 @@ public static partial class DrawingService
     /// Crea la definición <paramref name="nombre"/> o vacía la existente, la
     /// dibuja con <paramref name="dibujar"/> y avisa a sus referencias.
     /// </summary>
-    private static ObjectId RehacerBloquePlanta(Transaction tr, Database db, string nombre,
+    private static ObjectId RehacerBloque(Transaction tr, Database db, string nombre,
         Action<BlockTableRecord> dibujar)
     {
         var bt = (BlockTable)tr.GetObject(db.BlockTableId, OpenMode.ForRead);
@@ -330,7 +330,7 @@ public static partial class DrawingService
     {
         using var tr = db.TransactionManager.StartTransaction();
         if (!((BlockTable)tr.GetObject(db.BlockTableId, OpenMode.ForRead)).Has(nombre)) return;
-        RehacerBloquePlanta(tr, db, nombre, btr => dibujar(tr, btr));
+        RehacerBloque(tr, db, nombre, btr => dibujar(tr, btr));
         tr.Commit();
         total++;
     }
@@ -344,7 +344,7 @@ public static partial class DrawingService
     }
 
     /// <summary>Referencias vigentes (no borradas) de una definición.</summary>
-    private static List<ObjectId> ReferenciasPlanta(Transaction tr, ObjectId defId)
+    private static List<ObjectId> ReferenciasVigentes(Transaction tr, ObjectId defId)
     {
         var btr = (BlockTableRecord)tr.GetObject(defId, OpenMode.ForRead);
         return btr.GetBlockReferenceIds(true, false).Cast<ObjectId>().Where(id => !id.IsErased).ToList();

@@ -45,7 +45,7 @@ public static partial class DrawingService
             var btr = (BlockTableRecord)tr.GetObject(id, OpenMode.ForRead);
             if (NombreBloque.Analizar(btr.Name) is { Tipo: NombreBloque.TipoSeccion } p
                 && p.Resto.StartsWith(prefijo, StringComparison.OrdinalIgnoreCase)
-                && ReferenciasPlanta(tr, id).Count > 0)
+                && ReferenciasVigentes(tr, id).Count > 0)
                 vistas.Add(btr.Name);
         }
         tr.Commit();
@@ -80,7 +80,7 @@ public static partial class DrawingService
         var bt = (BlockTable)tr.GetObject(db.BlockTableId, OpenMode.ForRead);
         if (!bt.Has(nombreBloque)) return;
         if (!lineaId.IsNull)
-            RehacerBloquePlanta(tr, db, nombreBloque, btr => DibujarVista(tr, db, btr, lineaId, vista, estilos));
+            RehacerBloque(tr, db, nombreBloque, btr => DibujarVista(tr, db, btr, lineaId, vista, estilos));
         VistaSeccionStore.Guardar(tr, bt[nombreBloque], vista);
         tr.Commit();
     }
@@ -185,7 +185,7 @@ public static partial class DrawingService
         int n = 1;
         while (bt.Has(NombreBloque.Seccion(linea.Handle.ToString(), n))) n++;
         string nombre = NombreBloque.Seccion(linea.Handle.ToString(), n);
-        ObjectId defId = RehacerBloquePlanta(tr, db, nombre, btr => DibujarVista(tr, db, btr, linea, cfg, estilos));
+        ObjectId defId = RehacerBloque(tr, db, nombre, btr => DibujarVista(tr, db, btr, linea, cfg, estilos));
         VistaSeccionStore.Guardar(tr, defId, cfg);
         return (nombre, defId);
     }

@@ -66,13 +66,13 @@ public static class ExcelPlantilla
         Dictionary<string, int> cols = ExcelReader.MapColumnas(ws);
         // Columnas mínimas sin las que la fila queda inútil al volver a leer.
         var faltan = new[]{ "name", "easting", "northing", "elevation" }
-            .Where(c2 => !cols.ContainsKey(c2)).ToList();
+            .Where(c => !cols.ContainsKey(c)).ToList();
         if (faltan.Count > 0)
             throw new InvalidOperationException(
                 "A la hoja 'boreholes' le faltan columnas necesarias para crear un sondeo: "
                 + string.Join(", ", faltan) + ".");
 
-        int fila = Math.Max((ws.LastRowUsed()?.RowNumber() ?? 0) + 1, 3);
+        int fila = Math.Max((ws.LastRowUsed()?.RowNumber() ?? 0) + 1, ExcelReader.FilaDatos);
         foreach (SondeoNuevo s in sondeos)
         {
             ws.Cell(fila, cols["name"])     .SetValue(s.Nombre);

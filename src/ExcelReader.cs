@@ -15,7 +15,7 @@ namespace SelraRix.AutoCAD;
 public static class ExcelReader
 {
     private const int FilaUnidades = 2;
-    private const int FilaDatos = 3;
+    internal const int FilaDatos = 3;
 
     /// <summary>Encabezado de la fila 1 (sin espacios, sin distinguir mayúsculas) → número de columna.</summary>
     public static Dictionary<string, int> MapColumnas(IXLWorksheet ws)

@@ -236,8 +236,8 @@ public class PluginApp : IExtensionApplication
                 string leyenda = PluginState.LicenciaEsPrueba
                     ? $"Prueba: {PluginState.CorreoLicencia} — {DiasRestantes(PluginState.LicenciaVence!.Value)}"
                     : $"Licencia activa: {PluginState.CorreoLicencia}";
-                var docL = Application.DocumentManager.MdiActiveDocument;
-                docL?.Editor.WriteMessage($"\n[SelraRix] {leyenda}\n");
+                var doc = Application.DocumentManager.MdiActiveDocument;
+                doc?.Editor.WriteMessage($"\n[SelraRix] {leyenda}\n");
             }
         }
         catch (Exception ex)
@@ -276,7 +276,7 @@ public class PluginApp : IExtensionApplication
         ActualizarEstadoBotones();
     }
 
-    // Panel 1 "Data": ToolSpace grande, y Connection / View Data / Update
+    // Panel "Data": ToolSpace grande, y Connection / View Data / Update
     // apilados en filas compactas a su lado.
     private static RibbonPanel CrearPanelDatos()
     {
@@ -289,8 +289,8 @@ public class PluginApp : IExtensionApplication
             ShowImage = true,
             Size = RibbonItemSize.Large,
             Orientation = System.Windows.Controls.Orientation.Vertical,
-            LargeImage = BrandIcons.Rasterizado("SelraRix.Logo.svg", 32) ?? RibbonIconFactory.Database(32),
-            Image = BrandIcons.Rasterizado("SelraRix.Logo.svg", 16) ?? RibbonIconFactory.Database(16),
+            LargeImage = BrandIcons.Rasterizado(BrandIcons.Logo, 32) ?? RibbonIconFactory.Database(32),
+            Image = BrandIcons.Rasterizado(BrandIcons.Logo, 16) ?? RibbonIconFactory.Database(16),
             ToolTip = "Mostrar/ocultar el panel de sondeos y secciones",
             IsCheckable = true,
         };
@@ -315,7 +315,7 @@ public class PluginApp : IExtensionApplication
             ShowImage = true,
             Size = RibbonItemSize.Standard,
             Orientation = System.Windows.Controls.Orientation.Horizontal,
-            Image = BrandIcons.Rasterizado("SelraRix.Database.svg", 16) ?? RibbonIconFactory.Database(16),
+            Image = BrandIcons.Rasterizado(BrandIcons.Database, 16) ?? RibbonIconFactory.Database(16),
             ToolTip = "Conectar, ver o desconectar la base de datos de sondeos (Excel)",
         };
         btnConnection.CommandHandler = new RelayCommand(_ =>
@@ -334,7 +334,7 @@ public class PluginApp : IExtensionApplication
             ShowImage = true,
             Size = RibbonItemSize.Standard,
             Orientation = System.Windows.Controls.Orientation.Horizontal,
-            Image = BrandIcons.Rasterizado("SelraRix.OpenFolder.svg", 16) ?? RibbonIconFactory.Ojo(16),
+            Image = BrandIcons.Rasterizado(BrandIcons.OpenFolder, 16) ?? RibbonIconFactory.Ojo(16),
             ToolTip = "Abrir el Excel cargado",
         };
         btnViewData.CommandHandler = new RelayCommand(_ =>
@@ -353,7 +353,7 @@ public class PluginApp : IExtensionApplication
             ShowImage = true,
             Size = RibbonItemSize.Standard,
             Orientation = System.Windows.Controls.Orientation.Horizontal,
-            Image = BrandIcons.Rasterizado("SelraRix.Update.svg", 16) ?? RibbonIconFactory.Refresh(16),
+            Image = BrandIcons.Rasterizado(BrandIcons.Update, 16) ?? RibbonIconFactory.Refresh(16),
             ToolTip = "Releer el Excel y regenerar todos los perfiles del dibujo",
         };
         btnUpdate.CommandHandler = new RelayCommand(_ =>
@@ -390,15 +390,15 @@ public class PluginApp : IExtensionApplication
             ShowImage = true,
             Size = RibbonItemSize.Large,
             Orientation = System.Windows.Controls.Orientation.Vertical,
-            LargeImage = BrandIcons.Rasterizado("SelraRix.BoreholeNew.svg", 32) ?? RibbonIconFactory.SondeoNuevo(32),
-            Image = BrandIcons.Rasterizado("SelraRix.BoreholeNew.svg", 16) ?? RibbonIconFactory.SondeoNuevo(16),
+            LargeImage = BrandIcons.Rasterizado(BrandIcons.BoreholeNew, 32) ?? RibbonIconFactory.SondeoNuevo(32),
+            Image = BrandIcons.Rasterizado(BrandIcons.BoreholeNew, 16) ?? RibbonIconFactory.SondeoNuevo(16),
             ToolTip = "Crear sondeos picándolos en planta: agrega su nombre, coordenada y cota al Excel conectado"
         };
         btnNuevoSondeo.CommandHandler = new RelayCommand(_ =>
         {
-            var targetDoc2 = Application.DocumentManager.MdiActiveDocument;
-            if (targetDoc2 is null) return;
-            PluginCommands.Encolar(targetDoc2, "TLSONDEONUEVO");
+            var doc = Application.DocumentManager.MdiActiveDocument;
+            if (doc is null) return;
+            PluginCommands.Encolar(doc, "TLSONDEONUEVO");
         });
         _btnNuevoSondeo = btnNuevoSondeo;
 
@@ -411,8 +411,8 @@ public class PluginApp : IExtensionApplication
             ShowImage = true,
             Size = RibbonItemSize.Large,
             Orientation = System.Windows.Controls.Orientation.Vertical,
-            LargeImage = BrandIcons.Rasterizado("SelraRix.BoreholeLoc.svg", 32) ?? RibbonIconFactory.Ubicacion(32),
-            Image = BrandIcons.Rasterizado("SelraRix.BoreholeLoc.svg", 16) ?? RibbonIconFactory.Ubicacion(16),
+            LargeImage = BrandIcons.Rasterizado(BrandIcons.BoreholeLoc, 32) ?? RibbonIconFactory.Ubicacion(32),
+            Image = BrandIcons.Rasterizado(BrandIcons.BoreholeLoc, 16) ?? RibbonIconFactory.Ubicacion(16),
             ToolTip = "Ubicar los sondeos en planta según sus coordenadas"
         };
         btnLocate.CommandHandler = new RelayCommand(_ =>
@@ -432,19 +432,19 @@ public class PluginApp : IExtensionApplication
             ShowImage = true,
             Size = RibbonItemSize.Large,
             Orientation = System.Windows.Controls.Orientation.Vertical,
-            LargeImage = BrandIcons.Rasterizado("SelraRix.Draw.svg", 32) ?? RibbonIconFactory.Perfil(32),
-            Image = BrandIcons.Rasterizado("SelraRix.Draw.svg", 16) ?? RibbonIconFactory.Perfil(16),
+            LargeImage = BrandIcons.Rasterizado(BrandIcons.Draw, 32) ?? RibbonIconFactory.Perfil(32),
+            Image = BrandIcons.Rasterizado(BrandIcons.Draw, 16) ?? RibbonIconFactory.Perfil(16),
             ToolTip = "Dibujar perfiles (todos, por grupo, o elegidos a mano)"
         };
         btnDraw.CommandHandler = new RelayCommand(_ =>
         {
-            var targetDoc2 = Application.DocumentManager.MdiActiveDocument;
-            if (targetDoc2 is null) return;
+            var doc = Application.DocumentManager.MdiActiveDocument;
+            if (doc is null) return;
             using var dlg = new DrawProfileScopeDialog(PluginState.Sondeos);
             dlg.ShowDialog();
             if (dlg.SondeosElegidos.Count == 0) return;
             PluginState.SondeosADibujar = dlg.SondeosElegidos;
-            PluginCommands.Encolar(targetDoc2, "TLDIBUJARGRUPO");
+            PluginCommands.Encolar(doc, "TLDIBUJARGRUPO");
         });
         _btnDraw = btnDraw;
 
@@ -455,8 +455,8 @@ public class PluginApp : IExtensionApplication
             ShowImage = true,
             Size = RibbonItemSize.Large,
             Orientation = System.Windows.Controls.Orientation.Vertical,
-            LargeImage = BrandIcons.Rasterizado("SelraRix.Style.svg", 32) ?? RibbonIconFactory.Estilo(32),
-            Image = BrandIcons.Rasterizado("SelraRix.Style.svg", 16) ?? RibbonIconFactory.Estilo(16),
+            LargeImage = BrandIcons.Rasterizado(BrandIcons.Style, 32) ?? RibbonIconFactory.Estilo(32),
+            Image = BrandIcons.Rasterizado(BrandIcons.Style, 16) ?? RibbonIconFactory.Estilo(16),
             ToolTip = "Editar componentes, gráficas y layout del perfil"
         };
         btnStyle.CommandHandler = new RelayCommand(_ =>
@@ -498,7 +498,7 @@ public class PluginApp : IExtensionApplication
         row.Items.Add(btnConventions);
         row.Items.Add(new RibbonRowBreak());
 
-        var tablaCoordenadas = new RibbonButton
+        var btnCoordTable = new RibbonButton
         {
             Text = "Coord Table",
             ShowText = true,
@@ -508,10 +508,10 @@ public class PluginApp : IExtensionApplication
             Image = RibbonIconFactory.Tabla(16),
             ToolTip = "Dibujar la tabla de coordenadas de los sondeos"
         };
-        tablaCoordenadas.CommandHandler = new RelayCommand(_ => PluginCommands.Encolar(Application.DocumentManager.MdiActiveDocument, "TLTABLACOORD"));
-        _btnCoordTable = tablaCoordenadas;
+        btnCoordTable.CommandHandler = new RelayCommand(_ => PluginCommands.Encolar(Application.DocumentManager.MdiActiveDocument, "TLTABLACOORD"));
+        _btnCoordTable = btnCoordTable;
 
-        row.Items.Add(tablaCoordenadas);
+        row.Items.Add(btnCoordTable);
         row.Items.Add(new RibbonRowBreak());
         row.Items.Add(CrearBotonEspaciador());
 
@@ -533,8 +533,8 @@ public class PluginApp : IExtensionApplication
             ShowImage = true,
             Size = RibbonItemSize.Large,
             Orientation = System.Windows.Controls.Orientation.Vertical,
-            LargeImage = BrandIcons.Rasterizado("SelraRix.SectionLine.svg", 32) ?? RibbonIconFactory.SeccionNueva(32),
-            Image = BrandIcons.Rasterizado("SelraRix.SectionLine.svg", 16) ?? RibbonIconFactory.SeccionNueva(16),
+            LargeImage = BrandIcons.Rasterizado(BrandIcons.SectionLine, 32) ?? RibbonIconFactory.SeccionNueva(32),
+            Image = BrandIcons.Rasterizado(BrandIcons.SectionLine, 16) ?? RibbonIconFactory.SeccionNueva(16),
             ToolTip = "Definir una nueva línea de sección (nombre + 2 puntos)"
         };
         btnLineaSeccion.CommandHandler = new RelayCommand(_ => PluginCommands.Encolar(Application.DocumentManager.MdiActiveDocument, "TLLINEASECCION"));
@@ -547,8 +547,8 @@ public class PluginApp : IExtensionApplication
             ShowImage = true,
             Size = RibbonItemSize.Large,
             Orientation = System.Windows.Controls.Orientation.Vertical,
-            LargeImage = BrandIcons.Rasterizado("SelraRix.SectionView.svg", 32) ?? RibbonIconFactory.SeccionGenerar(32),
-            Image = BrandIcons.Rasterizado("SelraRix.SectionView.svg", 16) ?? RibbonIconFactory.SeccionGenerar(16),
+            LargeImage = BrandIcons.Rasterizado(BrandIcons.SectionView, 32) ?? RibbonIconFactory.SeccionGenerar(32),
+            Image = BrandIcons.Rasterizado(BrandIcons.SectionView, 16) ?? RibbonIconFactory.SeccionGenerar(16),
             ToolTip = "Elegir una línea de sección y colocar su vista"
         };
         btnVistaSeccion.CommandHandler = new RelayCommand(_ => PluginCommands.Encolar(Application.DocumentManager.MdiActiveDocument, "TLVISTASECCION"));
@@ -561,8 +561,8 @@ public class PluginApp : IExtensionApplication
             ShowImage = true,
             Size = RibbonItemSize.Large,
             Orientation = System.Windows.Controls.Orientation.Vertical,
-            LargeImage = BrandIcons.Rasterizado("SelraRix.SectionMultiView.svg", 32) ?? RibbonIconFactory.SeccionGenerar(32),
-            Image = BrandIcons.Rasterizado("SelraRix.SectionMultiView.svg", 16) ?? RibbonIconFactory.SeccionGenerar(16),
+            LargeImage = BrandIcons.Rasterizado(BrandIcons.SectionMultiView, 32) ?? RibbonIconFactory.SeccionGenerar(32),
+            Image = BrandIcons.Rasterizado(BrandIcons.SectionMultiView, 16) ?? RibbonIconFactory.SeccionGenerar(16),
             ToolTip = "Generar una vista para varias líneas de sección a la vez, acomodadas en filas o columnas desde un solo punto"
         };
         btnMultiVista.CommandHandler = new RelayCommand(_ => PluginCommands.Encolar(Application.DocumentManager.MdiActiveDocument, "TLMULTIVISTA"));
@@ -575,8 +575,8 @@ public class PluginApp : IExtensionApplication
             ShowImage = true,
             Size = RibbonItemSize.Large,
             Orientation = System.Windows.Controls.Orientation.Vertical,
-            LargeImage = BrandIcons.Rasterizado("SelraRix.SectionEdit.svg", 32) ?? RibbonIconFactory.SeccionEditar(32),
-            Image = BrandIcons.Rasterizado("SelraRix.SectionEdit.svg", 16) ?? RibbonIconFactory.SeccionEditar(16),
+            LargeImage = BrandIcons.Rasterizado(BrandIcons.SectionEdit, 32) ?? RibbonIconFactory.SeccionEditar(32),
+            Image = BrandIcons.Rasterizado(BrandIcons.SectionEdit, 16) ?? RibbonIconFactory.SeccionEditar(16),
             ToolTip = "Editar nombre, buffer, delta de grilla y capas de curvas de una sección"
         };
         btnSeccionEditar.CommandHandler = new RelayCommand(_ => PluginCommands.Encolar(Application.DocumentManager.MdiActiveDocument, "TLSECCIONEDITAR"));
@@ -589,8 +589,8 @@ public class PluginApp : IExtensionApplication
             ShowImage = true,
             Size = RibbonItemSize.Large,
             Orientation = System.Windows.Controls.Orientation.Vertical,
-            LargeImage = BrandIcons.Rasterizado("SelraRix.PointRef.svg", 32) ?? RibbonIconFactory.PuntoReferencia(32),
-            Image = BrandIcons.Rasterizado("SelraRix.PointRef.svg", 16) ?? RibbonIconFactory.PuntoReferencia(16),
+            LargeImage = BrandIcons.Rasterizado(BrandIcons.PointRef, 32) ?? RibbonIconFactory.PuntoReferencia(32),
+            Image = BrandIcons.Rasterizado(BrandIcons.PointRef, 16) ?? RibbonIconFactory.PuntoReferencia(16),
             ToolTip = "Marcar puntos en planta (vía, cuneta, estructuras) para que se proyecten en las vistas de sección que los alcancen"
         };
         btnPuntoRef.CommandHandler = new RelayCommand(_ => PluginCommands.Encolar(Application.DocumentManager.MdiActiveDocument, "TLPUNTOREF"));

@@ -426,12 +426,12 @@ namespace SelraRix.AutoCAD
                 (_cotaCurvasMarcar ? "Si" : "No") + ">: ") { AllowNone = true };
             prMarcar.Keywords.Add("Si");
             prMarcar.Keywords.Add("No");
-            PromptResult rMarch = editor.GetKeywords(prMarcar);
-            if (rMarch.Status == PromptStatus.Cancel) { return; }
-            if (rMarch.Status == PromptStatus.OK) { _cotaCurvasMarcar = rMarch.StringResult == "Si"; }
+            PromptResult rMarcar = editor.GetKeywords(prMarcar);
+            if (rMarcar.Status == PromptStatus.Cancel) { return; }
+            if (rMarcar.Status == PromptStatus.OK) { _cotaCurvasMarcar = rMarcar.StringResult == "Si"; }
             bool marcar = _cotaCurvasMarcar;
 
-            double signo = (_cotaCurvasSube ? _cotaCurvasDelta : -_cotaCurvasDelta);
+            double paso = (_cotaCurvasSube ? _cotaCurvasDelta : -_cotaCurvasDelta);
             double cota = prBase.Value;
             // Cada ajuste guarda su desplazamiento y el color previo para que Deshacer restaure la curva
             // tal cual estaba.
@@ -439,8 +439,7 @@ namespace SelraRix.AutoCAD
 
             while (true)
             {
-                string indic = $"\nCurva de cota {cota:0.###} [Saltar/Deshacer]: ";
-                var peo = new PromptEntityOptions(indic);
+                var peo = new PromptEntityOptions($"\nCurva de cota {cota:0.###} [Saltar/Deshacer]: ");
                 peo.SetRejectMessage("\nTiene que ser una curva (polilínea, línea, arco, spline...).");
                 peo.AddAllowedClass(typeof(Curve), false);
                 peo.Keywords.Add("Saltar");
@@ -452,13 +451,13 @@ namespace SelraRix.AutoCAD
                     if (per.StringResult == "Saltar")
                     {
                         pila.Push((ObjectId.Null, 0, null));   // para que Deshacer no pierda la cuenta
-                        cota += signo;
+                        cota += paso;
                     }
                     else if (pila.Count > 0)
                     {
                         var anterior = pila.Pop();
                         if (!anterior.Id.IsNull && !anterior.Id.IsErased) { DeshacerAjusteCurva(db, anterior.Id, anterior.Desplaza, anterior.ColorPrevio); }
-                        cota -= signo;
+                        cota -= paso;
                     }
                     // Un Deshacer vacío no avanza la serie: el ancla de la curva que falta es la misma.
                     continue;
@@ -489,7 +488,7 @@ namespace SelraRix.AutoCAD
                     tr.Commit();
                     pila.Push((per.ObjectId, desplaza, previo));
                 }
-                cota += signo;
+                cota += paso;
             }
         }
 
@@ -525,9 +524,9 @@ namespace SelraRix.AutoCAD
 
                 try
                 {
-                    Matrix3d wcs = editor.CurrentUserCoordinateSystem;
-                    Point3d p1 = pr1.Value.TransformBy(wcs);
-                    Point3d p2 = pr2.Value.TransformBy(wcs);
+                    Matrix3d scp = editor.CurrentUserCoordinateSystem;
+                    Point3d p1 = pr1.Value.TransformBy(scp);
+                    Point3d p2 = pr2.Value.TransformBy(scp);
                     var cfg = new SeccionConfig { Nombre = nombreEje };
                     ObjectId lineaId = DrawingService.CrearDefinicionSeccion(doc, p1, p2, cfg);
                     editor.Regen();
@@ -584,8 +583,7 @@ namespace SelraRix.AutoCAD
 
             try
             {
-                Matrix3d wcs = editor.CurrentUserCoordinateSystem;
-                Point3d insertPt = pr.Value.TransformBy(wcs);
+                Point3d insertPt = pr.Value.TransformBy(editor.CurrentUserCoordinateSystem);
                 // El nombre nuevo se escribe en la línea, así que el candidato también cuenta los de las vistas.
                 DrawingService.DesambiguarNombresSecciones(doc);
                 string bloque = DrawingService.CrearVistaSeccion(doc, linea, insertPt);
@@ -667,8 +665,7 @@ namespace SelraRix.AutoCAD
 
             try
             {
-                Matrix3d wcs = editor.CurrentUserCoordinateSystem;
-                Point3d origen = pr.Value.TransformBy(wcs);
+                Point3d origen = pr.Value.TransformBy(editor.CurrentUserCoordinateSystem);
                 // Los nombres nuevos se escriben en las líneas; el candidato del lote tiene que contarlos.
                 DrawingService.DesambiguarNombresSecciones(doc);
                 int creadas = DrawingService.CrearVistasEnLote(doc,
@@ -685,7 +682,7 @@ namespace SelraRix.AutoCAD
             }
         }
 
-        // ── TL-54 · editar los ajustes de una sección existente ──────────────
+        // ── Editar los ajustes de una sección existente ──────────────
 
         /// <summary>
         /// Abre el editor de una sección ya dibujada, a partir de su línea o de una de sus vistas: desde una
@@ -743,7 +740,7 @@ namespace SelraRix.AutoCAD
             ReconciliarSecciones(doc);
         }
 
-        /// <summary>COMMAND: TLSECCIONEDITAR — editá los parámetros de una línea/vista de sección ya dibujada (TL-54).</summary>
+        /// <summary>COMMAND: TLSECCIONEDITAR — editá los parámetros de una línea/vista de sección ya dibujada.</summary>
         [CommandMethod("TLSECCIONEDITAR")]
         public void EditarSeccionInteractivo()
         {

@@ -74,7 +74,7 @@ namespace SelraRix.AutoCAD
         public static PerfilLayout Layout { get; set; } = PerfilLayout.Default;
 
         /// <summary>
-        /// Configuración de las lecturas de ubicación en el plano (RF-7). Cargada en el
+        /// Configuración de las lecturas de ubicación en el plano. Cargada en el
         /// arranque desde %ProgramData%\TerrioLabs\config.json y luego refrescada por
         /// sondeo con los overrides del Excel del proyecto actual.
         /// </summary>
