@@ -91,7 +91,7 @@ public class PaletaTests
             if (accion == AccionContenidoPrevio.Cancelar) { d.CancelButton.PerformClick(); return; }
             foreach (var r in Soporte.Todos<RadioButton>(d))
                 r.Checked = Equals(r.Tag, accion);
-            ((Button)d.AcceptButton).PerformClick();
+            d.AcceptButton.PerformClick();
         });
         Assert.Equal(conecta, control.Conectar(nuevo));
 
@@ -107,12 +107,12 @@ public class PaletaTests
         var doc = Soporte.Arrancar();
         string ruta = Soporte.ConectarPlantilla();
         var control = new SondeosPaletteControl();
-        string texto = Path.Combine(Path.GetTempPath(), $"selrarix_{Guid.NewGuid():N}.xlsx");
-        File.WriteAllText(texto, "no es un libro");
+        string rutaNoLibro = Path.Combine(Path.GetTempPath(), $"selrarix_{Guid.NewGuid():N}.xlsx");
+        File.WriteAllText(rutaNoLibro, "no es un libro");
 
         var falta = Assert.Throws<FileNotFoundException>(() => control.Conectar("/no/existe.xlsx"));
         Assert.Equal("No se encuentra el archivo '/no/existe.xlsx'.", falta.Message);
-        var malo = Assert.Throws<InvalidOperationException>(() => control.Conectar(texto));
+        var malo = Assert.Throws<InvalidOperationException>(() => control.Conectar(rutaNoLibro));
         Assert.Contains("no es un libro de Excel", malo.Message);
         Assert.Equal((ruta, 6), (DocumentStore.LeerRutaExcel(doc.Database), PluginState.Sondeos.Count));
     }

@@ -21,8 +21,8 @@ namespace Autodesk.AutoCAD.EditorInput
         {
             var exacta = _claves.FirstOrDefault(k => string.Equals(k, texto, StringComparison.OrdinalIgnoreCase));
             if (exacta != null || texto.Length == 0) return exacta;
-            var prefijo = _claves.Where(k => k.StartsWith(texto, StringComparison.OrdinalIgnoreCase)).ToList();
-            return prefijo.Count == 1 ? prefijo[0] : null;
+            var candidatas = _claves.Where(k => k.StartsWith(texto, StringComparison.OrdinalIgnoreCase)).ToList();
+            return candidatas.Count == 1 ? candidatas[0] : null;
         }
     }
 
